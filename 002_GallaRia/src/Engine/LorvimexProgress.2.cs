@@ -1,0 +1,118 @@
+namespace GallaRia.Engine;
+
+public sealed class LorvimexOperation : IDisposable
+{
+    private static readonly long ProgressIntervalTicks = Math.Max(1, System.Diagnostics.Stopwatch.Frequency / 10);
+    private readonly CancellationTokenSource cancellation = new();
+    private readonly AsyncManualResetEvent pauseGate = new(true);
+    private readonly object progressGate = new();
+    private int state;
+    private long lastProgressTimestamp;
+    private string lastProgressStage = "";
+    private long lastProgressBytes;
+    private bool disposed;
+
+    public Task<LorvimexOperationResult> Completion { get; internal set; } = new TaskCompletionSource<LorvimexOperationResult>(TaskCreationOptions.RunContinuationsAsynchronously).Task;
+
+    internal LorvimexOperation(Guid id, LorvimexOperationType type, string diskId)
+    {
+        Id = id;
+        Type = type;
+        DiskId = diskId;
+    }
+
+    public Guid Id { get; }
+    public LorvimexOperationType Type { get; }
+    public string DiskId { get; }
+    public LorvimexOperationState State => (LorvimexOperationState)Volatile.Read(ref state);
+    public event Action<LorvimexProgress>? Progress;
+    public event Action<LorvimexEngineError>? Error;
+    public event Action<LorvimexOperationResult>? Completed;
+
+    public void Pause()
+    {
+        if (TryChangeState(LorvimexOperationState.Running, LorvimexOperationState.Paused))
+            pauseGate.Reset();
+    }
+
+    public void Resume()
+    {
+        if (TryChangeState(LorvimexOperationState.Paused, LorvimexOperationState.Running))
+            pauseGate.Set();
+    }
+
+    public void Cancel()
+    {
+        cancellation.Cancel();
+        pauseGate.Set();
+    }
+
+    internal CancellationToken Token => cancellation.Token;
+
+    internal Task WaitIfPausedAsync() => pauseGate.WaitAsync(cancellation.Token);
+
+    internal void MarkRunning() => Volatile.Write(ref state, (int)LorvimexOperationState.Running);
+    internal void MarkVerifying() => Volatile.Write(ref state, (int)LorvimexOperationState.Verifying);
+
+    internal void Report(LorvimexProgress value)
+    {
+        var now = System.Diagnostics.Stopwatch.GetTimestamp();
+        lock (progressGate)
+        {
+            var stageChanged = !string.Equals(lastProgressStage, value.Stage, StringComparison.Ordinal);
+            var firstByteReport = !stageChanged && lastProgressBytes <= 0 && value.BytesTransferred > 0;
+            var finalReport = value.BytesTransferred <= 0 || (value.TotalBytes > 0 && value.BytesTransferred >= value.TotalBytes);
+            if (!stageChanged && !firstByteReport && !finalReport && now - lastProgressTimestamp < ProgressIntervalTicks)
+                return;
+            lastProgressTimestamp = now;
+            lastProgressBytes = value.BytesTransferred;
+            lastProgressStage = value.Stage;
+        }
+        Progress?.Invoke(value);
+    }
+
+    internal void ReportError(LorvimexEngineError value) => Error?.Invoke(value);
+
+    internal void Finish(LorvimexOperationResult result)
+    {
+        Volatile.Write(ref state, (int)result.State);
+        Completed?.Invoke(result);
+    }
+
+    private bool TryChangeState(LorvimexOperationState expected, LorvimexOperationState next) =>
+        Interlocked.CompareExchange(ref state, (int)next, (int)expected) == (int)expected;
+
+    public void Dispose()
+    {
+        if (disposed) return;
+        disposed = true;
+        cancellation.Dispose();
+    }
+}
+
+internal sealed class AsyncManualResetEvent
+{
+    private volatile TaskCompletionSource<bool> source = NewSource();
+
+    public AsyncManualResetEvent(bool initialState)
+    {
+        if (initialState) source.TrySetResult(true);
+    }
+
+    public Task WaitAsync(CancellationToken cancellationToken) => source.Task.WaitAsync(cancellationToken);
+    public void Set() => source.TrySetResult(true);
+
+    public void Reset()
+    {
+        TaskCompletionSource<bool> current;
+        do
+        {
+            current = source;
+            if (!current.Task.IsCompleted)
+                return;
+        }
+        while (!ReferenceEquals(Interlocked.CompareExchange(ref source, NewSource(), current), current));
+    }
+
+    private static TaskCompletionSource<bool> NewSource() => new(TaskCreationOptions.RunContinuationsAsynchronously);
+}

@@ -1,0 +1,3 @@
+namespace GallaRia.Services;
+
+public sealed record LanguageOption(string Code, string DisplayName);

@@ -1,0 +1,14 @@
+/*
+ * Lists the screens the authentication view can show.
+ */
+using GallaRia.Models;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace GallaRia.ViewModels;
+
+public enum AuthenticationView {
+    Login,
+    Register,
+    ForgotPassword,
+    ManualLicense
+}
