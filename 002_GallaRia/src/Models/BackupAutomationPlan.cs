@@ -21,7 +21,7 @@ public sealed class BackupAutomationPlan
     public TimeSpan DailyStartTime { get; set; } = new(20, 0, 0);
     public bool VerifyAfterCompletion { get; set; } = true;
     public bool Enabled { get; set; } = true;
-    public BackupAutomationState State { get; set; } = BackupAutomationState.Armed;
+    public BackupAutomationState State { get; set; } = BackupAutomationState.Active;
     public long SourceSizeBytes { get; set; }
     public long TargetSizeBytes { get; set; }
     public DateTimeOffset CreatedAtUtc { get; set; } = DateTimeOffset.UtcNow;

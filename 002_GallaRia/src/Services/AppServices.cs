@@ -256,7 +256,7 @@ public static class AutomationNotificationService
         CancellationToken cancellationToken)
     {
         return ShowAsync(
-            plan.Kind == BackupAutomationKind.Backup
+            plan.Kind == BackupAutomationKind.ScheduledImage
                 ? "Backup agendado em breve"
                 : "Espelhamento agendado em breve",
             $"A rotina “{plan.Name}” iniciará em até 5 minutos. Origem: {plan.SourceModel}.",
@@ -270,7 +270,7 @@ public static class AutomationNotificationService
         CancellationToken cancellationToken)
     {
         return ShowAsync(
-            plan.Kind == BackupAutomationKind.Backup
+            plan.Kind == BackupAutomationKind.ScheduledImage
                 ? "Backup agendado"
                 : "Espelhamento agendado",
             $"A rotina “{plan.Name}” iniciará agora. Origem: {plan.SourceModel}.",
@@ -285,7 +285,7 @@ public static class AutomationNotificationService
         CancellationToken cancellationToken)
     {
         return ShowAsync(
-            plan.Kind == BackupAutomationKind.Backup
+            plan.Kind == BackupAutomationKind.ScheduledImage
                 ? "Backup agendado concluído"
                 : "Espelhamento concluído",
             $"A rotina “{plan.Name}” terminou com sucesso. {detail}",
@@ -300,7 +300,7 @@ public static class AutomationNotificationService
         CancellationToken cancellationToken)
     {
         return ShowAsync(
-            plan.Kind == BackupAutomationKind.Backup
+            plan.Kind == BackupAutomationKind.ScheduledImage
                 ? "Falha no backup agendado"
                 : "Falha no espelhamento",
             $"A rotina “{plan.Name}” não foi concluída. {detail}",
