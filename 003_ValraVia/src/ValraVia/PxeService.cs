@@ -95,16 +95,17 @@ public sealed class PxeWorker : BackgroundService
         CancellationToken token)
     {
         var parent = IOPath.GetDirectoryName(PxeServiceOptions.DataDirectory);
-        var publisher = new PxeCatalogPublisher(
-            parent,
-            PxeMachineIdentity.Current,
-            new WindowsPxeShareManager("LorvimexPxeReader"),
-            options.WritableBackupDirectory);
+        PxeCatalogPublisher? publisher = null;
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(5));
         do
         {
             try
             {
+                publisher ??= new PxeCatalogPublisher(
+                    parent,
+                    PxeMachineIdentity.Current,
+                    new WindowsPxeShareManager("LorvimexPxeReader"),
+                    options.WritableBackupDirectory);
                 await publisher.RefreshAsync(token);
             }
             catch (Exception error) when (error is not OperationCanceledException)
@@ -140,9 +141,6 @@ public sealed class PxeWorker : BackgroundService
             _clients.WriteStatus(false, error.Message);
             throw;
         }
-        finally
-        {
-            _clients.WriteStatus(false, "Servidor PXE parado");
-        }
+        _clients.WriteStatus(false, "Servidor PXE parado");
     }
 }
