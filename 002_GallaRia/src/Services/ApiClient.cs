@@ -1,6 +1,12 @@
 using System;
 using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace GallaRia.Services
 {
@@ -105,4 +111,131 @@ namespace GallaRia.Services
     /// </summary>
     /// <param name="IdToken">Token JWT emitido pelo Google.</param>
     public sealed record GoogleTokenExchangeResponse([property: JsonPropertyName("id_token")] string IdToken);
+
+    /// <summary>
+    /// Cliente HTTP do servidor de contas e licenças. O endereço base é a configuração
+    /// <see cref="BaseAddressVariable"/> do ambiente; sem ela, o servidor público do produto.
+    /// </summary>
+    public sealed class ApiClient(HttpClient httpClient) : IDisposable
+    {
+        public const string BaseAddressVariable = "LORVIMEX_LICENSE_API_URL";
+        private const string DefaultBaseAddress = "https://conta.servico.example/";
+        private const string ConnectionFailureMessage = "Não foi possível conectar ao servidor.";
+
+        private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
+        {
+            Converters = { new FlexibleDateTimeOffsetConverter() }
+        };
+
+        public ApiClient() : this(new HttpClient { Timeout = TimeSpan.FromSeconds(30) })
+        {
+        }
+
+        public static Uri BaseAddress { get; } = ResolveBaseAddress(Environment.GetEnvironmentVariable(BaseAddressVariable));
+        public static Uri CustomerProfileUri => new(BaseAddress, "profile.html");
+        public static Uri CustomerRegistrationUri => new(BaseAddress, "profile.html?mode=signup");
+
+        public Task<ApiResult<RegisterResponse>> RegisterAsync(string email, string password, string fullName, string document, string whatsapp, CancellationToken cancellationToken = default)
+            => SendAsync<RegisterResponse>(HttpMethod.Post, "register.php", new RegisterRequest(email, password, fullName, document, whatsapp), null, cancellationToken);
+
+        public Task<ApiResult<LoginResponse>> LoginAsync(string email, string password, CancellationToken cancellationToken = default)
+            => SendAsync<LoginResponse>(HttpMethod.Post, "login.php", new LoginRequest(email, password), null, cancellationToken);
+
+        public Task<ApiResult<PublicConfigResponse>> GetPublicConfigAsync(CancellationToken cancellationToken = default)
+            => SendAsync<PublicConfigResponse>(HttpMethod.Get, "public_config.php", null, null, cancellationToken);
+
+        public Task<ApiResult<LoginResponse>> GoogleAuthAsync(string idToken, CancellationToken cancellationToken = default)
+            => SendAsync<LoginResponse>(HttpMethod.Post, "google_auth.php", new GoogleAuthRequest(idToken), null, cancellationToken);
+
+        public Task<ApiResult<GoogleTokenExchangeResponse>> ExchangeGoogleDesktopCodeAsync(GoogleAuthorizationCode code, CancellationToken cancellationToken = default)
+            => SendAsync<GoogleTokenExchangeResponse>(HttpMethod.Post, "google_desktop_exchange.php", new GoogleDesktopCodeRequest(code.Code, code.CodeVerifier, code.RedirectUri), null, cancellationToken);
+
+        public Task<ApiResult<MessageResponse>> ForgotPasswordAsync(string email, CancellationToken cancellationToken = default)
+            => SendAsync<MessageResponse>(HttpMethod.Post, "forgot_password.php", new ForgotPasswordRequest(email), null, cancellationToken);
+
+        public Task<ApiResult<MessageResponse>> ResetPasswordAsync(string email, string code, string newPassword, CancellationToken cancellationToken = default)
+            => SendAsync<MessageResponse>(HttpMethod.Post, "reset_password.php", new ResetPasswordRequest(email, code, newPassword), null, cancellationToken);
+
+        public Task<ApiResult<MeResponse>> GetMeAsync(string accessToken, CancellationToken cancellationToken = default)
+            => SendAsync<MeResponse>(HttpMethod.Get, "me.php", null, accessToken, cancellationToken);
+
+        public Task<ApiResult<LogoutResponse>> LogoutAsync(string accessToken, CancellationToken cancellationToken = default)
+            => SendAsync<LogoutResponse>(HttpMethod.Post, "logout.php", null, accessToken, cancellationToken);
+
+        public Task<ApiResult<LicenseVerifyResponse>> VerifyLicenseAsync(string licenseKey, string deviceFingerprint, CancellationToken cancellationToken = default, string legacyDeviceFingerprint = "")
+            => SendAsync<LicenseVerifyResponse>(HttpMethod.Post, "verify.php", new LicenseVerifyRequest(licenseKey, deviceFingerprint, Environment.MachineName, legacyDeviceFingerprint), null, cancellationToken);
+
+        public Task<ApiResult<WinPeMediaRegistrationResponse>> RegisterWinPeMediaAsync(WinPeMediaRegistrationRequest request, CancellationToken cancellationToken = default, string? accessToken = null)
+            => SendAsync<WinPeMediaRegistrationResponse>(HttpMethod.Post, "winpe_media_register.php", request, accessToken, cancellationToken);
+
+        public Task<ApiResult<MessageResponse>> UpdateNotificationAsync(string accessToken, string key, string action, CancellationToken cancellationToken = default)
+            => SendAsync<MessageResponse>(HttpMethod.Post, "notification_update.php", new { key, action }, accessToken, cancellationToken);
+
+        public void Dispose() => httpClient.Dispose();
+
+        internal static Uri ResolveBaseAddress(string? configured)
+        {
+            var value = string.IsNullOrWhiteSpace(configured) ? DefaultBaseAddress : configured.Trim();
+            if (!value.EndsWith('/'))
+                value += "/";
+            return Uri.TryCreate(value, UriKind.Absolute, out var uri)
+                ? uri
+                : throw new InvalidOperationException($"Endereço do servidor de licenças inválido em {BaseAddressVariable}: {configured}");
+        }
+
+        private async Task<ApiResult<T>> SendAsync<T>(HttpMethod method, string path, object? body, string? accessToken, CancellationToken cancellationToken)
+        {
+            using var request = new HttpRequestMessage(method, new Uri(BaseAddress, path));
+            if (body is not null)
+                request.Content = new StringContent(JsonSerializer.Serialize(body, body.GetType(), JsonOptions), Encoding.UTF8, "application/json");
+            if (!string.IsNullOrWhiteSpace(accessToken))
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+
+            HttpStatusCode? statusCode = null;
+            try
+            {
+                using var response = await httpClient.SendAsync(request, cancellationToken);
+                statusCode = response.StatusCode;
+                var text = await response.Content.ReadAsStringAsync(cancellationToken);
+                if (response.IsSuccessStatusCode)
+                    return ApiResult<T>.Success(string.IsNullOrWhiteSpace(text) ? default : JsonSerializer.Deserialize<T>(text, JsonOptions), response.StatusCode);
+
+                return ApiResult<T>.Failure(ReadError(text, response.StatusCode), response.StatusCode, TryRead<T>(text));
+            }
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+            {
+                return ApiResult<T>.Failure(ConnectionFailureMessage, null);
+            }
+            catch (HttpRequestException)
+            {
+                return ApiResult<T>.Failure(ConnectionFailureMessage, null);
+            }
+            catch (JsonException)
+            {
+                return ApiResult<T>.Failure("O servidor retornou uma resposta inválida.", statusCode);
+            }
+        }
+
+        private static string ReadError(string text, HttpStatusCode statusCode)
+        {
+            var error = TryRead<ApiErrorResponse>(text)?.Error;
+            if (!string.IsNullOrWhiteSpace(error))
+                return error;
+            return statusCode == HttpStatusCode.Unauthorized
+                ? "Sessão expirada. Entre novamente."
+                : $"O servidor recusou a solicitação (HTTP {(int)statusCode}).";
+        }
+
+        private static T? TryRead<T>(string text)
+        {
+            try
+            {
+                return string.IsNullOrWhiteSpace(text) ? default : JsonSerializer.Deserialize<T>(text, JsonOptions);
+            }
+            catch (JsonException)
+            {
+                return default;
+            }
+        }
+    }
 }

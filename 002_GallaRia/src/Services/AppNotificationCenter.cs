@@ -2,7 +2,12 @@ using System;
 
 namespace GallaRia.Services
 {
-    public sealed record AppNotificationMessage(string Key, string Title, string Message, string Tone = "info");
+    public sealed record AppNotificationMessage(string Key, string Title, string Message, string Tone = "info", object? Result = null)
+    {
+        public string Kind => Tone;
+        public bool IsError => Tone is "danger" or "error";
+        public bool IsUpdateAvailable => Key.StartsWith("update-", StringComparison.OrdinalIgnoreCase);
+    }
 
     public static class AppNotificationCenter
     {

@@ -21,6 +21,7 @@ public sealed class AppNotificationItemViewModel : System.ComponentModel.INotify
     public string Message { get; }
     public string Tone { get; }
     public bool IsLocal { get; }
+    public bool IsError { get; init; }
     public bool IsUpdateNotification => Key.StartsWith("update-", StringComparison.OrdinalIgnoreCase);
     public bool IsPurchaseNotification => Key.StartsWith("license-expired:", StringComparison.OrdinalIgnoreCase);
     public Visibility PurchaseActionVisibility => IsPurchaseNotification ? Visibility.Visible : Visibility.Collapsed;

@@ -7,6 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace GallaRia.ViewModels;
 
 public enum AuthenticationView {
+    Closed,
     Login,
     Register,
     ForgotPassword,
