@@ -462,7 +462,7 @@ public static class AutomationServiceStatusService
 
 public sealed record UpdateCheckResult(
     string Message,
-    bool UpdateAvailable = false,
+    bool IsError = false,
     bool InstallerStarted = false);
 
 public sealed record UpdateProgress(

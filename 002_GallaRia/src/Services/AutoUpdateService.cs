@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using GallaRia.Models;
-using GallaRia.Models.Power;
 using Velopack;
 
 namespace GallaRia.Services;
@@ -16,6 +15,8 @@ namespace GallaRia.Services;
 public static class AutoUpdateService
 {
     public const string UpdateSourceUrl = "https://updates.example/updates";
+    /// <summary>Setting that points the release manifest elsewhere (a mirror, or this machine).</summary>
+    public const string ManifestUrlVariable = "LORVIMEX_UPDATE_MANIFEST_URL";
     public const string WixManifestUrl = "https://www.dropbox.com/scl/fi/FILE_ID/wix-release.json?rlkey=LINK_KEY&dl=1";
 
     private static readonly HashSet<string> AllowedInstallerHosts = new(StringComparer.OrdinalIgnoreCase)
@@ -42,7 +43,7 @@ public static class AutoUpdateService
         }
         catch (Exception ex)
         {
-            App.Log($"Auto-update ignorado: {ex}");
+            Log($"Auto-update ignorado: {ex}");
             return new UpdateCheckResult("Não foi possível consultar as atualizações. Verifique sua conexão.", IsError: false, InstallerStarted: false);
         }
     }
@@ -68,7 +69,7 @@ public static class AutoUpdateService
         }
         catch (Exception ex)
         {
-            App.Log($"Falha na verificação manual de atualização: {ex}");
+            Log($"Falha na verificação manual de atualização: {ex}");
             return new UpdateCheckResult("Não foi possível consultar as atualizações. Verifique sua conexão.", IsError: false, InstallerStarted: false);
         }
     }
@@ -97,7 +98,7 @@ public static class AutoUpdateService
         }
         catch (Exception ex)
         {
-            App.Log($"Falha ao iniciar atualização pela notificação: {ex}");
+            Log($"Falha ao iniciar atualização pela notificação: {ex}");
             return new UpdateCheckResult("Não foi possível iniciar a atualização. Verifique sua conexão.", IsError: false, InstallerStarted: false);
         }
     }
@@ -132,12 +133,12 @@ public static class AutoUpdateService
         }
         catch (OperationCanceledException)
         {
-            App.Log("Auto-update cancelado.");
+            Log("Auto-update cancelado.");
             return new UpdateCheckResult("Verificação cancelada.", IsError: false, InstallerStarted: false);
         }
         catch (Exception ex)
         {
-            App.Log($"Falha no auto-update: {ex}");
+            Log($"Falha no auto-update: {ex}");
             return new UpdateCheckResult("Não foi possível consultar as atualizações. Verifique sua conexão.", IsError: false, InstallerStarted: false);
         }
         finally
@@ -185,12 +186,13 @@ public static class AutoUpdateService
         IProgress<UpdateProgress>? progress)
     {
         progress?.Report(new UpdateProgress("Consultando atualização", "Verificando a versão publicada...", 0, true));
-        App.Log($"Verificando atualização completa em {WixManifestUrl}.");
-        using var response = await HttpClient.GetAsync(WixManifestUrl, cancellationToken);
+        var manifestUrl = Environment.GetEnvironmentVariable(ManifestUrlVariable) is { Length: > 0 } configured ? configured : WixManifestUrl;
+        Log($"Verificando atualização completa em {manifestUrl}.");
+        using var response = await HttpClient.GetAsync(manifestUrl, cancellationToken);
 
         if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
         {
-            App.Log("Manifesto do instalador ainda não publicado; tentando compatibilidade legada.");
+            Log("Manifesto do instalador ainda não publicado; tentando compatibilidade legada.");
             return null;
         }
 
@@ -201,7 +203,7 @@ public static class AutoUpdateService
         if (!IsNewerVersion(manifest.Version, current))
         {
             AppNotificationCenter.DismissByPrefix("update-");
-            App.Log($"Nenhuma atualização disponível. Atual: {current.ToString(3)}; publicada: {manifest.Version}.");
+            Log($"Nenhuma atualização disponível. Atual: {current.ToString(3)}; publicada: {manifest.Version}.");
             return new UpdateCheckResult($"Você já está usando a versão mais recente ({ProductVersion.ToDisplay(current.ToString(3))}). ", IsError: false, InstallerStarted: false);
         }
 
@@ -209,7 +211,7 @@ public static class AutoUpdateService
 
         if (!isManual && !settings.AutoUpdateEnabled)
         {
-            App.Log($"Atualização {manifest.Version} encontrada; instalação automática está desativada.");
+            Log($"Atualização {manifest.Version} encontrada; instalação automática está desativada.");
             return new UpdateCheckResult($"A versão {ProductVersion.ToDisplay(manifest.Version)} está disponível.", IsError: true, InstallerStarted: false);
         }
 
@@ -219,13 +221,13 @@ public static class AutoUpdateService
 
         if (!install)
         {
-            App.Log($"Atualização {manifest.Version} adiada pelo usuário.");
+            Log($"Atualização {manifest.Version} adiada pelo usuário.");
             return new UpdateCheckResult($"A versão {ProductVersion.ToDisplay(manifest.Version)} está disponível e foi adiada.", IsError: true, InstallerStarted: false);
         }
 
         var installerPath = await DownloadAndValidateWixInstallerAsync(manifest, cancellationToken, progress);
         progress?.Report(new UpdateProgress("Instalador pronto", "Fechando o CloneMaster+ para aplicar a atualização...", 100, false));
-        App.Log($"Agendando instalador validado após encerrar o aplicativo: {installerPath}");
+        Log($"Agendando instalador validado após encerrar o aplicativo: {installerPath}");
 
         LaunchInstallerAfterCurrentProcessExit(installerPath);
         AppNotificationCenter.DismissByPrefix("update-");
@@ -345,6 +347,21 @@ Start-Process -FilePath '{{escapedPath}}'
             throw new InvalidOperationException("O Windows não iniciou o assistente de atualização.");
     }
 
+    // App.Log lives on the WPF Application; the update check appends to the same startup.log without it,
+    // so that it also runs where WPF does not.
+    private static void Log(string message)
+    {
+        try
+        {
+            var directory = Path.Combine(AppContext.BaseDirectory, "LorvimexData");
+            Directory.CreateDirectory(directory);
+            File.AppendAllText(Path.Combine(directory, "startup.log"), $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {message}{Environment.NewLine}");
+        }
+        catch
+        {
+        }
+    }
+
     private static string FormatMegabytes(long bytes)
         => $"{bytes / 1024d / 1024d:0.0} MB";
 
@@ -358,7 +375,7 @@ Start-Process -FilePath '{{escapedPath}}'
 
         if (!manager.IsInstalled)
         {
-            App.Log("Compatibilidade legada não se aplica a esta instalação.");
+            Log("Compatibilidade legada não se aplica a esta instalação.");
             return new UpdateCheckResult("O servidor de atualizações ainda não está disponível.", IsError: false, InstallerStarted: false);
         }
 
@@ -387,18 +404,18 @@ Start-Process -FilePath '{{escapedPath}}'
 
         if (!isManual && !settings.AutoUpdateEnabled)
         {
-            App.Log($"Atualização {version} encontrada; instalação automática está desativada.");
+            Log($"Atualização {version} encontrada; instalação automática está desativada.");
             return new UpdateCheckResult($"A versão {version} está disponível.", IsError: true, InstallerStarted: false);
         }
 
         bool install = skipInstallationPrompt ? true : await ConfirmInstallationAsync(version);
         if (!install)
         {
-            App.Log($"Atualização {version} adiada pelo usuário.");
+            Log($"Atualização {version} adiada pelo usuário.");
             return new UpdateCheckResult($"A versão {version} está disponível e foi adiada.", IsError: true, InstallerStarted: false);
         }
 
-        await manager.DownloadUpdatesAsync(update, p => App.Log($"Download da atualização: {p}%"), cancellationToken);
+        await manager.DownloadUpdatesAsync(update, p => Log($"Download da atualização: {p}%"), cancellationToken);
         manager.ApplyUpdatesAndRestart(update.TargetFullRelease);
         return new UpdateCheckResult($"Atualização {version} iniciada.", IsError: true, InstallerStarted: true);
     }
