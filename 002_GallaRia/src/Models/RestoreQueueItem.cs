@@ -19,7 +19,8 @@ public enum RestoreFailureKind {
     None,
     Failed,
     Removed,
-    Skipped
+    Skipped,
+    Exception
 }
 
 public enum RestoreExecutionMode {

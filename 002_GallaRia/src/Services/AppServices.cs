@@ -253,7 +253,8 @@ public static class AutomationNotificationService
 {
     public static Task ShowUpcomingAsync(
         BackupAutomationPlan plan,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        AppPaths? paths = null)
     {
         return ShowAsync(
             plan.Kind == BackupAutomationKind.ScheduledImage
@@ -262,12 +263,14 @@ public static class AutomationNotificationService
             $"A rotina “{plan.Name}” iniciará em até 5 minutos. Origem: {plan.SourceModel}.",
             ToolTipIcon.Info,
             TimeSpan.FromSeconds(4),
-            cancellationToken);
+            cancellationToken,
+            paths);
     }
 
     public static Task ShowStartingAsync(
         BackupAutomationPlan plan,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        AppPaths? paths = null)
     {
         return ShowAsync(
             plan.Kind == BackupAutomationKind.ScheduledImage
@@ -276,13 +279,15 @@ public static class AutomationNotificationService
             $"A rotina “{plan.Name}” iniciará agora. Origem: {plan.SourceModel}.",
             ToolTipIcon.Info,
             TimeSpan.FromSeconds(4),
-            cancellationToken);
+            cancellationToken,
+            paths);
     }
 
     public static Task ShowCompletedAsync(
         BackupAutomationPlan plan,
         string detail,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        AppPaths? paths = null)
     {
         return ShowAsync(
             plan.Kind == BackupAutomationKind.ScheduledImage
@@ -291,13 +296,15 @@ public static class AutomationNotificationService
             $"A rotina “{plan.Name}” terminou com sucesso. {detail}",
             ToolTipIcon.Info,
             TimeSpan.FromSeconds(3),
-            cancellationToken);
+            cancellationToken,
+            paths);
     }
 
     public static Task ShowFailedAsync(
         BackupAutomationPlan plan,
         string detail,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        AppPaths? paths = null)
     {
         return ShowAsync(
             plan.Kind == BackupAutomationKind.ScheduledImage
@@ -306,7 +313,8 @@ public static class AutomationNotificationService
             $"A rotina “{plan.Name}” não foi concluída. {detail}",
             ToolTipIcon.Error,
             TimeSpan.FromSeconds(4),
-            cancellationToken);
+            cancellationToken,
+            paths);
     }
 
     private static async Task ShowAsync(
@@ -314,19 +322,17 @@ public static class AutomationNotificationService
         string message,
         ToolTipIcon icon,
         TimeSpan visibleFor,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        AppPaths? paths)
     {
         var localizedTitle = LocalizationService.Translate(title);
         var localizedMessage = LocalizationService.Translate(message);
 
-        if (!OperatingSystem.IsWindows())
+        // Sem área de notificação do Windows (serviço na sessão 0 ou outro sistema), o evento vai
+        // para o arquivo que o monitor de bandeja lê.
+        if (!OperatingSystem.IsWindows() || !Environment.UserInteractive || Process.GetCurrentProcess().SessionId == 0)
         {
-            return;
-        }
-
-        if (!Environment.UserInteractive || Process.GetCurrentProcess().SessionId == 0)
-        {
-            new AutomationNotificationEventStore(new AppPaths())
+            new AutomationNotificationEventStore(paths ?? new AppPaths())
                 .Publish(
                     localizedTitle,
                     localizedMessage,

@@ -38,7 +38,7 @@ public sealed class ProgressSoundscapePlayer : IDisposable
         try
         {
             if (state == CloneProcessState.Preparing) startupPlayer.Play();
-            else if (state is CloneProcessState.Restoring or CloneProcessState.ExpandingPartition or CloneProcessState.Verifying or CloneProcessState.Completed)
+            else if (state is CloneProcessState.Copying or CloneProcessState.Resizing or CloneProcessState.Verifying or CloneProcessState.Completed)
                 stagePlayer.Play();
             else if (state is CloneProcessState.Idle or CloneProcessState.Cancelled or CloneProcessState.Failed)
             {
