@@ -31,11 +31,21 @@ public static class BackupAutomationRunner
         next - nowUtc <= UpcomingWindow &&
         plan.UpcomingNotificationForUtc != next;
 
-    public static Task<int> RunDueAsync() => RunDueAsync(new AppPaths(), DateTimeOffset.UtcNow, CancellationToken.None);
+    public static Task<int> RunDueAsync() =>
+        RunDueAsync(new AppPaths(), DateTimeOffset.UtcNow, ListConnectedDisksAsync, CancellationToken.None);
 
-    public static Task<int> RunAsync(string[] args) => RunAsync(args, new AppPaths(), CancellationToken.None);
+    public static Task<int> RunAsync(string[] args) =>
+        RunAsync(args, new AppPaths(), ListConnectedDisksAsync, CancellationToken.None);
 
-    internal static async Task<int> RunDueAsync(AppPaths paths, DateTimeOffset nowUtc, CancellationToken cancellationToken)
+    private static async Task<IEnumerable<DiskInfo>> ListConnectedDisksAsync(CancellationToken cancellationToken) =>
+        await new DiskInventoryService().ListDisksFastAsync(true, cancellationToken);
+
+    /// <param name="listDisks">Inventário dos discos conectados (no programa, o DiskInventoryService do Windows).</param>
+    internal static async Task<int> RunDueAsync(
+        AppPaths paths,
+        DateTimeOffset nowUtc,
+        Func<CancellationToken, Task<IEnumerable<DiskInfo>>> listDisks,
+        CancellationToken cancellationToken)
     {
         var store = new BackupAutomationPlanStore(paths);
         var exitCode = 0;
@@ -47,7 +57,7 @@ public static class BackupAutomationRunner
                 store.Save(plan);
                 await AutomationNotificationService.ShowUpcomingAsync(plan, cancellationToken, paths);
             }
-            else if (IsDue(plan, nowUtc) && !await RunPlanAsync(plan, store, paths, cancellationToken))
+            else if (IsDue(plan, nowUtc) && !await RunPlanAsync(plan, store, paths, listDisks, cancellationToken))
             {
                 exitCode = 1;
             }
@@ -56,7 +66,11 @@ public static class BackupAutomationRunner
         return exitCode;
     }
 
-    internal static async Task<int> RunAsync(string[] args, AppPaths paths, CancellationToken cancellationToken)
+    internal static async Task<int> RunAsync(
+        string[] args,
+        AppPaths paths,
+        Func<CancellationToken, Task<IEnumerable<DiskInfo>>> listDisks,
+        CancellationToken cancellationToken)
     {
         if (args.Length < 2 || string.IsNullOrWhiteSpace(args[1]))
         {
@@ -68,7 +82,7 @@ public static class BackupAutomationRunner
         var plan = store.Load().FirstOrDefault(candidate => candidate.Id.Equals(args[1], StringComparison.OrdinalIgnoreCase));
         if (plan is null || !IsActive(plan))
             return 0;
-        return await RunPlanAsync(plan, store, paths, cancellationToken) ? 0 : 1;
+        return await RunPlanAsync(plan, store, paths, listDisks, cancellationToken) ? 0 : 1;
     }
 
     private static bool IsActive(BackupAutomationPlan plan) =>
@@ -78,6 +92,7 @@ public static class BackupAutomationRunner
         BackupAutomationPlan plan,
         BackupAutomationPlanStore store,
         AppPaths paths,
+        Func<CancellationToken, Task<IEnumerable<DiskInfo>>> listDisks,
         CancellationToken cancellationToken)
     {
         LocalizationService.Initialize(plan.Language);
@@ -91,7 +106,7 @@ public static class BackupAutomationRunner
         var stopwatch = Stopwatch.StartNew();
         try
         {
-            var disks = await new DiskInventoryService().ListDisksFastAsync(true, cancellationToken);
+            var disks = (await listDisks(cancellationToken)).ToList();
             var source = FindDisk(disks, plan.SourceIdentity, "origem");
             var engine = new LorvimexEngineAdapter();
             var progress = new Progress<DiskImageProgress>();
