@@ -18,7 +18,9 @@ public enum BrdxFileFlags : uint {
     Encrypted = 1 << 1,
     Smart = 1 << 2,
     MultiVolume = 1 << 3,
-    Snapshot = 1 << 4
+    Snapshot = 1 << 4,
+    CompressedChunks = Compressed,
+    SmartUsedSpace = Smart
 }
 
 [Flags]
@@ -42,11 +44,6 @@ public enum LorvimexHashAlgorithm : byte {
     Sha256 = 3
 }
 
-public enum LorvimexCopyMode {
-    Raw,
-    Smart
-}
-
 public enum LorvimexFileSystemKind {
     Unknown,
     Ntfs,
@@ -57,7 +54,9 @@ public enum LorvimexFileSystemKind {
     Btrfs,
     Xfs,
     LinuxSwap,
-    BitLocker
+    BitLocker,
+    Raw,
+    RawFallback
 }
 
 public enum LorvimexOperationType {
@@ -75,12 +74,6 @@ public enum LorvimexOperationState {
     Completed,
     Cancelled,
     Failed
-}
-
-public enum LorvimexBusSchedulerMode {
-    Disabled,
-    Manual,
-    Adaptive
 }
 
 public enum LorvimexBusSchedulerState {

@@ -56,7 +56,7 @@ public sealed partial class LorvimexEngine
             ? scheduler.AcquireAsync(
                 device.BusId,
                 device.Id,
-                writer: false,
+                priority: false,
                 operation.Token)
             : ValueTask.FromResult<IAsyncDisposable>(
                 DisabledLease.Instance);

@@ -167,7 +167,7 @@ public sealed partial class LorvimexEngine
                 var indexPayload = BrdxFormat.SerializeIndex(index);
                 await archive.WriteAsync(indexPayload, operation.Token);
 
-                var flags = (options.Compression == LorvimexCompression.None ? BrdxFileFlags.None : BrdxFileFlags.CompressedChunks)
+                var flags = (options.Compression == LorvimexCompressionAlgorithm.None ? BrdxFileFlags.None : BrdxFileFlags.CompressedChunks)
                             | (options.Mode == LorvimexCopyMode.Smart ? BrdxFileFlags.SmartUsedSpace : BrdxFileFlags.None);
 
                 var header = new BrdxHeader

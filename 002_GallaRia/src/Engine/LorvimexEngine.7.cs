@@ -138,6 +138,8 @@ public sealed partial class LorvimexEngine
                     operation,
                     target,
                     destination.Length);
+                if (gptLayoutLength <= 0)
+                    gptLayoutLength = destination.Length;
                 if (gptLayoutLength < destination.Length)
                 {
                     packedTotal = index

@@ -28,9 +28,11 @@ public sealed partial class LorvimexEngine
             AverageMegabytesPerSecond = ToMbps(verifiedBytes, stopwatch.Elapsed),
             OutputPath = Path.GetFullPath(brdxPath),
         };
-        result.ContentSha256 = Convert.ToHexString(await ReadContentHashAsync(brdxPath));
-        result.Verified = true;
-        return result;
+        return result with
+        {
+            ContentSha256 = Convert.ToHexString(await ReadContentHashAsync(brdxPath)),
+            Verified = true
+        };
     }
 
     private enum CompactCloneKind

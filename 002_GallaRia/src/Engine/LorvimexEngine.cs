@@ -58,7 +58,7 @@ public sealed partial class LorvimexEngine
         operation.Completion = Task.Run(
             () => RunOperationAsync(
                 operation,
-                () => BackupAsync(operation, sourceDisk, destinationPath, effectiveOptions)));
+                () => CreateBackupAsync(effectiveOptions, operation, sourceDisk, destinationPath)));
         return operation;
     }
 
@@ -72,7 +72,7 @@ public sealed partial class LorvimexEngine
         operation.Completion = Task.Run(
             () => RunOperationAsync(
                 operation,
-                () => RestoreAsync(operation, brdxPath, destinationDisk, effectiveOptions)));
+                () => RestoreAsync(brdxPath, destinationDisk, effectiveOptions, operation)));
         return operation;
     }
 
@@ -94,7 +94,7 @@ public sealed partial class LorvimexEngine
     {
         var operation = NewOperation(LorvimexOperationType.Verify, Path.GetFileName(brdxPath));
         operation.Completion = Task.Run(
-            () => RunOperationAsync(operation, () => VerifyAsync(operation, brdxPath)));
+            () => RunOperationAsync(operation, () => VerifyImageAsync(operation, brdxPath)));
         return operation;
     }
 
@@ -342,6 +342,8 @@ public sealed partial class LorvimexEngine
         // read while a bounded number of workers validate already queued
         // chunks.
         var workerCount = Math.Clamp(Environment.ProcessorCount / 2, 1, 4);
+        Task<long> ValidateDecodedBatchAndHash((BrdxIndexEntry Entry, byte[] Payload)[] items) =>
+            new ArchiveVerificationScan { operation = operation, workerCount = workerCount }.VerifyChunksAsync(items);
         int batchCapacity = workerCount * 6;
         var batch = new List<(BrdxIndexEntry Entry, byte[] Payload)>(batchCapacity);
         Task<long>? pendingValidation = null;

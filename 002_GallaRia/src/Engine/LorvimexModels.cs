@@ -7,13 +7,6 @@ public enum LorvimexCopyMode
     Smart,
 }
 
-public enum LorvimexCompressionAlgorithm
-{
-    Zstd,
-    Brotli,
-    None,
-}
-
 public record LorvimexEngineOptions
 {
     public LorvimexCopyMode Mode { get; init; } = LorvimexCopyMode.Auto;
@@ -42,7 +35,7 @@ public record LorvimexEngineOptions
 
     public TimeSpan IoTimeout { get; init; } = TimeSpan.FromMinutes(2);
 
-    public bool EnableResume { get; init; } = true;
+    public bool EnableResume { get; init; }
 
     public long MultiVolumeSizeBytes { get; init; }
 

@@ -17,6 +17,9 @@ public sealed record LorvimexOperationResult
     /// <summary>Logical payload bytes the operation processed before it finished or failed.</summary>
     public long BytesProcessed { get; init; }
 
+    /// <summary>Logical payload bytes the operation planned to process; zero when unknown.</summary>
+    public long BytesTotal { get; init; }
+
     /// <summary>Compressed image size on disk; zero when not applicable.</summary>
     public long StoredBytes { get; init; }
 

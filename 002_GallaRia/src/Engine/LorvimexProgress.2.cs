@@ -12,13 +12,53 @@ public sealed class LorvimexOperation : IDisposable
     private long lastProgressBytes;
     private bool disposed;
 
-    public Task<LorvimexOperationResult> Completion { get; internal set; } = new TaskCompletionSource<LorvimexOperationResult>(TaskCreationOptions.RunContinuationsAsynchronously).Task;
+    private readonly TaskCompletionSource<LorvimexOperationResult> completionSource = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    public Task<LorvimexOperationResult> Completion { get; internal set; }
 
     internal LorvimexOperation(Guid id, LorvimexOperationType type, string diskId)
     {
         Id = id;
         Type = type;
         DiskId = diskId;
+        Completion = completionSource.Task;
+    }
+
+    public LorvimexOperation() : this(Guid.NewGuid(), LorvimexOperationType.Backup, "")
+    {
+    }
+
+    /// <summary>
+    /// Conclui esta operação quando <paramref name="work"/> terminar, publicando progresso
+    /// periódico enquanto o trabalho roda fora da thread que chamou.
+    /// </summary>
+    public void Complete(Task work)
+    {
+        _ = Task.Run(async () =>
+        {
+            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            MarkRunning();
+            try
+            {
+                while (await Task.WhenAny(work, Task.Delay(100)) != work)
+                    Report(new LorvimexProgress { OperationId = Id, OperationType = Type, DiskId = DiskId, Stage = "Em andamento" });
+                await work;
+                var result = new LorvimexOperationResult
+                {
+                    OperationId = Id,
+                    OperationType = Type,
+                    State = LorvimexOperationState.Completed,
+                    Duration = stopwatch.Elapsed
+                };
+                Finish(result);
+                completionSource.TrySetResult(result);
+            }
+            catch (Exception exception)
+            {
+                Finish(new LorvimexOperationResult { OperationId = Id, OperationType = Type, State = LorvimexOperationState.Failed });
+                completionSource.TrySetException(exception);
+            }
+        });
     }
 
     public Guid Id { get; }

@@ -5,5 +5,7 @@ namespace GallaRia.Services;
 
 public enum BrdxImageGeneration {
     Legacy,
-    Canonical
+    Canonical,
+    BrdxCompatibility = Legacy,
+    BrdxPortable = Canonical
 }

@@ -330,3 +330,6 @@ internal static class GptIdentityEditor
         public byte[] BackupEntries { get; } = new byte[PrimaryEntries.Length];
     }
 }
+
+/// <summary>GUIDs originais do disco e de cada entrada GPT (por índice) antes da identidade temporária.</summary>
+internal sealed record GptIdentitySnapshot(Guid DiskGuid, IReadOnlyDictionary<int, Guid> PartitionGuids);

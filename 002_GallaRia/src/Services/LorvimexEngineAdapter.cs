@@ -1028,7 +1028,16 @@ public sealed class LorvimexEngineAdapter
 
         var completion = Task.WhenAll(operations.Select(async item =>
         {
-            var result = await item.Operation.Completion;
+            LorvimexOperationResult result;
+            try
+            {
+                result = await item.Operation.Completion;
+            }
+            catch (Exception) when (item.Operation.State == LorvimexOperationState.Failed)
+            {
+                // The engine reports the error (lastErrors) and then rethrows; the batch sums up every target.
+                result = new LorvimexOperationResult { OperationId = item.Operation.Id, State = LorvimexOperationState.Failed };
+            }
             lastErrors.TryGetValue(item.Operation.Id, out var lastError);
             return new RestoreTargetCompletion(item.Target, result, lastError ?? "");
         }));
@@ -1057,7 +1066,12 @@ public sealed class LorvimexEngineAdapter
             await ApplyCloneLayoutAsync(
                 completed.Target,
                 completed.Target,
-                new DiskCloneOptions(layoutMode, reservedFreeSpaceBytes, verifyAfterCompletion),
+                new DiskCloneOptions
+                {
+                    LayoutMode = layoutMode,
+                    ReservedFreeSpaceBytes = reservedFreeSpaceBytes,
+                    VerifyAfterCompletion = verifyAfterCompletion
+                },
                 progress,
                 cancellationToken);
         }
@@ -1340,7 +1354,7 @@ public sealed class LorvimexEngineAdapter
 
     private static double MapOperationPercent(LorvimexProgress value, double localPercent, double percentStart, double percentSpan)
     {
-        if (value.OperationType == LorvimexOperationType.Copy && percentStart == 0 && percentSpan == 100)
+        if (value.OperationType is LorvimexOperationType.Backup or LorvimexOperationType.Clone && percentStart == 0 && percentSpan == 100)
         {
             if (value.Stage.Contains("verific", StringComparison.OrdinalIgnoreCase))
             {
@@ -1352,7 +1366,7 @@ public sealed class LorvimexEngineAdapter
             }
             return Math.Clamp(localPercent * 94 / 100, 0, 94);
         }
-        if (value.OperationType == LorvimexOperationType.Copy && percentStart == 60 && percentSpan == 40)
+        if (value.OperationType is LorvimexOperationType.Backup or LorvimexOperationType.Clone && percentStart == 60 && percentSpan == 40)
         {
             if (value.Stage.Contains("verific", StringComparison.OrdinalIgnoreCase))
             {
