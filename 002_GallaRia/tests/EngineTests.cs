@@ -80,6 +80,21 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public async Task SmartRestoreToALargerDiskMovesTheBackupGptToTheNewEnd()
+    {
+        string image = await BackupAsync(LorvimexCopyMode.Smart);
+        string target = Path.Combine(root, "larger-target.img");
+        const int larger = SyntheticDisk.Size + (8 << 20);
+
+        var result = await engine.StartRestore(image, LorvimexDeviceDescriptor.File(target, larger), Restore()).Completion;
+
+        Assert.True(result.Verified);
+        byte[] restored = File.ReadAllBytes(target);
+        Assert.Equal(larger / 512 - 1, BinaryPrimitives.ReadInt64LittleEndian(restored.AsSpan(512 + 32)));
+        Assert.True(restored.AsSpan(larger - 512, 8).SequenceEqual("EFI PART"u8));
+    }
+
+    [Fact]
     public async Task CloneCopiesTheDiskAndVerifiesIt()
     {
         string source = NewDisk("clone-source.img"), target = Path.Combine(root, "clone-target.img");

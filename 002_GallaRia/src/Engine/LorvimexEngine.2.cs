@@ -527,7 +527,7 @@ public sealed partial class LorvimexEngine
         LorvimexPartitionMetadata partition)
     {
         if (partition.IsSmartReliable ||
-            partition.FileSystem != LorvimexFileSystemKind.RawFallback)
+            partition.FileSystem is not (LorvimexFileSystemKind.RawFallback or LorvimexFileSystemKind.Unknown))
         {
             return false;
         }

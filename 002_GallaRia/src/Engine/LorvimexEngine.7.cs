@@ -99,7 +99,7 @@ public sealed partial class LorvimexEngine
             .Sum(static entry => entry.PackedLength);
         bool isGpt = metadata?.PartitionStyle.Equals("GPT", StringComparison.OrdinalIgnoreCase) == true;
         IReadOnlyList<BrdxIndexEntry> dataIndex = isGpt
-            ? [.. index.Where(static entry => entry.PackedLength > 0)]
+            ? [.. index.Where(entry => entry.PackedLength > 0 && !IsMutableGptLayoutEntry(entry, header.SourceLength))]
             : index;
         long verificationTotal = options.VerifyAfterCompletion
             ? dataIndex.Where(entry => entry.PackedLength > 0).Sum(static entry => entry.PlainLength)
