@@ -56,7 +56,7 @@ public sealed partial class LorvimexEngine
             ? scheduler.AcquireAsync(
                 device.BusId,
                 device.Id,
-                writer: false,
+                priority: false,
                 operation.Token)
             : ValueTask.FromResult<IAsyncDisposable>(
                 DisabledLease.Instance);
@@ -527,7 +527,7 @@ public sealed partial class LorvimexEngine
         LorvimexPartitionMetadata partition)
     {
         if (partition.IsSmartReliable ||
-            partition.FileSystem != LorvimexFileSystemKind.RawFallback)
+            partition.FileSystem is not (LorvimexFileSystemKind.RawFallback or LorvimexFileSystemKind.Unknown))
         {
             return false;
         }
