@@ -139,7 +139,7 @@ public static class BackupAutomationRunner
                 await engine.CloneAsync(
                     source,
                     target,
-                    new DiskCloneOptions(CloneLayoutMode.UseAllTarget, 0, plan.VerifyAfterCompletion),
+                    new DiskCloneOptions { VerifyAfterCompletion = plan.VerifyAfterCompletion },
                     progress,
                     cancellationToken);
                 history.Type = "Automacao";
