@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
+using GallaRia.Engine;
 using GallaRia.Models;
 using GallaRia.Services;
 using GallaRia.Tests;
@@ -7,88 +8,84 @@ using Xunit;
 
 namespace GallaRia.Tests.Jobs;
 
-/// <summary>G4 multi-target restore, G6 file backup, the block repository and G8 scheduling, on files in a temporary folder.</summary>
+/// <summary>G4 multi-target restore, G6 file backup, the block repository and G8 automation, with files standing for disks.</summary>
 public sealed class JobsTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("jobs-tests-").FullName;
 
     public void Dispose() => Directory.Delete(root, recursive: true);
 
-    private static DiskInfo Disk(string number) => new() { Number = number, Model = "Destino " + number };
-
     private static string Hash(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
 
-    private async Task<(string Source, string Archive)> CreateBlockImageAsync()
+    // A file stands for each disk; the image is a raw BRDX of a 4 MiB source made by the engine.
+    private async Task<(string Source, string Image)> CreateImageAsync()
     {
         var source = Path.Combine(root, "source.img");
-        var data = new byte[3 * 1024 * 1024 + 77];
-        Random.Shared.NextBytes(data.AsSpan(0, data.Length / 2));
+        var data = new byte[4 << 20];
+        Random.Shared.NextBytes(data.AsSpan(0, 1 << 20));
         await File.WriteAllBytesAsync(source, data);
-        var archive = Path.Combine(root, "source.brudblk");
-        await new BlockImageEngine().BackupAsync(source, archive, new BlockImageOptions { ChunkSize = 1024 * 1024 });
-        return (source, archive);
+        var image = Path.Combine(root, "source.brdx");
+        var backup = await new LorvimexEngine().StartBackup(LorvimexDeviceDescriptor.File(source), image,
+            new LorvimexBackupOptions { Mode = LorvimexCopyMode.Raw, UseDirectIo = false, UseUsbBusScheduler = false }).Completion;
+        Assert.Equal(LorvimexOperationState.Completed, backup.State);
+        return (source, image);
+    }
+
+    private DiskInfo FileDisk(string name, long size)
+    {
+        var path = Path.Combine(root, name);
+        File.WriteAllBytes(path, new byte[size]);
+        return new DiskInfo { Number = path, Model = name, SizeBytes = size };
+    }
+
+    // The restore of one target as the restore page runs it: the production adapter on that one disk.
+    private static Func<DiskInfo, CancellationToken, Task<RestoreTargetResult>> RestoreWith(string image)
+    {
+        var adapter = new LorvimexEngineAdapter();
+        return async (disk, token) =>
+        {
+            await adapter.RestoreImageAsync(image, [disk], new Progress<DiskImageProgress>(), token);
+            return new RestoreTargetResult(disk);
+        };
     }
 
     [Fact]
     public async Task ParallelRestoreWritesEveryTargetAndRefusesARepeatedDisk()
     {
-        var (source, archive) = await CreateBlockImageAsync();
-        var engine = new BlockImageEngine();
-        var states = new System.Collections.Concurrent.ConcurrentQueue<(string, RestoreQueueState)>();
+        var (source, image) = await CreateImageAsync();
+        DiskInfo[] targets = [FileDisk("target1.img", 4 << 20), FileDisk("target2.img", 4 << 20)];
+        var states = new System.Collections.Concurrent.ConcurrentQueue<RestoreQueueState>();
+
         var result = await new RestoreBatchCoordinator().RestoreParallelAsync(
-            [Disk("1"), Disk("2")],
-            async (disk, token) =>
-            {
-                await engine.RestoreAsync(archive, Path.Combine(root, $"target{disk.Number}.img"), true, null, token);
-                return new RestoreTargetResult(disk);
-            },
-            (disk, state) => states.Enqueue((disk.Number, state)),
-            CancellationToken.None);
+            targets, RestoreWith(image), (_, state) => states.Enqueue(state), CancellationToken.None);
 
         Assert.Equal((2, 0, 0, 0, false), (result.CompletedTargets, result.FailedTargets, result.RemovedTargets, result.SkippedTargets, result.StoppedOnError));
-        Assert.All(["1", "2"], number => Assert.Equal(Hash(source), Hash(Path.Combine(root, $"target{number}.img"))));
-        Assert.Equal(2, states.Count(entry => entry.Item2 == RestoreQueueState.Completed));
+        Assert.All(targets, target => Assert.Equal(Hash(source), Hash(target.Number)));
+        Assert.Equal(2, states.Count(state => state == RestoreQueueState.Completed));
         await Assert.ThrowsAsync<ArgumentException>(() => new RestoreBatchCoordinator().RestoreParallelAsync(
-            [Disk("1"), Disk("1")],
-            (disk, _) => Task.FromResult(new RestoreTargetResult(disk)),
-            (_, _) => { },
-            CancellationToken.None));
+            [targets[0], targets[0]], RestoreWith(image), (_, _) => { }, CancellationToken.None));
     }
 
     [Fact]
     public async Task SequentialRestoreStopsOnErrorAndSkipsTheRestOfTheQueue()
     {
-        var (source, archive) = await CreateBlockImageAsync();
-        var blocker = Path.Combine(root, "not-a-folder");
-        File.WriteAllText(blocker, "");
-        var paths = new Dictionary<string, string>
-        {
-            ["1"] = Path.Combine(root, "target1.img"),
-            ["2"] = Path.Combine(blocker, "target2.img"),
-            ["3"] = Path.Combine(root, "target3.img")
-        };
-        var engine = new BlockImageEngine();
-        var states = new List<(string, RestoreQueueState)>();
-        async Task<RestoreTargetResult> Restore(DiskInfo disk, CancellationToken token)
-        {
-            await engine.RestoreAsync(archive, paths[disk.Number], true, null, token);
-            return new RestoreTargetResult(disk);
-        }
+        var (source, image) = await CreateImageAsync();
+        DiskInfo[] targets = [FileDisk("target1.img", 4 << 20), FileDisk("small.img", 1 << 20), FileDisk("target3.img", 4 << 20)];
+        var states = new List<(DiskInfo, RestoreQueueState)>();
 
         var stopped = await new RestoreBatchCoordinator().RestoreSequentialAsync(
-            [Disk("1"), Disk("2"), Disk("3")], Restore, (disk, state) => states.Add((disk.Number, state)), stopOnError: true, CancellationToken.None);
+            targets, RestoreWith(image), (disk, state) => states.Add((disk, state)), stopOnError: true, CancellationToken.None);
 
         Assert.Equal((1, 1, 1, true), (stopped.CompletedTargets, stopped.FailedTargets, stopped.SkippedTargets, stopped.StoppedOnError));
-        Assert.StartsWith("Disco 2: ", stopped.FirstFailureMessage);
-        Assert.Equal(Hash(source), Hash(paths["1"]));
-        Assert.False(File.Exists(paths["3"]));
-        Assert.Contains(("3", RestoreQueueState.Skipped), states);
+        Assert.StartsWith($"Disco {targets[1].Number}: ", stopped.FirstFailureMessage);
+        Assert.Equal(Hash(source), Hash(targets[0].Number));
+        Assert.Equal(0, File.ReadAllBytes(targets[2].Number).Max());
+        Assert.Contains((targets[2], RestoreQueueState.Skipped), states);
 
-        File.Delete(paths["1"]);
         var continued = await new RestoreBatchCoordinator().RestoreSequentialAsync(
-            [Disk("1"), Disk("2"), Disk("3")], Restore, (_, _) => { }, stopOnError: false, CancellationToken.None);
+            targets, RestoreWith(image), (_, _) => { }, stopOnError: false, CancellationToken.None);
         Assert.Equal((2, 1, 0, false), (continued.CompletedTargets, continued.FailedTargets, continued.SkippedTargets, continued.StoppedOnError));
-        Assert.Equal(Hash(source), Hash(paths["3"]));
+        Assert.Equal(Hash(source), Hash(targets[2].Number));
     }
 
     [Fact]

@@ -1304,7 +1304,10 @@ public sealed class LorvimexEngineAdapter
     {
         if (!int.TryParse(disk.Number, out var diskNumber))
         {
-            throw new InvalidOperationException("Número de disco inválido: " + disk.Number + ".");
+            // Um arquivo de imagem de disco faz as vezes de disco (laboratório e testes).
+            return File.Exists(disk.Number)
+                ? LorvimexDeviceDescriptor.File(disk.Number)
+                : throw new InvalidOperationException("Número de disco inválido: " + disk.Number + ".");
         }
 
         var busName = disk.IsUsb ? "USB:default-dock" : disk.BusType + ":" + disk.Number;
