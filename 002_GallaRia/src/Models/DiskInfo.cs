@@ -17,10 +17,17 @@ public sealed class DiskInfo
     public bool IsBoot { get; init; }
     public bool IsSystem { get; init; }
     public bool IsAppHostDisk { get; init; }
+    /// <summary>In WinPE: the disk that Windows reported as boot/system, i.e. the installed system the machine rebooted from.</summary>
+    public bool IsPhysicalRebootSource { get; init; }
+    /// <summary>Partition style of that reboot source disk, as the Storage service reported it.</summary>
+    public string SourcePartitionStyle { get; init; } = "";
+    /// <summary>File systems of the disk's volumes, e.g. "FAT32, NTFS".</summary>
+    public string FileSystemSummary { get; init; } = "";
     public string LogicalSectorSize { get; init; } = "";
     public string PhysicalSectorSize { get; init; } = "";
     public string PartitionStyle { get; init; } = "";
     public string SerialNumber { get; init; } = "";
+    public string Serial => SerialNumber;
     public string PnpDeviceId { get; init; } = "";
     public string OperationalStatus { get; init; } = "";
     public string HealthStatus { get; init; } = "";

@@ -24,7 +24,7 @@ public sealed class DiskHealthClassifier
 
         var lifeRemainingFromAttribute = GetAtaLifeRemaining(data.AtaNormalizedAttributeValues, out var selectedAttributeId);
         var lifeRemaining = NormalizePercent(data.LifeRemainingPercent)
-            ?? (NormalizePercent(data.WearPercent) is { } wear ? 100 - wear : null)
+            ?? (NormalizePercent(data.WearPercent) is { } wear ? 100 - wear : (int?)null)
             ?? lifeRemainingFromAttribute;
         var wearPercent = NormalizePercent(data.WearPercent) ?? (lifeRemaining is { } life ? 100 - life : null);
         var availableSpare = NormalizePercent(data.AvailableSparePercent);

@@ -21,8 +21,8 @@ public static class DiskPerformanceTestService
     public static async Task<DiskPerformanceTestResult> RunAsync(
         DiskInfo disk,
         long testFileBytes,
-        IProgress<DiskBenchmarkProgress>? progress,
-        CancellationToken cancellationToken)
+        IProgress<DiskBenchmarkProgress>? progress = null,
+        CancellationToken cancellationToken = default)
     {
         if (testFileBytes is < 256L * 1024L * 1024L or > 2L * 1024L * 1024L * 1024L)
         {
@@ -251,7 +251,7 @@ public static class DiskPerformanceTestService
     // espaço livre. Não formata partições existentes.
     internal static async Task<BenchmarkVolumePreparation> PrepareWritableVolumeAsync(
         DiskInfo disk,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(disk);
         if (!int.TryParse(disk.Number, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var diskNumber))
