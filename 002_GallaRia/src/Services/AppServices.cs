@@ -261,7 +261,7 @@ public static class AutomationNotificationService
                 ? "Backup agendado em breve"
                 : "Espelhamento agendado em breve",
             $"A rotina “{plan.Name}” iniciará em até 5 minutos. Origem: {plan.SourceModel}.",
-            ToolTipIcon.Info,
+            "info",
             TimeSpan.FromSeconds(4),
             cancellationToken,
             paths);
@@ -277,7 +277,7 @@ public static class AutomationNotificationService
                 ? "Backup agendado"
                 : "Espelhamento agendado",
             $"A rotina “{plan.Name}” iniciará agora. Origem: {plan.SourceModel}.",
-            ToolTipIcon.Info,
+            "info",
             TimeSpan.FromSeconds(4),
             cancellationToken,
             paths);
@@ -294,7 +294,7 @@ public static class AutomationNotificationService
                 ? "Backup agendado concluído"
                 : "Espelhamento concluído",
             $"A rotina “{plan.Name}” terminou com sucesso. {detail}",
-            ToolTipIcon.Info,
+            "info",
             TimeSpan.FromSeconds(3),
             cancellationToken,
             paths);
@@ -311,7 +311,7 @@ public static class AutomationNotificationService
                 ? "Falha no backup agendado"
                 : "Falha no espelhamento",
             $"A rotina “{plan.Name}” não foi concluída. {detail}",
-            ToolTipIcon.Error,
+            "error",
             TimeSpan.FromSeconds(4),
             cancellationToken,
             paths);
@@ -320,7 +320,7 @@ public static class AutomationNotificationService
     private static async Task ShowAsync(
         string title,
         string message,
-        ToolTipIcon icon,
+        string tone,
         TimeSpan visibleFor,
         CancellationToken cancellationToken,
         AppPaths? paths)
@@ -333,22 +333,28 @@ public static class AutomationNotificationService
         if (!OperatingSystem.IsWindows() || !Environment.UserInteractive || Process.GetCurrentProcess().SessionId == 0)
         {
             new AutomationNotificationEventStore(paths ?? new AppPaths())
-                .Publish(
-                    localizedTitle,
-                    localizedMessage,
-                    icon == ToolTipIcon.Error
-                        ? "error"
-                        : icon == ToolTipIcon.Warning ? "warning" : "info");
+                .Publish(localizedTitle, localizedMessage, tone);
             return;
         }
 
+        await ShowBalloonAsync(localizedTitle, localizedMessage, tone, visibleFor, cancellationToken);
+    }
+
+    // Windows Forms is touched only here, so the event path runs where it is not installed.
+    private static async Task ShowBalloonAsync(
+        string localizedTitle,
+        string localizedMessage,
+        string tone,
+        TimeSpan visibleFor,
+        CancellationToken cancellationToken)
+    {
         using var notifyIcon = new NotifyIcon
         {
             Icon = LoadApplicationIcon(),
             Text = "Lorvimex CloneMaster+",
             BalloonTipTitle = localizedTitle,
             BalloonTipText = localizedMessage,
-            BalloonTipIcon = icon,
+            BalloonTipIcon = tone == "error" ? ToolTipIcon.Error : ToolTipIcon.Info,
             Visible = true
         };
 

@@ -459,11 +459,19 @@ public static class LocalizationService
         return expression;
     }
 
-    private static readonly DependencyProperty StateProperty = DependencyProperty.RegisterAttached(
-        "State", typeof(LocalizationState), typeof(LocalizationService));
+    private static DependencyProperty StateProperty => AttachedProperties.State;
 
-    private static readonly DependencyProperty OriginalToolTipProperty = DependencyProperty.RegisterAttached(
-        "OriginalToolTip", typeof(string), typeof(LocalizationService));
+    private static DependencyProperty OriginalToolTipProperty => AttachedProperties.OriginalToolTip;
+
+    // Registered on first use, so that Translate runs where WPF is not loaded (the automation service).
+    private static class AttachedProperties
+    {
+        public static readonly DependencyProperty State = DependencyProperty.RegisterAttached(
+            "State", typeof(LocalizationState), typeof(LocalizationService));
+
+        public static readonly DependencyProperty OriginalToolTip = DependencyProperty.RegisterAttached(
+            "OriginalToolTip", typeof(string), typeof(LocalizationService));
+    }
 
     private sealed class LocalizationState
     {
