@@ -5,6 +5,17 @@ namespace GallaRia.Models;
 /// </summary>
 public sealed class DiskCloneOptions
 {
+    public DiskCloneOptions()
+    {
+    }
+
+    public DiskCloneOptions(CloneLayoutMode layoutMode, long reservedFreeSpaceBytes, bool verifyAfterCompletion)
+    {
+        LayoutMode = layoutMode;
+        ReservedFreeSpaceBytes = reservedFreeSpaceBytes;
+        VerifyAfterCompletion = verifyAfterCompletion;
+    }
+
     /// <summary>Free space to keep on the target.</summary>
     public long ReservedFreeSpaceBytes { get; init; }
 
