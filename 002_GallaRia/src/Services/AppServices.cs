@@ -253,96 +253,108 @@ public static class AutomationNotificationService
 {
     public static Task ShowUpcomingAsync(
         BackupAutomationPlan plan,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        AppPaths? paths = null)
     {
         return ShowAsync(
             plan.Kind == BackupAutomationKind.ScheduledImage
                 ? "Backup agendado em breve"
                 : "Espelhamento agendado em breve",
             $"A rotina “{plan.Name}” iniciará em até 5 minutos. Origem: {plan.SourceModel}.",
-            ToolTipIcon.Info,
+            "info",
             TimeSpan.FromSeconds(4),
-            cancellationToken);
+            cancellationToken,
+            paths);
     }
 
     public static Task ShowStartingAsync(
         BackupAutomationPlan plan,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        AppPaths? paths = null)
     {
         return ShowAsync(
             plan.Kind == BackupAutomationKind.ScheduledImage
                 ? "Backup agendado"
                 : "Espelhamento agendado",
             $"A rotina “{plan.Name}” iniciará agora. Origem: {plan.SourceModel}.",
-            ToolTipIcon.Info,
+            "info",
             TimeSpan.FromSeconds(4),
-            cancellationToken);
+            cancellationToken,
+            paths);
     }
 
     public static Task ShowCompletedAsync(
         BackupAutomationPlan plan,
         string detail,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        AppPaths? paths = null)
     {
         return ShowAsync(
             plan.Kind == BackupAutomationKind.ScheduledImage
                 ? "Backup agendado concluído"
                 : "Espelhamento concluído",
             $"A rotina “{plan.Name}” terminou com sucesso. {detail}",
-            ToolTipIcon.Info,
+            "info",
             TimeSpan.FromSeconds(3),
-            cancellationToken);
+            cancellationToken,
+            paths);
     }
 
     public static Task ShowFailedAsync(
         BackupAutomationPlan plan,
         string detail,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        AppPaths? paths = null)
     {
         return ShowAsync(
             plan.Kind == BackupAutomationKind.ScheduledImage
                 ? "Falha no backup agendado"
                 : "Falha no espelhamento",
             $"A rotina “{plan.Name}” não foi concluída. {detail}",
-            ToolTipIcon.Error,
+            "error",
             TimeSpan.FromSeconds(4),
-            cancellationToken);
+            cancellationToken,
+            paths);
     }
 
     private static async Task ShowAsync(
         string title,
         string message,
-        ToolTipIcon icon,
+        string tone,
         TimeSpan visibleFor,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        AppPaths? paths)
     {
         var localizedTitle = LocalizationService.Translate(title);
         var localizedMessage = LocalizationService.Translate(message);
 
-        if (!OperatingSystem.IsWindows())
+        // Sem área de notificação do Windows (serviço na sessão 0 ou outro sistema), o evento vai
+        // para o arquivo que o monitor de bandeja lê.
+        if (!OperatingSystem.IsWindows() || !Environment.UserInteractive || Process.GetCurrentProcess().SessionId == 0)
         {
+            new AutomationNotificationEventStore(paths ?? new AppPaths())
+                .Publish(localizedTitle, localizedMessage, tone);
             return;
         }
 
-        if (!Environment.UserInteractive || Process.GetCurrentProcess().SessionId == 0)
-        {
-            new AutomationNotificationEventStore(new AppPaths())
-                .Publish(
-                    localizedTitle,
-                    localizedMessage,
-                    icon == ToolTipIcon.Error
-                        ? "error"
-                        : icon == ToolTipIcon.Warning ? "warning" : "info");
-            return;
-        }
+        await ShowBalloonAsync(localizedTitle, localizedMessage, tone, visibleFor, cancellationToken);
+    }
 
+    // Windows Forms is touched only here, so the event path runs where it is not installed.
+    private static async Task ShowBalloonAsync(
+        string localizedTitle,
+        string localizedMessage,
+        string tone,
+        TimeSpan visibleFor,
+        CancellationToken cancellationToken)
+    {
         using var notifyIcon = new NotifyIcon
         {
             Icon = LoadApplicationIcon(),
             Text = "Lorvimex CloneMaster+",
             BalloonTipTitle = localizedTitle,
             BalloonTipText = localizedMessage,
-            BalloonTipIcon = icon,
+            BalloonTipIcon = tone == "error" ? ToolTipIcon.Error : ToolTipIcon.Info,
             Visible = true
         };
 
