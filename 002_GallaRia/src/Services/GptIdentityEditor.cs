@@ -331,5 +331,3 @@ internal static class GptIdentityEditor
     }
 }
 
-/// <summary>GUIDs originais do disco e de cada entrada GPT (por índice) antes da identidade temporária.</summary>
-internal sealed record GptIdentitySnapshot(Guid DiskGuid, IReadOnlyDictionary<int, Guid> PartitionGuids);

@@ -274,7 +274,7 @@ public sealed class HistoryStore
                     .Append(appSettings.BackupDestinationPath);
                 PxeCatalogFiles.WriteSource(_paths.MachineDataRoot, imageDirectories, PxeMachineIdentity.Current, appSettings.BackupDestinationPath);
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { App.Log("Atualização do catálogo PXE: " + ex.Message); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { StartupLog.Write("Atualização do catálogo PXE: " + ex.Message); }
         }
     }
 

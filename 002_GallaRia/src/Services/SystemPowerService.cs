@@ -6,14 +6,14 @@ namespace GallaRia.Services;
 
 internal static class SystemPowerService
 {
-    internal static ProcessStartInfo CreateStartInfo(CompletionAction action, bool isWindowsPe)
+    internal static ProcessStartInfo CreateStartInfo(CompletionAction action, bool winPeSession)
     {
         if (action is not (CompletionAction.Shutdown or CompletionAction.Restart))
         {
             throw new ArgumentOutOfRangeException(nameof(action), action, "Ação de energia inválida.");
         }
 
-        if (isWindowsPe)
+        if (winPeSession)
         {
             return new ProcessStartInfo
             {

@@ -27,7 +27,7 @@ internal static class WinPePxeShareService
         }
         catch (Exception ex)
         {
-            App.Log("WinPE PXE: não foi possível conectar o catálogo de imagens: " + ex.Message);
+            StartupLog.Write("WinPE PXE: não foi possível conectar o catálogo de imagens: " + ex.Message);
             return null;
         }
     }
