@@ -5,7 +5,7 @@ namespace GallaRia.Services;
 
 public static class OwnerLicensePolicy
 {
-    public const string OwnerEmail = "owner.account@mail.example";
+    public const string OwnerEmail = "owner@owner-mail.example";
     public static readonly DateTimeOffset LifetimeExpirationUtc = DateTimeOffset.MaxValue;
 
     public static bool IsOwnerEmail(string? email) =>
