@@ -31,7 +31,7 @@ public sealed record LorvimexDeviceDescriptor
         IsBlank = !System.IO.File.Exists(path)
     };
 
-    public static LorvimexDeviceDescriptor PhysicalDisk(int diskNumber, long length, int logicalSectorSize, int physicalSectorSize, string model, string serial, string busId, bool isSystem = false, bool isBlank = false) => new()
+    public static LorvimexDeviceDescriptor PhysicalDisk(int diskNumber, long length, int logicalSectorSize, int physicalSectorSize, string model, string serial, string busId = "", bool isSystem = false, bool isBlank = false) => new()
     {
         Id = $"PhysicalDrive{diskNumber}",
         Path = $"\\\\.\\PhysicalDrive{diskNumber}",

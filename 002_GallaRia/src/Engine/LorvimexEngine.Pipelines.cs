@@ -469,7 +469,7 @@ public sealed partial class LorvimexEngine
             readChannel = Channel.CreateBounded<ReadChunk>(Bounded(options.PipelineDepth)),
             packedChannel = Channel.CreateBounded<PackedChunk>(Bounded(options.PipelineDepth)),
             progressStage = options.Mode == LorvimexCopyMode.Smart
-                ? $"Clone inteligente — {FormatBytes(copyTotal)} reais"
+                ? $"Clonagem inteligente ativa — {FormatBytes(copyTotal)} reais"
                 : "Clone RAW",
             totalBytes = progressTotal,
             stopwatch = stopwatch

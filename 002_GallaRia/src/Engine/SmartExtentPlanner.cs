@@ -26,7 +26,7 @@ internal static class SmartExtentPlanner
         LorvimexDeviceDescriptor source,
         LorvimexCopyMode mode,
         string comment,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         return await BuildMetadataAsync(
             source,

@@ -107,8 +107,8 @@ internal sealed class CompactNtfsCloneStager : IAsyncDisposable
 
     public static async Task<CompactNtfsCloneStager> CreateAsync(
         long sourceLength,
-        long expectedStoredBytes,
-        CancellationToken cancellationToken,
+        long expectedStoredBytes = 0,
+        CancellationToken cancellationToken = default,
         Action<string>? log = null,
         string? cacheKey = null)
     {
@@ -285,7 +285,7 @@ internal sealed class CompactNtfsCloneStager : IAsyncDisposable
 
     public void InvalidateCache() => preserveOnDispose = false;
 
-    public async Task SetOfflineForCloneAsync(CancellationToken cancellationToken)
+    public async Task SetOfflineForCloneAsync(CancellationToken cancellationToken = default)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
         var script =

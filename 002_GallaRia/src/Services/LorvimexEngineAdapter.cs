@@ -715,7 +715,7 @@ public sealed class LorvimexEngineAdapter
         }
         if (partition.Type.Equals("de94bba4-06d1-4d40-a16a-bfd50179d6ac", StringComparison.OrdinalIgnoreCase))
         {
-            return partition.FileSystem is LorvimexFileSystemKind.Unknown or LorvimexFileSystemKind.Raw;
+            return partition.FileSystem is LorvimexFileSystemKind.Unknown or LorvimexFileSystemKind.Raw or LorvimexFileSystemKind.Ntfs;
         }
         return partition.FileSystem == LorvimexFileSystemKind.Unknown &&
             (partition.Type.Equals("e3c9e316-0b5c-4db8-817d-f92df00215ae", StringComparison.OrdinalIgnoreCase) ||

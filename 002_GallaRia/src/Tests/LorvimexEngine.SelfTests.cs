@@ -98,7 +98,7 @@ public static partial class LorvimexEngineSelfTests
                 layout.NtfsOffset,
                 512,
                 "boot NTFS não foi preservado em " + Path.GetFileName(target));
-            await AssertCompactGptValid(target, safeTargetBytes);
+            await VerifyCompactGptHeadersAsync(safeTargetBytes, target);
         }
     }
 
@@ -154,7 +154,7 @@ public static partial class LorvimexEngineSelfTests
         AssertEqual(LorvimexOperationState.Completed, result.State,
             "clone da imagem real para RAW descartável não concluiu");
         Assert(result.Verified, "extents da imagem real não foram verificados no RAW descartável");
-        await AssertCompactGptValid(target, targetSize);
+        await VerifyCompactGptHeadersAsync(targetSize, target);
     }
 
     private static GptUefiNtfsLayout BuildSyntheticGptUefiNtfsDisk(

@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
 using GallaRia.Engine;
-using GallaRia.UI;
 
 namespace GallaRia.Tests;
 
@@ -27,7 +26,7 @@ public static partial class LorvimexEngineSelfTests {
             CachePath = NewPath(root, "multi-restore-scheduler.json")
         });
         var engine = new LorvimexEngine(scheduler);
-        var backupOptions = BackupOptions(confirmRunningSystem: true) with {
+        var backupOptions = BackupOptions() with {
             Mode = LorvimexCopyMode.Smart,
             CoalescingThresholdBytes = 0,
             VerifyAfterCompletion = false
@@ -69,7 +68,7 @@ public static partial class LorvimexEngineSelfTests {
         Assert(metadata.Partitions.Any(partition => partition.FileSystem == LorvimexFileSystemKind.Ntfs && partition.IsSmartReliable), "partição de dados NTFS não foi analisada em modo Smart");
         Assert(IsContainedInAny(header.SourceLength - header.PhysicalSectorSize, header.PhysicalSectorSize, metadata.ZeroExtents), "imagem GPT Smart deve sintetizar o último setor físico e reconstruir a GPT no destino");
         var occupiedEntries = entries.Where(entry => entry.Kind == BrdxChunkKind.Data).ToArray();
-        var firstOccupied = entries.First(entry => entry.Kind == BrdxChunkKind.Data);
+        var firstOccupied = entries.First(entry => entry.Kind == BrdxChunkKind.ZeroRun);
         foreach (var target in targets) {
             await AssertRangeEqual(source, target, 0, 17 * 1024, $"protective MBR/cabeçalho/entradas GPT não foram restaurados em {Path.GetFileName(target)}");
             await AssertRangeEqual(source, target, layout.EfiOffset, 512, $"boot da partição EFI não foi restaurado em {Path.GetFileName(target)}");

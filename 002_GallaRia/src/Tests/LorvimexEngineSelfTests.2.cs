@@ -2,8 +2,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using GallaRia.Engine;
-using GallaRia.Engine.Compression;
-using GallaRia.Engine.IO;
 using GallaRia.Models;
 using GallaRia.Services;
 
@@ -212,6 +210,9 @@ public static partial class LorvimexEngineSelfTests
 
     private static async Task BackgroundOperationKeepsDispatcherResponsive(string root)
     {
+        if (!OperatingSystem.IsWindows())
+            return;
+
         string source = NewPath(root, "background-source.img");
         string image = NewPath(root, "background.brdx");
         byte[] chunk = BuildPattern(8 * 1024 * 1024);
@@ -236,7 +237,7 @@ public static partial class LorvimexEngineSelfTests
                     marshalledToUi = true;
                     return;
                 }
-                _ = LorvimexProgressFrames.Add(pwmNotification, 0, 0);
+                LorvimexProgressFrames.Add(pwmNotification, 0, 0);
                 Thread.SpinWait(1_000);
                 frames = LorvimexProgressFrames.Count;
             };

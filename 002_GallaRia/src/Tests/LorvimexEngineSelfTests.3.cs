@@ -121,7 +121,7 @@ public static partial class LorvimexEngineSelfTests
         var image = NewPath(root, "sparse-staging-smart.brdx");
         await File.WriteAllBytesAsync(
             source,
-            BuildSyntheticNtfsDisk(256 * 1024 * 1024, payloadLength));
+            BuildSyntheticNtfsDisk(256 * 1024 * 1024, payloadLength, false));
         var backup = await NewEngine(root).StartBackup(
                 LorvimexDeviceDescriptor.File(source),
                 image,
@@ -410,7 +410,7 @@ public static partial class LorvimexEngineSelfTests
             SizeLabel = "2 GB",
             IsOffline = true
         };
-        var prepared = await DiskPerformanceTestService.PrepareWritableVolumeAsync(disk);
+        var prepared = await DiskPerformanceTestService.PrepareWritableVolumeAsync(disk, CancellationToken.None);
         Assert(prepared.WasBroughtOnline, "benchmark não registrou que colocou o VHD online");
         Assert(prepared.CreatedPartition, "benchmark não criou partição no VHD vazio");
         Assert(Directory.Exists(prepared.VolumeRoot), "volume NTFS do benchmark não foi montado");
@@ -431,7 +431,7 @@ public static partial class LorvimexEngineSelfTests
         {
             // Mantido como teste sob demanda: GitHub Actions executa PowerShell,
             // mas o benchmark completo adiciona tempo sem validar a preparação offline.
-            var benchmark = await DiskPerformanceTestService.RunAsync(disk, 256L * 1024 * 1024);
+            var benchmark = await DiskPerformanceTestService.RunAsync(disk, 256L * 1024 * 1024, null, CancellationToken.None);
             Assert(benchmark.SequentialReadMegabytesPerSecond > 0 &&
                    benchmark.SequentialWriteMegabytesPerSecond > 0 &&
                    benchmark.Random4KReadMegabytesPerSecond > 0 &&
@@ -478,7 +478,7 @@ public static partial class LorvimexEngineSelfTests
         var offset = layout.RootElement.GetProperty("Offset").GetInt64();
         var originalSize = layout.RootElement.GetProperty("Size").GetInt64();
         var targetSize = offset + originalSize + 128L * 1024 * 1024;
-        var result = await staging.PrepareGptNtfsForSmallerDiskAsync(number, offset, targetSize);
+        var result = await staging.PrepareGptNtfsForSmallerDiskAsync(number, offset, targetSize, CancellationToken.None);
         AssertEqual(
             originalSize,
             result.OriginalSize,

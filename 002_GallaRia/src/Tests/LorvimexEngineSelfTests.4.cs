@@ -192,7 +192,7 @@ public static partial class LorvimexEngineSelfTests
       progress,
       CancellationToken.None,
       layoutMode: CloneLayoutMode.LeaveFreeSpace,
-      leaveFreeSpaceBytes: LeaveFreeBytes);
+      reservedFreeSpaceBytes: LeaveFreeBytes);
     AssertEqual(1, leaveFreeRestore.CompletedTargets,
       "a restauração LeaveFreeSpace real não concluiu");
     string leaveFreeLayout = await RunOwnedVhdPowerShellAsync(leaveFreeVhd,
@@ -298,7 +298,7 @@ public static partial class LorvimexEngineSelfTests
   private static async Task<string> RunOwnedVhdPowerShellAsync(
     CompactNtfsCloneStager staging,
     string body,
-    CancellationToken cancellationToken)
+    CancellationToken cancellationToken = default)
   {
     string quotedPath = "'" + staging.Path.Replace("'", "''", StringComparison.Ordinal) + "'";
     string script =
@@ -359,19 +359,19 @@ public static partial class LorvimexEngineSelfTests
       new() { Root = "F:\\", BusType = "NVMe", FreeBytes = 300 }
     ];
     StagingVolumeCandidate? nvme = CompactNtfsCloneStager.SelectBestStagingVolume(
-      candidates, requiredBytes: 500, systemRoot: "D:\\");
+      candidates, requiredFreeBytes: 500, fallbackRoot: "D:\\");
     AssertEqual("E:\\", nvme?.Root ?? "",
       "staging não priorizou NVMe com espaço suficiente");
 
     StagingVolumeCandidate? fallback = CompactNtfsCloneStager.SelectBestStagingVolume(
       candidates.Where(candidate => candidate.BusType == "SATA" || candidate.Root == "F:\\"),
-      requiredBytes: 500,
-      systemRoot: "D:\\");
+      requiredFreeBytes: 500,
+      fallbackRoot: "D:\\");
     AssertEqual("D:\\", fallback?.Root ?? "",
       "staging não manteve fallback quando barramentos empataram");
 
     Assert(CompactNtfsCloneStager.SelectBestStagingVolume(
-      candidates, requiredBytes: 1000, systemRoot: "D:\\") is null,
+      candidates, requiredFreeBytes: 1000, fallbackRoot: "D:\\") is null,
       "staging escolheu unidade sem espaço suficiente");
     return Task.CompletedTask;
   }

@@ -251,7 +251,7 @@ public static partial class LorvimexEngineSelfTests
         NtfsAllocationParser.ApplyUpdateSequenceFixup(dirtyRecord, 512);
         Assert(NtfsAllocationParser.IsVolumeDirty(NtfsAllocationParser.FindRequiredAttribute(dirtyRecord, 112)), "dirty flag NTFS não foi detectada");
 
-        byte[] transientFileRecord = BuildNtfsRootTransientFileRecord("hiberfil.sys", dataLcn: 100, runLength: 3);
+        byte[] transientFileRecord = BuildNtfsRootTransientFileRecord("hiberfil.sys", dataLcn: 100, dataClusters: 3);
         NtfsAllocationParser.ApplyUpdateSequenceFixup(transientFileRecord, 512);
         Assert(NtfsAllocationParser.TryGetRootFileName(transientFileRecord, out string transientName), "nome de arquivo transitório na raiz não foi detectado");
         AssertEqual("hiberfil.sys", transientName, "nome transitório NTFS incorreto");

@@ -161,7 +161,7 @@ public static partial class LorvimexEngineSelfTests
             LorvimexFileSystemKind.Ext4, diskSize, partitionOffset, partitionLength);
         await File.WriteAllBytesAsync(ext4Source, ext4Disk);
         var ext4Metadata = await SmartExtentPlanner.BuildMetadataAsync(
-            LorvimexDeviceDescriptor.File(ext4Source), LorvimexCopyMode.Smart, "EXT4 laboratório");
+            LorvimexDeviceDescriptor.File(ext4Source), LorvimexCopyMode.Smart, "EXT4 laboratório", 0, CancellationToken.None);
         var ext4 = ext4Metadata.Partitions.Single();
         AssertEqual(LorvimexFileSystemKind.Ext4, ext4.FileSystem, "EXT4 não foi detectado");
         Assert(ext4.IsSmartReliable, "bitmap EXT4 válido caiu em fallback RAW");
@@ -182,7 +182,7 @@ public static partial class LorvimexEngineSelfTests
             await File.WriteAllBytesAsync(source, BuildSyntheticLinuxDisk(
                 fileSystem, diskSize, partitionOffset, partitionLength));
             var metadata = await SmartExtentPlanner.BuildMetadataAsync(
-                LorvimexDeviceDescriptor.File(source), LorvimexCopyMode.Smart, fileSystem + " laboratório");
+                LorvimexDeviceDescriptor.File(source), LorvimexCopyMode.Smart, fileSystem + " laboratório", 0, CancellationToken.None);
             var partition = metadata.Partitions.Single();
             AssertEqual(fileSystem, partition.FileSystem, fileSystem + " não foi identificado");
             Assert(!partition.IsSmartReliable,
@@ -200,7 +200,7 @@ public static partial class LorvimexEngineSelfTests
         var dualSource = NewPath(root, "linux-dual-boot-ntfs-ext4.raw");
         await File.WriteAllBytesAsync(dualSource, dual);
         var dualMetadata = await SmartExtentPlanner.BuildMetadataAsync(
-            LorvimexDeviceDescriptor.File(dualSource), LorvimexCopyMode.Smart, "dual boot NTFS/EXT4");
+            LorvimexDeviceDescriptor.File(dualSource), LorvimexCopyMode.Smart, "dual boot NTFS/EXT4", 0, CancellationToken.None);
         AssertEqual(2, dualMetadata.Partitions.Count, "dual boot não preservou as duas partições");
         Assert(dualMetadata.Partitions.Any(partition =>
                 partition.FileSystem == LorvimexFileSystemKind.Ntfs && partition.IsSmartReliable)

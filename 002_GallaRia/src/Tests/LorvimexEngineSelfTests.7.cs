@@ -211,16 +211,16 @@ public static partial class LorvimexEngineSelfTests
         return new LorvimexEngine(scheduler);
     }
 
-    private static LorvimexBackupOptions BackupOptions(bool compress) => new()
+    private static LorvimexBackupOptions BackupOptions(bool useCompression = false, bool verify = true, bool useDirectIo = false) => new()
     {
         Mode = LorvimexCopyMode.Raw,
-        Compression = compress ? LorvimexCompressionAlgorithm.Zstd : LorvimexCompressionAlgorithm.None,
+        Compression = useCompression ? LorvimexCompressionAlgorithm.Zstd : LorvimexCompressionAlgorithm.None,
         CompressionLevel = 3,
         CompressionWorkers = 2,
         ChunkSizeBytes = 4 * 1024 * 1024,
         PipelineDepth = 3,
-        VerifyAfterCompletion = true,
-        UseDirectIo = false,
+        VerifyAfterCompletion = verify,
+        UseDirectIo = useDirectIo,
         UseUsbBusScheduler = false,
         ContinueOnReadError = false
     };
@@ -309,6 +309,20 @@ public static partial class LorvimexEngineSelfTests
         try
         {
             await action();
+        }
+        catch (T)
+        {
+            return;
+        }
+
+        throw new InvalidOperationException($"{message}: expected {typeof(T).Name}");
+    }
+
+    private static void AssertThrows<T>(Action action, string message) where T : Exception
+    {
+        try
+        {
+            action();
         }
         catch (T)
         {

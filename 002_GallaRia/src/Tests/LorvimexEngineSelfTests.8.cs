@@ -8,19 +8,6 @@ namespace GallaRia.Tests;
 
 public static partial class LorvimexEngineSelfTests
 {
-    private static async Task AssertThrowsAsync<T>(Func<Task> action, string message) where T : Exception
-    {
-        try
-        {
-            await action();
-        }
-        catch (T)
-        {
-            return;
-        }
-        throw new InvalidOperationException(message);
-    }
-
     private static async Task VerifyCompactGptHeadersAsync(long diskSize, string path)
     {
         const int sectorSize = 512;

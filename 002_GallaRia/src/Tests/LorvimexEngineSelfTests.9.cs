@@ -57,7 +57,7 @@ Set-Content -LiteralPath (([string]$recovery.DriveLetter) + ':\recovery-marker.t
         };
         var imagePath = await adapter.CreateImageAsync(
             disk, root, new Progress<GallaRia.Models.DiskImageProgress>(_ => { }),
-            CancellationToken.None, operationId: "mbr-trailing-recovery", smartCopy: true).ConfigureAwait(false);
+            CancellationToken.None, imageName: "mbr-trailing-recovery").ConfigureAwait(false);
         var logicalSize = adapter.TryReadImageLogicalSize(imagePath);
         if (logicalSize is null) throw new InvalidOperationException("BRDX sem tamanho lógico");
         AssertEqual(6L * 1024 * 1024 * 1024, logicalSize.Value,

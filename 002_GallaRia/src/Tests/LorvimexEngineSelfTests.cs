@@ -31,7 +31,7 @@ public static partial class LorvimexEngineSelfTests
             ("finalização WinPE atribui letra somente aos dados em VHDX descartável", RestoredVhdGetsDataDriveLetter),
             ("staging PowerShell captura ajuda CHKDSK sem console ou discos", StagingChkdskHelp),
             ("restore compacto seleciona Windows em imagens Legacy e GPT antigas", CompactRestoreLayoutCompatibility),
-            ("backup MBR com recuperação posterior preserva limites e restaura dados", MbrBackupWithTrailingRecovery),
+            ("backup MBR com recuperação posterior preserva limites e restaura dados", SmartGptCopyAndMbrRecoveryHaveEndToEndIntegrityAsync),
             ("staging VHDX Dynamic usa diretório seguro e cresce pelos dados usados", NativeVhdxStagingDependency),
             ("cache compacto pronto é reutilizado antes de exigir espaço livre", ExistingCompactCachePrecedesSpaceReservation),
             ("preparo GPT compacto não expande NTFS que já cabe no destino", CompactGptPreparationDoesNotExpand),
@@ -41,7 +41,7 @@ public static partial class LorvimexEngineSelfTests
             ("restore USB usa modo compatível", UsbRestoreUsesCompatibleIo),
             ("restore aceita destino offline sem liberar alvos perigosos", OfflineRestoreTargetValidation),
             ("restore classifica disco USB removido", UsbRestoreRemovalDetection),
-            ("restore Smart GPT/UEFI simultâneo em quatro destinos preserva boot", MultiTargetRestore),
+            ("restore Smart GPT/UEFI simultâneo em quatro destinos preserva boot", RunMultiRestoreSchedulingTestAsync),
             ("clone GPT/UEFI compacto em quatro destinos menores recria GPT de backup", CompactGptFourTargetClone),
             ("restore Legacy reduz VHDX maior e valida RAW menor", LegacyCompactRestoreVhdLab),
             ("BRDX Zstd e zero-runs", CompressedRoundTrip),
@@ -296,7 +296,7 @@ public static partial class LorvimexEngineSelfTests
     private static async Task GptIdentityStableSnapshot(string root)
     {
         var path = NewPath(root, "gpt-identity-stability.raw");
-        var original = BuildSyntheticGptUefiNtfsDisk(64L * 1024 * 1024).Bytes;
+        var original = BuildSyntheticGptUefiNtfsDisk(64 * 1024 * 1024).Bytes;
         var transient = original.ToArray();
         transient[600] ^= 1;
         await File.WriteAllBytesAsync(path, transient, CancellationToken.None);
