@@ -410,7 +410,7 @@ public static partial class LorvimexEngineSelfTests
             SizeLabel = "2 GB",
             IsOffline = true
         };
-        var prepared = await DiskPerformanceTestService.PrepareWritableVolumeAsync(disk, CancellationToken.None);
+        var prepared = await DiskPerformanceTestService.PrepareWritableVolumeAsync(disk);
         Assert(prepared.WasBroughtOnline, "benchmark não registrou que colocou o VHD online");
         Assert(prepared.CreatedPartition, "benchmark não criou partição no VHD vazio");
         Assert(Directory.Exists(prepared.VolumeRoot), "volume NTFS do benchmark não foi montado");
@@ -431,7 +431,7 @@ public static partial class LorvimexEngineSelfTests
         {
             // Mantido como teste sob demanda: GitHub Actions executa PowerShell,
             // mas o benchmark completo adiciona tempo sem validar a preparação offline.
-            var benchmark = await DiskPerformanceTestService.RunAsync(disk, 256L * 1024 * 1024, null, CancellationToken.None);
+            var benchmark = await DiskPerformanceTestService.RunAsync(disk, 256L * 1024 * 1024);
             Assert(benchmark.SequentialReadMegabytesPerSecond > 0 &&
                    benchmark.SequentialWriteMegabytesPerSecond > 0 &&
                    benchmark.Random4KReadMegabytesPerSecond > 0 &&
