@@ -71,7 +71,7 @@ internal static class GptIdentityEditor
             {
                 return await ReadLayoutOnceAsync(descriptor, cancellationToken);
             }
-            catch (GptIntegrityException exception) when (attempt < maximumAttempts)
+            catch (Exception exception) when (exception is GptIntegrityException or EndOfStreamException && attempt < maximumAttempts)
             {
                 SmartDebugLog.Write(
                     descriptor.Id,
