@@ -149,7 +149,7 @@ public static class BlockImageEngineSelfTests
         await File.WriteAllBytesAsync(source, BuildPattern(5 * 1024 * 1024));
         var engine = new BlockImageEngine();
         await engine.BackupAsync(source, archive, TestOptions());
-        var manifest = engine.List(archive);
+        var manifest = engine.List(archive, includeChunks: true);
         var chunk = manifest.Chunks.First();
         await using (var stream = new FileStream(archive, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
         {
