@@ -121,7 +121,7 @@ public static partial class LorvimexEngineSelfTests
         var image = NewPath(root, "sparse-staging-smart.brdx");
         await File.WriteAllBytesAsync(
             source,
-            BuildSyntheticNtfsDisk(256 * 1024 * 1024, payloadLength));
+            BuildSyntheticNtfsDisk(256 * 1024 * 1024, payloadLength, false));
         var backup = await NewEngine(root).StartBackup(
                 LorvimexDeviceDescriptor.File(source),
                 image,
@@ -478,7 +478,7 @@ public static partial class LorvimexEngineSelfTests
         var offset = layout.RootElement.GetProperty("Offset").GetInt64();
         var originalSize = layout.RootElement.GetProperty("Size").GetInt64();
         var targetSize = offset + originalSize + 128L * 1024 * 1024;
-        var result = await staging.PrepareGptNtfsForSmallerDiskAsync(number, offset, targetSize);
+        var result = await staging.PrepareGptNtfsForSmallerDiskAsync(number, offset, targetSize, CancellationToken.None);
         AssertEqual(
             originalSize,
             result.OriginalSize,
