@@ -17,13 +17,13 @@ public sealed class BackupAutomationPlanViewModel
 
     public string KindLabel => Plan.Kind switch
     {
-        SpareStorageOperationMode.MirrorMachine => "ESPELHAMENTO AGENDADO",
+        BackupAutomationKind.ScheduledMirror => "ESPELHAMENTO AGENDADO",
         _ => "BACKUP AGENDADO"
     };
 
     public string KindGlyph => Plan.Kind switch
     {
-        SpareStorageOperationMode.MirrorMachine => "\uE8B7",
+        BackupAutomationKind.ScheduledMirror => "\uE8B7",
         _ => "\uE823"
     };
 
@@ -31,7 +31,7 @@ public sealed class BackupAutomationPlanViewModel
 
     public string TargetLabel => Plan.Kind switch
     {
-        SpareStorageOperationMode.MirrorMachine => Plan.TargetModel,
+        BackupAutomationKind.ScheduledMirror => Plan.TargetModel,
         _ => Plan.DestinationDirectory
     };
 
@@ -52,7 +52,7 @@ public sealed class BackupAutomationPlanViewModel
 
     public string RouteLabel => Plan.Kind switch
     {
-        SpareStorageOperationMode.MirrorMachine => $"{Plan.SourceModel}  →  {Plan.TargetModel}",
+        BackupAutomationKind.ScheduledMirror => $"{Plan.SourceModel}  →  {Plan.TargetModel}",
         _ => $"{Plan.SourceModel}  →  {Plan.DestinationDirectory}"
     };
 
