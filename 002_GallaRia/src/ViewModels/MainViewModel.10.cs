@@ -100,7 +100,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 FilePickerItems.Add(new FilePickerItemViewModel(subdirectory, true));
             }
 
-            if (_filePickerMode == FilePickerMode.ImageFile)
+            if (_filePickerMode == FilePickerMode.RestoreImage)
             {
             foreach (var archive in Directory.EnumerateFiles(FilePickerCurrentDirectory)
                          .Where(IsSupportedRestoreImage)
@@ -228,7 +228,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             return;
         }
 
-        if (_filePickerMode == FilePickerMode.ImageFile) { ConfirmFilePickerSelection(); }
+        if (_filePickerMode == FilePickerMode.RestoreImage) { ConfirmFilePickerSelection(); }
     }
 
     public void ActivateSelectedFilePickerItem()
@@ -522,5 +522,62 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
 
         await StartDiskRestoreAsync();
+    }
+
+    private void OpenCloneConfirmation()
+    {
+        if (!ValidateCloneSelection(out var message))
+        {
+            CloneValidationMessage = message;
+            return;
+        }
+
+        CloneValidationMessage = "";
+        IsCloneConfirmationOpen = true;
+    }
+
+    private async Task ExecuteCloneAsync()
+    {
+        IsCloneConfirmationOpen = false;
+        if (!ValidateCloneSelection(out var message))
+        {
+            CloneValidationMessage = message;
+            return;
+        }
+
+        var source = SelectedSourceDisk!;
+        var target = SelectedTargetDisk!;
+        var options = BuildCloneOptions();
+        var completed = false;
+        try
+        {
+            BeginOperation("Clonando disco...", "Clone");
+            OperationProcess.Begin(source, target, CloneLayoutSummary);
+            var progress = CreateProgressReporter(false, true);
+            await _lorvimexEngine.CloneAsync(source, target, options, progress, _operationCts!.Token);
+            _operationCts.Token.ThrowIfCancellationRequested();
+            OperationStatus = "Clonagem concluída.";
+            CompleteOperationAndRunSelectedAction();
+            completed = true;
+        }
+        catch (OperationCanceledException)
+        {
+            OperationStatus = "Operação cancelada.";
+            OperationProcess.MarkCancelled();
+        }
+        catch (Exception exception)
+        {
+            OperationStatus = "Falha na clonagem: " + exception.Message;
+            OperationProcess.Fail(exception.Message);
+        }
+        finally
+        {
+            EndOperation();
+        }
+
+        if (completed)
+        {
+            await RefreshDisksAsync(target.Number, cancellationToken: _lifetimeCts.Token);
+        }
     }
 }

@@ -54,7 +54,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             return false;
         }
 
-        if (SelectedTargetDisk.SizeBytes < SelectedSourceDisk.SizeBytes && _cloneLayoutMode == CloneLayoutMode.SourceLayout)
+        if (SelectedTargetDisk.SizeBytes < SelectedSourceDisk.SizeBytes && _cloneLayoutMode == CloneLayoutMode.KeepOriginal)
         {
             message = "O espaço usado cabe no destino. Selecione 'Usar todo o destino' para redimensionar a partição de dados durante a clonagem.";
             return false;
@@ -106,7 +106,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             return $"O disco de destino não possui espaço suficiente para os {SelectedSourceDisk.CloneRequiredLabel} utilizados na origem.";
         }
 
-        if (SelectedTargetDisk.SizeBytes < SelectedSourceDisk.SizeBytes && _cloneLayoutMode == CloneLayoutMode.SourceLayout)
+        if (SelectedTargetDisk.SizeBytes < SelectedSourceDisk.SizeBytes && _cloneLayoutMode == CloneLayoutMode.KeepOriginal)
         {
             return "O espaço usado cabe no destino. Selecione 'Usar todo o destino' para redimensionar a partição de dados durante a clonagem.";
         }

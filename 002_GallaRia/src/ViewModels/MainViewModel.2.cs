@@ -389,5 +389,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             RefreshInitialDisksAsync();
         }
+
+        _ = VerifyStartupLicenseAsync();
     }
 }

@@ -6,7 +6,7 @@ using Microsoft.Win32;
 using GallaRia;
 using GallaRia.Models;
 using GallaRia.Services;
-using Lorvimex.Engines;
+using ExecutionMode = GallaRia.Models.RestoreExecutionMode;
 
 namespace GallaRia.ViewModels;
 

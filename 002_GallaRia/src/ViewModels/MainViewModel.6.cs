@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using GallaRia.Infrastructure;
+using RestoreQueueExecutionMode = GallaRia.Models.RestoreExecutionMode;
 using GallaRia.Models;
 using GallaRia.Services;
 
@@ -195,7 +195,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             var pendingRecord = new HistoryItem
             {
                 Id = "automation:" + plan.Id,
-                Type = plan.Kind == BackupAutomationPlanKind.FullBackup ? "Backup" : "Automacao",
+                Type = plan.Kind == BackupAutomationKind.ScheduledImage ? "Backup" : "Automacao",
                 Name = plan.Name,
                 SourcePath = plan.SourceModel,
                 CreatedAt = (plan.LastRunAtUtc ?? plan.CreatedAtUtc).LocalDateTime,

@@ -501,13 +501,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         if (Disks.Count > 0)
         {
-            await RefreshDisksAsync(announceAnalysis: true, interruptOperations: true, cancellationToken: _lifetimeCts.Token);
+            await RefreshDisksAsync(forceHardwareScan: true, cancellationToken: _lifetimeCts.Token);
         }
         else
         {
             for (var attempt = 1; attempt <= 3 && Disks.Count == 0; attempt++)
             {
-                await RefreshDisksAsync(announceAnalysis: true, interruptOperations: true, cancellationToken: _lifetimeCts.Token);
+                await RefreshDisksAsync(forceHardwareScan: true, cancellationToken: _lifetimeCts.Token);
                 if (Disks.Count == 0)
                     await Task.Delay(TimeSpan.FromMilliseconds(250 * attempt), _lifetimeCts.Token);
             }
@@ -571,7 +571,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             if (result.Success)
             {
                 PrepareDiskConfirmation = "";
-                await RefreshDisksAsync(announceAnalysis: true, interruptOperations: true, cancellationToken: _lifetimeCts.Token);
+                await RefreshDisksAsync(forceHardwareScan: true, cancellationToken: _lifetimeCts.Token);
                 SpeechAnnouncementRequested?.Invoke("disk-preparation-completed");
             }
         }
