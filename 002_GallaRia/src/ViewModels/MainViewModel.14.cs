@@ -8,12 +8,16 @@ namespace GallaRia.ViewModels;
 
 public sealed partial class MainViewModel
 {
+    private bool _skipNextEndOperation;
+
     // ── Ciclo de uma operação de disco ─────────────────────────────────────────────────────────
 
     private void BeginOperation(string status, string kind)
     {
         if (IsOperationRunning)
         {
+            // O finally de quem chamou não pode encerrar a operação que já está rodando.
+            _skipNextEndOperation = true;
             throw new InvalidOperationException("Já existe uma operação em andamento. Aguarde a conclusão antes de iniciar outra.");
         }
 
@@ -34,6 +38,12 @@ public sealed partial class MainViewModel
 
     private void EndOperation()
     {
+        if (_skipNextEndOperation)
+        {
+            _skipNextEndOperation = false;
+            return;
+        }
+
         IsOperationRunning = false;
         _operationKind = "";
         _parallelRestoreStartedAtUtc = null;

@@ -41,7 +41,7 @@ public sealed partial class MainViewModel
             }
 
             IsLicenseGateOpen = true;
-            ShowAuthenticationView(AuthenticationView.Login, clearMessages: false);
+            ShowAuthenticationView(IsAccountLoggedIn ? AuthenticationView.ManualLicense : AuthenticationView.Login, clearMessages: false);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
@@ -217,7 +217,14 @@ public sealed partial class MainViewModel
         AuthenticationMessage = "Conclua o login do Google no navegador.";
         try
         {
-            var code = await _googleAuthService.AuthorizeAsync(_lifetimeCts.Token);
+            var config = await _apiClient.GetPublicConfigAsync(_lifetimeCts.Token);
+            if (!config.IsSuccess || string.IsNullOrWhiteSpace(config.Value?.GoogleDesktopClientId))
+            {
+                LicenseActivationError = config.IsSuccess ? "O login com Google não está disponível no momento." : config.ErrorMessage;
+                return;
+            }
+
+            var code = await _googleAuthService.AuthorizeAsync(config.Value.GoogleDesktopClientId, _lifetimeCts.Token);
             var exchange = await _apiClient.ExchangeGoogleDesktopCodeAsync(code, _lifetimeCts.Token);
             if (!exchange.IsSuccess || exchange.Value is null)
             {
@@ -232,7 +239,7 @@ public sealed partial class MainViewModel
                 return;
             }
 
-            _accountStore.SaveSession(login.Value.Token, login.Value.ExpiresAt);
+            _accountStore.SaveSession(new AccountSession(login.Value.Token, login.Value.ExpiresAt));
             AuthenticationMessage = string.Empty;
             if (await LoadAccountAndActivateAsync(login.Value.Token) && login.Value.IsNewUser)
             {

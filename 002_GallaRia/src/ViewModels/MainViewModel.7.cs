@@ -26,7 +26,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         try
         {
             var snapshot = HistoryItems.Select(item => (item, item.CheckedPath)).ToArray();
-            var results = await Task.Run(() => snapshot.Select(entry => (entry.item, PathStatusService.Analyze(entry.CheckedPath))).ToArray(), _lifetimeCts.Token);
+            var results = await Task.Run(() => snapshot.Select(entry => (entry.item, _statusService.Check(entry.CheckedPath))).ToArray(), _lifetimeCts.Token);
             foreach (var result in results)
                 result.item.UpdateStatus(result.Item2);
             RefreshHistoryView();
