@@ -20,13 +20,6 @@ public sealed class FilePickerLocationViewModel
 
         var letter = Path.TrimEnd('\\', '/');
         Name = string.IsNullOrWhiteSpace(label) ? letter : $"{label} ({letter})";
-        Detail = drive.DriveType switch
-        {
-            DriveType.Removable => "Unidade removível",
-            DriveType.Network => "Rede",
-            DriveType.CDRom => "Mídia óptica",
-            _ => "Disco local"
-        };
     }
 
     public FilePickerLocationViewModel(string path)
@@ -37,11 +30,8 @@ public sealed class FilePickerLocationViewModel
         {
             Name = path;
         }
-
-        Detail = path.StartsWith(@"\\", StringComparison.Ordinal) ? "Rede" : "Pasta";
     }
 
     public string Path { get; }
     public string Name { get; }
-    public string Detail { get; }
 }

@@ -26,9 +26,9 @@ public sealed class HistoryItemViewModel : INotifyPropertyChanged
     public string CheckedPath => Item.CheckedPath;
     public DateTime CreatedAt => Item.CreatedAt;
     public string DetailLabel => Item.DetailLabel;
+    public string CreatedAtLabel => Item.CreatedLabel;
     public PathStatusKind StatusKind => _status.Kind;
-    public Brush StatusBackground => _status.Background;
-    public Brush StatusForeground => _status.Foreground;
+    public Brush StatusBrush => _status.Foreground;
 
     /// <summary>Rotina ativa aparece como Sincronizado; imagem avulsa existente não leva etiqueta; as demais mostram o estado do arquivo.</summary>
     public string StatusLabel => AutomationPlan?.State switch
@@ -53,10 +53,6 @@ public sealed class HistoryItemViewModel : INotifyPropertyChanged
 
     public bool HasRecordedDuration => Item.DurationMilliseconds > 0;
 
-    public string DurationLabel => HasRecordedDuration
-        ? FormatDuration(TimeSpan.FromMilliseconds(Item.DurationMilliseconds))
-        : "--";
-
     public string MetadataLabel => string.Join(" · ", new[]
     {
         Item.CreatedAt.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture),
@@ -76,15 +72,11 @@ public sealed class HistoryItemViewModel : INotifyPropertyChanged
         }
 
         _status = status;
-        foreach (var name in new[] { nameof(StatusKind), nameof(StatusLabel), nameof(StatusBackground), nameof(StatusForeground), nameof(CanRestore) })
+        foreach (var name in new[] { nameof(StatusKind), nameof(StatusLabel), nameof(StatusBrush), nameof(CanRestore) })
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }
     }
-
-    private static string FormatDuration(TimeSpan value) => value.TotalHours >= 1
-        ? $"{(int)value.TotalHours}h {value.Minutes:00}min"
-        : value.TotalMinutes >= 1 ? $"{(int)value.TotalMinutes}min {value.Seconds:00}s" : $"{Math.Max(1, value.Seconds)}s";
 
     private static string FormatSize(long bytes)
     {

@@ -11,8 +11,8 @@ public sealed class ProtectedDiskOptionViewModel(DiskInfo disk, bool isUserProte
     public event PropertyChangedEventHandler? PropertyChanged;
 
     public DiskInfo Disk { get; } = disk;
-    public string Title => $"Disco {Disk.Number} · {Disk.Model}";
-    public string Subtitle => string.Join(" · ", new[] { Disk.SizeLabel, Disk.BusType, Disk.RoleLabel }.Where(part => !string.IsNullOrWhiteSpace(part)));
+    public string DisplayName => $"Disco {Disk.Number} · {Disk.Model}";
+    public string Detail => string.Join(" · ", new[] { Disk.SizeLabel, Disk.BusType, Disk.RoleLabel }.Where(part => !string.IsNullOrWhiteSpace(part)));
 
     /// <summary>Discos do sistema e do aplicativo já são sempre protegidos e não podem ser liberados.</summary>
     public bool CanChangeProtection => !Disk.IsProtectedSystemDisk;
