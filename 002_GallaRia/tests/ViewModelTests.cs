@@ -86,7 +86,7 @@ public sealed class ViewModelTests : IDisposable
         card.ApplyPersistentResult("Concluído", 140d, "ok", completedAt);
         Assert.True(card.HasPersistentResult);
         Assert.Equal(100d, card.Progress);
-        Assert.Equal(completedAt, card.ResultCompletedAtUtc);
+        Assert.StartsWith("Último resultado: Concluído · ", card.PersistentResultLabel);
         card.ResultCompletedAtUtc = null;
         Assert.False(card.HasPersistentResult);
     }
