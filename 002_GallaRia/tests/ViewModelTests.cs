@@ -6,7 +6,7 @@ using Xunit;
 namespace GallaRia.Tests.ViewModels;
 
 /// <summary>The view-model rules that run without WPF: restore/clone target safety, deploy cards, history rows and the file picker.</summary>
-public sealed class ViewModelTests : IDisposable
+public sealed partial class ViewModelTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("viewmodel-tests-").FullName;
 
@@ -89,6 +89,28 @@ public sealed class ViewModelTests : IDisposable
         Assert.StartsWith("Último resultado: Concluído · ", card.PersistentResultLabel);
         card.ResultCompletedAtUtc = null;
         Assert.False(card.HasPersistentResult);
+    }
+
+    [Fact]
+    public void NoMoreThanFourRestoreTargetsAndNoChangeDuringAnOperation()
+    {
+        var cards = new List<DeployTargetViewModel>();
+        var running = false;
+        for (var index = 1; index <= 5; index++)
+        {
+            cards.Add(new DeployTargetViewModel(Disk(index.ToString()), false, candidate => MainViewModel.CanChangeDeploySelection(candidate, cards, running, 4)));
+        }
+
+        cards.Take(4).ToList().ForEach(card => card.IsSelected = true);
+        cards[4].IsSelected = true;
+        Assert.Equal(4, cards.Count(card => card.IsSelected));
+        running = true;
+        cards[0].IsSelected = false;
+        Assert.True(cards[0].IsSelected);
+        running = false;
+        cards[0].IsSelected = false;
+        cards[4].IsSelected = true;
+        Assert.True(cards[4].IsSelected && !cards[0].IsSelected);
     }
 
     [Fact]

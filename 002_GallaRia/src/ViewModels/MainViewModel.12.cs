@@ -20,6 +20,11 @@ public sealed partial class MainViewModel
         && !disk.IsSafetyAssessmentPending
         && disk.SizeBytes > 0;
 
+    /// <summary>Troca de seleção de um card: nada muda durante uma operação, desmarcar é livre e marcar respeita o limite de destinos.</summary>
+    internal static bool CanChangeDeploySelection(DeployTargetViewModel candidate, IEnumerable<DeployTargetViewModel> targets, bool operationRunning, int maximumTargets) =>
+        !operationRunning
+        && (candidate.IsSelected || targets.Count(target => target.IsSelected && target.CanSelect) < maximumTargets);
+
     /// <summary>Liga um evento de progresso ao card do disco que o produziu, sem confundir o disco 1 com o disco 10.</summary>
     internal static bool IsProgressForTarget(string? currentTarget, DeployTargetViewModel target)
     {

@@ -474,13 +474,8 @@ public sealed partial class MainViewModel
     private bool CanSelectDeployTarget(DiskInfo disk) =>
         CanUseAsRestoreTarget(disk) && !IsBlockedAsConfiguredTarget(disk);
 
-    /// <summary>Troca de seleção de um card: nada muda durante uma operação, desmarcar é livre e marcar respeita o limite de quatro.</summary>
-    internal static bool CanChangeDeploySelection(DeployTargetViewModel candidate, IEnumerable<DeployTargetViewModel> targets, bool operationRunning) =>
-        !operationRunning
-        && (candidate.IsSelected || targets.Count(target => target.IsSelected && target.CanSelect) < MaximumDeployTargets);
-
     private bool OnDeployTargetSelectionRequested(DeployTargetViewModel candidate) =>
-        CanChangeDeploySelection(candidate, DeployTargets, IsOperationRunning);
+        CanChangeDeploySelection(candidate, DeployTargets, IsOperationRunning, MaximumDeployTargets);
 
     private void OnDeployTargetPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
