@@ -26,7 +26,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         try
         {
             var snapshot = HistoryItems.Select(item => (item, item.CheckedPath)).ToArray();
-            var results = await Task.Run(() => snapshot.Select(entry => (entry.item, PathStatusService.Analyze(entry.CheckedPath))).ToArray(), _lifetimeCts.Token);
+            var results = await Task.Run(() => snapshot.Select(entry => (entry.item, _statusService.Check(entry.CheckedPath))).ToArray(), _lifetimeCts.Token);
             foreach (var result in results)
                 result.item.UpdateStatus(result.Item2);
             RefreshHistoryView();
@@ -501,13 +501,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
         if (Disks.Count > 0)
         {
-            await RefreshDisksAsync(announceAnalysis: true, interruptOperations: true, cancellationToken: _lifetimeCts.Token);
+            await RefreshDisksAsync(forceHardwareScan: true, cancellationToken: _lifetimeCts.Token);
         }
         else
         {
             for (var attempt = 1; attempt <= 3 && Disks.Count == 0; attempt++)
             {
-                await RefreshDisksAsync(announceAnalysis: true, interruptOperations: true, cancellationToken: _lifetimeCts.Token);
+                await RefreshDisksAsync(forceHardwareScan: true, cancellationToken: _lifetimeCts.Token);
                 if (Disks.Count == 0)
                     await Task.Delay(TimeSpan.FromMilliseconds(250 * attempt), _lifetimeCts.Token);
             }
@@ -571,7 +571,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             if (result.Success)
             {
                 PrepareDiskConfirmation = "";
-                await RefreshDisksAsync(announceAnalysis: true, interruptOperations: true, cancellationToken: _lifetimeCts.Token);
+                await RefreshDisksAsync(forceHardwareScan: true, cancellationToken: _lifetimeCts.Token);
                 SpeechAnnouncementRequested?.Invoke("disk-preparation-completed");
             }
         }
