@@ -115,10 +115,10 @@ public sealed class SpeechAnnouncementService : IDisposable
             : $"O disco número {diskNumber} está muito lento e continua em processo.";
     }
 
-    public static string BuildDiskHealthWarningText(string diskNumber, bool hasLowRemainingLife, string language)
+    public static string BuildDiskHealthWarningText(string diskNumber, bool lowRemainingLife, string language)
     {
         var isEnglish = LocalizationService.NormalizeLanguage(language) == "en-US";
-        return hasLowRemainingLife
+        return lowRemainingLife
             ? (isEnglish
                 ? $"Disk {diskNumber} has less than 70 percent remaining life."
                 : $"Disco {diskNumber} com vida útil abaixo de 70%.")
