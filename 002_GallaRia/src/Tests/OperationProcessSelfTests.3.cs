@@ -214,8 +214,8 @@ public static partial class OperationProcessSelfTests
 
         // Both scripts are built from the same method; only the one with the elevation argument
         // must register a logon task, and the other is only checked for the unregister command.
-        var elevatedScript = Services.WindowsStartupService.BuildRegistrationScript(includeElevationArgument: true);
-        var standardScript = Services.WindowsStartupService.BuildRegistrationScript(includeElevationArgument: false);
+        var elevatedScript = Services.WindowsStartupService.BuildRegistrationScript(enabled: true);
+        var standardScript = Services.WindowsStartupService.BuildRegistrationScript(enabled: false);
         Assert(elevatedScript.Contains("New-ScheduledTaskTrigger -AtLogOn", StringComparison.Ordinal)
                && elevatedScript.Contains("-RunLevel Highest", StringComparison.Ordinal)
                && elevatedScript.Contains("-LogonType Interactive", StringComparison.Ordinal)
@@ -439,7 +439,7 @@ public static partial class OperationProcessSelfTests
         var current = combined[^1];
         AssertEqual(30, current.Percent, "50% e 10% em discos iguais devem resultar em 30% combinados");
         AssertEqual(60, current.BytesProcessed, "bytes combinados devem somar todos os destinos");
-        Assert(current.BytesPerSecond > 0 && current.EstimatedRemaining is > TimeSpan.Zero,
+        Assert(current.BytesPerSecond > 0 && current.EstimatedRemaining > TimeSpan.Zero,
                "taxa e ETA combinados devem permanecer disponíveis");
         Assert(current.CurrentTarget?.Contains("Progresso combinado", StringComparison.Ordinal) == true,
                "a interface deve explicar que o valor representa todos os discos");

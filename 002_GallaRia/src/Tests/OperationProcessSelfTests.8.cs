@@ -87,7 +87,7 @@ public static partial class OperationProcessSelfTests
     {
         var view = NewViewModel();
         // Total size is 61,203,283,968 bytes; the reports below move only a tiny fraction of it.
-        view.BeginRestore("imagem.brdx", "Disco 2", "Um destino", 61_203_283_968L, includeBootloaders: false);
+        view.BeginRestore("imagem.brdx", "Disco 2", "Um destino", 61_203_283_968L, parallelRestore: false);
         // 25,165,824 bytes (24 MiB) of that total is about 0.041%. Whole-number formatting would
         // round this to 0%, and a GB figure would read as 0 GB.
         view.Report(Progress("Restaurando", 0.04d, 25_165_824L, 61_203_283_968L, null));

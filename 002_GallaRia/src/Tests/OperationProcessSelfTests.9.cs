@@ -521,4 +521,226 @@ public static partial class OperationProcessSelfTests
             "limites térmicos válidos do fabricante deveriam substituir o fallback");
         return Task.CompletedTask;
     }
+
+    /// <summary>
+    /// Checks the NVMe spare against the default and the drive's own limit, the sector counters,
+    /// and that the worst indicator decides the overall status.
+    /// </summary>
+    private static Task DiskHealthSpareAndSectorZones(String c)
+    {
+        var classifier=new DiskHealthClassifier(new DiskHealthThresholds());
+        DiskHealthStatus Classify(Int32? spare,Int32? spareLimit,Int64? reallocated,Int64? pending)=>classifier.Classify(new SmartDiskData
+        {
+            IsSmartAvailable=true,
+            Kind=SmartDiskKind.Nvme,
+            LifeRemainingPercent=100,
+            AvailableSparePercent=spare,
+            AvailableSpareThresholdPercent=spareLimit,
+            ReallocatedSectorCount=reallocated,
+            CurrentPendingSectorCount=pending
+        }).OverallStatus;
+
+        AssertEqual(DiskHealthStatus.Healthy,Classify(60,null,null,null),"reserva de 60% é saudável");
+        AssertEqual(DiskHealthStatus.Warning,Classify(40,null,null,null),"reserva abaixo de 50% deve alertar");
+        AssertEqual(DiskHealthStatus.Critical,Classify(15,null,null,null),"reserva abaixo de 20% é crítica");
+        AssertEqual(DiskHealthStatus.Critical,Classify(30,35,null,null),"reserva abaixo do limite do próprio drive é crítica");
+        AssertEqual(DiskHealthStatus.Warning,Classify(100,null,3,0),"poucos setores realocados devem alertar");
+        AssertEqual(DiskHealthStatus.Critical,Classify(100,null,11,0),"mais de 10 setores realocados é crítico");
+        AssertEqual(DiskHealthStatus.Critical,Classify(100,null,0,1),"setor pendente vence vida e reserva saudáveis");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Checks that the event fires only when a known disk changes status, with the earlier status.
+    /// </summary>
+    private static Task DiskHealthTransitionEvent(String c)
+    {
+        var classifier=new DiskHealthClassifier(new DiskHealthThresholds());
+        var events=new List<DiskHealthStatusChangedEventArgs>();
+        classifier.HealthStatusChanged+=(_,e)=>events.Add(e);
+        SmartDiskData Disk(String identity,Int32 life)=>new(){DiskIdentity=identity,IsSmartAvailable=true,LifeRemainingPercent=life};
+
+        classifier.Classify(Disk("PNP:DISK1",90));
+        classifier.Classify(Disk("PNP:DISK1",85));
+        classifier.Classify(Disk("PNP:DISK2",50));
+        AssertEqual(0,events.Count,"primeira leitura e estado repetido não são transições");
+        classifier.Classify(Disk("PNP:DISK1",50));
+        AssertEqual(1,events.Count,"mudança de saudável para atenção deve disparar um evento");
+        AssertEqual("PNP:DISK1",events[0].DiskIdentity,"evento deve identificar o disco");
+        AssertEqual(DiskHealthStatus.Healthy,events[0].PreviousStatus,"evento deve trazer o estado anterior");
+        AssertEqual(DiskHealthStatus.Warning,events[0].Current.OverallStatus,"evento deve trazer o estado atual");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Checks that the DiskHealthThresholds section of appsettings replaces only the keys it names,
+    /// and that an unreadable file falls back to the defaults.
+    /// </summary>
+    private static Task DiskHealthConfigurationOverride(String c)
+    {
+        var path=Path.Combine(c,"appsettings.json");
+        File.WriteAllText(path,"""{"DiskHealthThresholds":{"healthyLifeMinimumPercent":80,"WarningColorHex":"#ffaa00"}}""");
+        var thresholds=DiskHealthThresholds.LoadFromAppSettings(path);
+        AssertEqual(65,thresholds.WarningTemperatureMaximumCelsius,"chaves ausentes mantêm o padrão");
+        var result=new DiskHealthClassifier(thresholds).Classify(new SmartDiskData{IsSmartAvailable=true,LifeRemainingPercent=75});
+        AssertEqual(DiskHealthStatus.Warning,result.OverallStatus,"limite de vida configurado deve valer");
+        AssertEqual("#ffaa00",result.OverallColorHex,"cor configurada deve valer");
+        File.WriteAllText(path,"{");
+        AssertEqual(70,DiskHealthThresholds.LoadFromAppSettings(path).HealthyLifeMinimumPercent,"appsettings inválido volta ao padrão");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Parses an NVMe SMART / Health log page and checks the drive's own life, spare and temperature.
+    /// </summary>
+    private static Task NvmeHealthParser(String c)
+    {
+        var log=new Byte[512];
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(log.AsSpan(1),310);
+        log[3]=100;
+        log[4]=10;
+        log[5]=3;
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt64LittleEndian(log.AsSpan(128),5000);
+        var reading=DiskInventoryService.ParseNvmeHealthLog(log);
+        AssertEqual(97,reading.Data.LifeRemainingPercent!.Value,"vida NVMe deve ser 100 menos percentage_used");
+        AssertEqual(37,reading.Data.TemperatureCelsius!.Value,"temperatura NVMe vem em Kelvin");
+        AssertEqual(10,reading.Data.AvailableSpareThresholdPercent!.Value,"limite de reserva do drive deve ser lido");
+        AssertEqual(5000L,reading.PowerOnHours!.Value,"horas ligadas devem ser lidas");
+        AssertEqual(DiskHealthStatus.Healthy,new DiskHealthClassifier(new DiskHealthThresholds()).Classify(reading.Data).OverallStatus,"NVMe saudável");
+        try
+        {
+            DiskInventoryService.ParseNvmeHealthLog(new Byte[64]);
+            throw new InvalidOperationException("log NVMe curto deve ser recusado");
+        }
+        catch(InvalidDataException)
+        {
+        }
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Parses ATA SMART tables: a hard disk's wear-like attributes and a table without life
+    /// attributes give no percentage; an SSD's attribute 231 does.
+    /// </summary>
+    private static Task SatHealthParser(String c)
+    {
+        Byte[] Table(params (Int32 Id,Int32 Value,Int64 Raw)[] rows)
+        {
+            var data=new Byte[512];
+            for(var i=0;i<rows.Length;i++)
+            {
+                var offset=2+12*i;
+                data[offset]=(Byte)rows[i].Id;
+                data[offset+3]=(Byte)rows[i].Value;
+                BitConverter.GetBytes(rows[i].Raw).AsSpan(0,6).CopyTo(data.AsSpan(offset+5));
+            }
+            return data;
+        }
+        var classifier=new DiskHealthClassifier(new DiskHealthThresholds());
+
+        var hdd=DiskInventoryService.ParseAtaSmartData(Table((5,100,0),(9,100,1234),(194,64,36),(231,90,0)),SmartDiskKind.HardDisk);
+        Assert(!classifier.Classify(hdd.Data).RawMetrics.LifeRemainingPercent.HasValue,"HDD não tem vida útil por atributo de SSD");
+        AssertEqual(36,hdd.Data.TemperatureCelsius!.Value,"temperatura ATA vem do atributo 194");
+        AssertEqual(1234L,hdd.PowerOnHours!.Value,"horas ligadas vêm do atributo 9");
+        var ssdWithout=DiskInventoryService.ParseAtaSmartData(Table((5,100,0),(194,64,36)),SmartDiskKind.SataSsd);
+        Assert(!classifier.Classify(ssdWithout.Data).RawMetrics.LifeRemainingPercent.HasValue,"SSD sem atributo de vida não ganha percentual");
+        var ssd=DiskInventoryService.ParseAtaSmartData(Table((231,88,0)),SmartDiskKind.SataSsd);
+        AssertEqual(88,classifier.Classify(ssd.Data).RawMetrics.LifeRemainingPercent!.Value,"SSD com atributo 231 informa a vida");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Checks the smartctl arguments on the physical-drive alias and the NVMe part of its JSON.
+    /// </summary>
+    private static Task SmartCtlWindowsPathAndParser(String c)
+    {
+        AssertEqual("-a -j /dev/pd0",DiskInventoryService.BuildSmartCtlArguments(0,"SATA","ST2000DM008"),"SATA interno usa /dev/pdN sem tipo");
+        AssertEqual("-a -j -d nvme /dev/pd3",DiskInventoryService.BuildSmartCtlArguments(3,"NVMe","Samsung SSD 980"),"NVMe deve ser lido como NVMe");
+        var reading=DiskInventoryService.ParseSmartCtlJson("""
+            {"smart_status":{"passed":true},"temperature":{"current":41},
+             "nvme_smart_health_information_log":{"critical_warning":0,"temperature":41,"available_spare":100,
+               "available_spare_threshold":10,"percentage_used":2,"power_on_hours":1200}}
+            """);
+        AssertEqual(SmartDiskKind.Nvme,reading.Data.Kind,"JSON com log NVMe é NVMe");
+        AssertEqual(98,reading.Data.LifeRemainingPercent!.Value,"vida NVMe do smartctl deve ser preservada");
+        AssertEqual(100,reading.Data.AvailableSparePercent!.Value,"reserva NVMe deve ser lida");
+        AssertEqual(1200L,reading.PowerOnHours!.Value,"horas NVMe devem ser lidas");
+        Assert(reading.Data.SmartStatusPassed==true,"smart_status deve ser lido");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The WinPE media copies the whole program folder, where smartctl.exe is looked for, and the
+    /// disk refresh still reads SMART after the fast listing.
+    /// </summary>
+    private static Task WinPeSmartToolsPackagingContract(String c)
+    {
+        var script=WinPeCreationService.BuildCreateScript(90,@"C:\Lorvimex\App",@"C:\Lorvimex\Lab\workspace",@"C:\ADK\copype.cmd",
+            @"C:\ADK\MakeWinPEMedia.cmd",@"C:\ADK\bootsect.exe",@"C:\ADK\DandISetEnv.bat",@"C:\ADK\WinPE_OCs",
+            @"C:\Lorvimex\App\assets\winpe-drivers",@"C:\Lorvimex\Lab\manifest.json","pt-BR");
+        var copy=script.Split('\n').FirstOrDefault(line=>line.Contains("robocopy \"%APPDIR%\" \"%MOUNT%\\GallaRia\"",StringComparison.Ordinal));
+        Assert(copy is not null&&!copy.Contains("/XF",StringComparison.OrdinalIgnoreCase)&&!copy.Contains("smartctl",StringComparison.OrdinalIgnoreCase),
+            "o WinPE deve receber a pasta inteira do programa, com o smartctl.exe");
+        var inventory=File.ReadAllText(FindRepositoryFile(Path.Combine("Services","DiskInventoryService.cs")));
+        var refresh=File.ReadAllText(FindRepositoryFile(Path.Combine("ViewModels","MainViewModel.11.cs")));
+        Assert(inventory.Contains("Path.Combine(AppContext.BaseDirectory, \"smartctl.exe\")",StringComparison.Ordinal)
+            &&refresh.Contains("_diskInventory.EnrichDisksAsync(disks, refreshToken)",StringComparison.Ordinal),
+            "o smartctl é procurado ao lado do programa e a leitura SMART continua no WinPE");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// A ready compact cache is attached before the staging space is reserved, and its cleanup is
+    /// deferred: a cache hit or a cache marked ready is kept when the stager is disposed.
+    /// </summary>
+    private static Task CompactRestoreCleanupIsDeferred(String c)
+    {
+        var source=File.ReadAllText(FindRepositoryFile(Path.Combine("Services","CompactNtfsCloneStager.cs")));
+        var cacheHit=source.IndexOf("cache hit antes da reserva de espaço",StringComparison.Ordinal);
+        var reservation=source.IndexOf("var stagingRoot = await SelectStagingRootAsync(",StringComparison.Ordinal);
+        Assert(cacheHit>=0&&reservation>cacheHit,"cache pronto deve ser usado antes de reservar espaço para um novo staging");
+        Assert(source.Contains("preserveOnDispose = cacheHit;",StringComparison.Ordinal)
+            &&source.Contains("if (!preserveOnDispose)",StringComparison.Ordinal),
+            "o cache compacto pronto não deve ser apagado ao fim do restore");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Checks the smartctl device types of the USB docks by bridge name, and an ATA SSD's life
+    /// read from a named attribute.
+    /// </summary>
+    private static Task SmartCtlAtaLifeAndBridgeNames(String c)
+    {
+        AssertEqual("-a -j -d sntjmicron /dev/pd4",DiskInventoryService.BuildSmartCtlArguments(4,"USB","JMicron JMS583 NVMe"),"dock JMicron");
+        AssertEqual("-a -j -d sntasmedia /dev/pd4",DiskInventoryService.BuildSmartCtlArguments(4,"USB","ASMedia ASM2362"),"dock ASMedia");
+        AssertEqual("-a -j -d sntrealtek /dev/pd4",DiskInventoryService.BuildSmartCtlArguments(4,"USB","Realtek RTL9210B"),"dock Realtek");
+        AssertEqual("-a -j -d sat /dev/pd4",DiskInventoryService.BuildSmartCtlArguments(4,"USB","Generic SATA Bridge"),"demais docks USB usam SAT");
+        var reading=DiskInventoryService.ParseSmartCtlJson("""
+            {"rotation_rate":0,"smart_status":{"passed":true},"ata_smart_attributes":{"table":[
+              {"id":5,"name":"Reallocated_Sector_Ct","value":100,"raw":{"value":0}},
+              {"id":169,"name":"Percent_Lifetime_Remain","value":93,"raw":{"value":7}}]}}
+            """);
+        AssertEqual(SmartDiskKind.SataSsd,reading.Data.Kind,"rotação 0 é SSD SATA");
+        AssertEqual(93,reading.Data.LifeRemainingPercent!.Value,"vida ATA deve vir do atributo nomeado");
+        AssertEqual(0L,reading.Data.ReallocatedSectorCount!.Value,"setores realocados vêm do valor bruto");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Checks that a disk keeps its identity when Windows renumbers it, and that two equal disks in
+    /// different bays stay apart.
+    /// </summary>
+    private static Task StableDiskIdentity(String c)
+    {
+        const String bay1=@"\\\\?\\scsi#disk&ven_wdc&prod_blue#4&1a2b&0&000100#{53f56307-b6bf-11d0-94f2-00a0c91efb8b}";
+        const String bay2=@"\\\\?\\scsi#disk&ven_wdc&prod_blue#4&1a2b&0&000200#{53f56307-b6bf-11d0-94f2-00a0c91efb8b}";
+        String Row(Int32 number,String path)=>$$"""{"Number":{{number}},"Model":"WDC Blue","BusType":"SATA","SizeBytes":1000,"SerialNumber":"","Path":"{{path}}"}""";
+        var before=DiskInventoryService.ParseInventory($"[{Row(1,bay1)},{Row(2,bay2)}]");
+        var after=DiskInventoryService.ParseInventory($"[{Row(2,bay1)},{Row(3,bay2)}]");
+        Assert(before[0].StableIdentity.StartsWith("PNP:",StringComparison.Ordinal),"identidade deve usar o caminho PnP");
+        Assert(before[0].StableIdentity!=before[1].StableIdentity,"discos iguais em baias diferentes devem ser distintos");
+        AssertEqual(before[0].StableIdentity,after[0].StableIdentity,"renumeração não deve mudar a identidade");
+        AssertEqual(before[1].StableIdentity,after[1].StableIdentity,"renumeração não deve mudar a identidade da segunda baia");
+        return Task.CompletedTask;
+    }
 }
