@@ -740,7 +740,8 @@ public sealed class LorvimexEngineAdapter
             ToDescriptor(source),
             WriteEngineLog,
             cancellationToken,
-            copyOperation: true);
+            copyOperation: true,
+            preferNativeFastPath: true);
         var targetDescriptor = ToDescriptor(target);
         var desiredLayoutBytes = checked(target.SizeBytes - cloneOptions.ReservedFreeSpaceBytes);
         var requiresCompactStaging = target.SizeBytes < source.SizeBytes ||

@@ -10,16 +10,35 @@ namespace GallaRia.Services;
 internal static class WindowsPhysicalDiskIdentityResolver
 {
     internal static readonly TimeSpan StandardResolveTimeout = TimeSpan.FromSeconds(30);
+    internal static readonly TimeSpan FastResolveTimeout = TimeSpan.FromSeconds(8);
 
-    /// <param name="copyOperation">Clone disco a disco (true) ou backup para imagem (false); ambos usam a mesma conferência.</param>
+    /// <param name="copyOperation">Clone disco a disco (true) ou backup para imagem (false).</param>
+    /// <param name="preferNativeFastPath">Confere primeiro pelo inventário nativo (clone), com FastResolveTimeout.</param>
     public static async Task<LorvimexDeviceDescriptor> ResolveForReadAsync(
         LorvimexDeviceDescriptor descriptor,
         Action<string> log,
         CancellationToken cancellationToken,
-        bool copyOperation = false)
+        bool copyOperation = false,
+        bool preferNativeFastPath = false)
     {
         if (!descriptor.IsPhysical || string.IsNullOrWhiteSpace(descriptor.PnpDeviceId) || !OperatingSystem.IsWindows())
             return descriptor;
+
+        if (preferNativeFastPath)
+        {
+            int expectedNumber = WindowsPhysicalDiskPreparer.GetPhysicalDiskNumber(descriptor);
+            try
+            {
+                if (await Task.Run(() => WindowsNativeDiskInventory.MatchesCurrentPhysicalDisk(
+                        expectedNumber, descriptor.PnpDeviceId, descriptor.Length), cancellationToken)
+                    .WaitAsync(FastResolveTimeout, cancellationToken))
+                    return descriptor;
+            }
+            catch (TimeoutException)
+            {
+            }
+            log($"{descriptor.Id}: conferência nativa inconclusiva; confirmando a identidade pelo Windows.");
+        }
 
         string script =
             "$ErrorActionPreference = 'Stop'\n" +
