@@ -65,7 +65,31 @@ public sealed class LorvimexOperation : IDisposable
     public LorvimexOperationType Type { get; }
     public string DiskId { get; }
     public LorvimexOperationState State => (LorvimexOperationState)Volatile.Read(ref state);
-    public event Action<LorvimexProgress>? Progress;
+    // The work starts inside Start…, before the caller can subscribe: what it reports until then is kept and handed to
+    // the subscriber, in order, with the next report or when the operation finishes (on the worker's thread).
+    private readonly object deliveryGate = new();
+    private Action<LorvimexProgress>? progress;
+    private List<LorvimexProgress>? unheardProgress = [];
+    private bool finished;
+
+    public event Action<LorvimexProgress>? Progress
+    {
+        add
+        {
+            lock (deliveryGate)
+            {
+                progress += value;
+                if (finished)
+                    DeliverUnheardProgress();
+            }
+        }
+        remove
+        {
+            lock (deliveryGate)
+                progress -= value;
+        }
+    }
+
     public event Action<LorvimexEngineError>? Error;
     public event Action<LorvimexOperationResult>? Completed;
 
@@ -108,13 +132,39 @@ public sealed class LorvimexOperation : IDisposable
             lastProgressBytes = value.BytesTransferred;
             lastProgressStage = value.Stage;
         }
-        Progress?.Invoke(value);
+        lock (deliveryGate)
+        {
+            if (progress is null && unheardProgress is not null)
+            {
+                if (unheardProgress.Count == 256)
+                    unheardProgress.RemoveAt(0);
+                unheardProgress.Add(value);
+                return;
+            }
+
+            DeliverUnheardProgress();
+            progress?.Invoke(value);
+        }
+    }
+
+    private void DeliverUnheardProgress()
+    {
+        if (progress is null || unheardProgress is null)
+            return;
+        foreach (var earlier in unheardProgress)
+            progress(earlier);
+        unheardProgress = null;
     }
 
     internal void ReportError(LorvimexEngineError value) => Error?.Invoke(value);
 
     internal void Finish(LorvimexOperationResult result)
     {
+        lock (deliveryGate)
+        {
+            finished = true;
+            DeliverUnheardProgress();
+        }
         Volatile.Write(ref state, (int)result.State);
         Completed?.Invoke(result);
     }
