@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using System.Globalization;
+using GallaRia.Services;
 using System.Runtime.CompilerServices;
 
 namespace GallaRia.ViewModels;
@@ -64,27 +64,12 @@ public sealed class FilePickerItemViewModel : INotifyPropertyChanged
             }
 
             var file = new FileInfo(fullPath);
-            return $"{FormatSize(file.Length)} · {file.LastWriteTime:dd/MM/yyyy HH:mm}";
+            return $"{DiskInventoryService.FormatBytes(file.Length)} · {file.LastWriteTime:dd/MM/yyyy HH:mm}";
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             return string.Empty;
         }
-    }
-
-    private static string FormatSize(long bytes)
-    {
-        string[] suffixes = ["B", "KB", "MB", "GB", "TB"];
-        double value = Math.Max(0, bytes);
-        var index = 0;
-        while (value >= 1024 && index < suffixes.Length - 1)
-        {
-            value /= 1024;
-            index++;
-        }
-
-        var culture = CultureInfo.GetCultureInfo("pt-BR");
-        return (index == 0 ? value.ToString("0", culture) : value.ToString("0.0", culture)) + " " + suffixes[index];
     }
 
     private void SetField<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Security.Principal;
 using System.Windows;
@@ -51,19 +50,7 @@ public sealed partial class MainViewModel
         return brush;
     }
 
-    private static string FormatBytes(long bytes)
-    {
-        string[] suffixes = ["B", "KB", "MB", "GB", "TB"];
-        double value = Math.Max(0, bytes);
-        var index = 0;
-        while (value >= 1024 && index < suffixes.Length - 1)
-        {
-            value /= 1024;
-            index++;
-        }
-
-        return value.ToString(index == 0 ? "0" : "0.0", CultureInfo.GetCultureInfo("pt-BR")) + " " + suffixes[index];
-    }
+    private static string FormatBytes(long bytes) => DiskInventoryService.FormatBytes(bytes);
 
     private static string FormatPercent(double percent) => percent switch
     {
