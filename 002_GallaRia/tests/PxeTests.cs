@@ -1,3 +1,5 @@
+extern alias ValraVia;
+
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -43,8 +45,6 @@ public sealed class PxeTests : IDisposable
         }
     }
 
-    private static string Normalize(string relative) => relative.Replace('\\', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
-
     [Fact]
     public async Task PublishedConfigurationIsOneTheGallaRiaPxeLoaderAccepts()
     {
@@ -55,21 +55,9 @@ public sealed class PxeTests : IDisposable
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         service.WriteConfiguration(PxeServerService.BuildConfiguration(isolated, true, service.RootPath, token, null));
 
-        // The checks of PxeServiceOptions.Load (003), on the file as written, under the names it reads.
-        using var document = JsonDocument.Parse(File.ReadAllText(Path.Combine(paths.MachineDataRoot, "PXE", "pxe-config.json")));
-        var options = document.RootElement;
-        Assert.True(options.GetProperty("enabled").GetBoolean());
-        var rootPath = options.GetProperty("root_path").GetString()!;
-        Assert.True(Directory.Exists(rootPath));
-        foreach (var loader in new[] { options.GetProperty("uefi_x64_boot_file").GetString()!, options.GetProperty("bios_boot_file").GetString()!, @"ipxe\wimboot" })
-            Assert.True(File.Exists(Path.Combine(rootPath, Normalize(loader))), loader);
-        foreach (var address in new[] { "server_ipv4", "lease_start", "lease_end", "subnet_mask" })
-            Assert.Equal(System.Net.Sockets.AddressFamily.InterNetwork, IPAddress.Parse(options.GetProperty(address).GetString()!).AddressFamily);
-        Assert.InRange(options.GetProperty("http_port").GetInt32(), 1024, 65535);
-        Assert.True(options.GetProperty("access_token").GetString()!.Length >= 32);
+        var options = ValraVia::ValraVia.PxeServiceOptions.Load(service.ConfigPath);
         Assert.Equal((PxeServerService.ManagedAddress, true, true, 7),
-            (options.GetProperty("server_ipv4").GetString(), options.GetProperty("embedded_dhcp").GetBoolean(),
-             options.GetProperty("managed_network_alias").GetBoolean(), options.GetProperty("managed_interface_index").GetInt32()));
+            (options.ServerIpv4, options.EmbeddedDhcp, options.ManagedNetworkAlias, options.ManagedInterfaceIndex));
         Assert.Equal(PxeServerService.PxeComponents.Length, handler.Requested.Count);
     }
 

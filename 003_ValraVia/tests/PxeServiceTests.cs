@@ -49,13 +49,15 @@ public sealed class PxeServiceTests : IDisposable
             var worker = new PxeWorker(NullLogger<PxeWorker>.Instance, new PxeClientRegistry());
             await worker.StartAsync(default);
             await Task.Delay(300);
+            using var http = new HttpClient();
+            Assert.Equal("{\"ready\":true}", await http.GetStringAsync("http://127.0.0.1:8087/health?token=" + Token));
             using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             await udp.SendAsync(IpxeRequest(), new IPEndPoint(IPAddress.Loopback, 4011));
             var offer = await udp.ReceiveAsync(Timeout());
             Assert.Contains("http://127.0.0.1:8088/boot.ipxe", Encoding.ASCII.GetString(offer.Buffer));
             var running = Status();
             Assert.True(running.GetProperty("Running").GetBoolean());
-            Assert.Equal("02:00:00:00:00:42", running.GetProperty("Clients")[0].GetProperty("MacAddress").GetString());
+            Assert.Equal("02:00:00:00:00:42", Assert.Single(running.GetProperty("Clients").EnumerateArray()).GetProperty("MacAddress").GetString());
             await worker.StopAsync(default);
             Assert.Equal("Servidor PXE parado", Status().GetProperty("Message").GetString());
 

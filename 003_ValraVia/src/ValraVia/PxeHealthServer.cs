@@ -38,7 +38,6 @@ public sealed class PxeHealthServer(PxeServiceOptions options, PxeClientRegistry
             }
             var token = ExtractToken(requestLine) ?? string.Empty;
             var ready = CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(token), Encoding.UTF8.GetBytes(options.AccessToken));
-            if (ready) clients.Seen(string.Empty, ((IPEndPoint)connection.Client.RemoteEndPoint!).Address.ToString(), "WinPE conectado ao servidor PXE");
             await PxeBootHttpServer.WriteResponseAsync(stream, ready ? "200 OK" : "403 Forbidden", "application/json",
                 Encoding.UTF8.GetBytes(ready ? "{\"ready\":true}" : "{\"ready\":false}"), cancellationToken);
         }

@@ -36,9 +36,9 @@ public sealed record PxeServiceOptions(
     public static string ConfigPath => IOPath.Combine(DataDirectory, "pxe-config.json");
     public static string StatusPath => IOPath.Combine(DataDirectory, "pxe-status.json");
 
-    public static PxeServiceOptions Load()
+    public static PxeServiceOptions Load(string? path = null)
     {
-        var json = File.ReadAllText(ConfigPath);
+        var json = File.ReadAllText(path ?? ConfigPath);
         var options = JsonSerializer.Deserialize<PxeServiceOptions>(json)
                       ?? throw new InvalidOperationException("Configuração PXE inválida.");
         if (!options.Enabled)
