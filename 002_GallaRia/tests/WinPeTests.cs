@@ -193,7 +193,7 @@ public sealed class WinPeTests : IDisposable
         var store = new ApplicationSettingsStore(paths);
         var settings = store.Load();
         var protectedStick = Stick("6", "PROTECTED-1");
-        settings.ProtectedDiskIdentities.Add(protectedStick.StableIdentity);
+        settings.ProtectedDiskIdentities.Add(BackupAutomationPlan.IdentityFor(protectedStick));
         store.Save(settings);
         var service = new WinPeCreationService(paths);
         var manifest = Issue(protectedStick);

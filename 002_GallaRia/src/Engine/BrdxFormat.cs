@@ -146,7 +146,7 @@ internal static class BrdxFormat
             header.MetadataOffset < HeaderLength || header.MetadataLength < 0 ||
             header.IndexOffset < header.MetadataOffset + header.MetadataLength ||
             header.ChunkCount < 0 ||
-            header.IndexLength != header.ChunkCount * IndexEntryLength + 4)
+            header.IndexLength != header.ChunkCount * IndexEntryLength + 4 && (header.ChunkCount, header.IndexLength) != (0, 0))
         {
             throw new BrdxIntegrityException("Cabeçalho BRDX com offsets inválidos.");
         }

@@ -138,9 +138,6 @@ namespace GallaRia.Services
         public Task<ApiResult<RegisterResponse>> RegisterAsync(string email, string password, string fullName, string document, string whatsapp, CancellationToken cancellationToken = default)
             => SendAsync<RegisterResponse>(HttpMethod.Post, "register.php", new RegisterRequest(email, password, fullName, document, whatsapp), null, cancellationToken);
 
-        public Task<ApiResult<LoginResponse>> LoginAsync(string email, string password, CancellationToken cancellationToken = default)
-            => SendAsync<LoginResponse>(HttpMethod.Post, "login.php", new LoginRequest(email, password), null, cancellationToken);
-
         public Task<ApiResult<PublicConfigResponse>> GetPublicConfigAsync(CancellationToken cancellationToken = default)
             => SendAsync<PublicConfigResponse>(HttpMethod.Get, "public_config.php", null, null, cancellationToken);
 

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json;
 using GallaRia.Models;
 using GallaRia.Tests;
 
@@ -79,11 +80,11 @@ public static class BlockImageCli
                     return 2;
             }
         }
-        catch (Exception exception) when (exception is IOException or InvalidOperationException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is IOException or InvalidOperationException or UnauthorizedAccessException or JsonException)
         {
             Console.Error.WriteLine();
             Console.Error.WriteLine("ERRO: " + exception.Message);
-            return exception is BlockImageIntegrityException ? 3 : 1;
+            return exception is BlockImageIntegrityException or JsonException ? 3 : 1;
         }
     }
 

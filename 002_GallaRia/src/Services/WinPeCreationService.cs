@@ -261,7 +261,7 @@ public sealed class WinPeCreationService(AppPaths? paths = null)
 
     private bool IsProtectedBySettings(DiskInfo disk) =>
         new ApplicationSettingsStore(_paths).Load().ProtectedDiskIdentities
-            .Any(identity => string.Equals(identity, disk.StableIdentity, StringComparison.OrdinalIgnoreCase));
+            .Any(identity => string.Equals(identity, BackupAutomationPlan.IdentityFor(disk), StringComparison.OrdinalIgnoreCase));
 
     private async Task<ToolOperationResult> RunMediaAsync(
         WinPeManifest manifest, IProgress<string>? progress, IProgress<int>? percentProgress, CancellationToken cancellationToken,

@@ -90,6 +90,10 @@ public sealed partial class MainViewModel
                 + $"{manifest.LicenseExpiresAtUtc?.ToLocalTime():dd/MM/yyyy HH:mm}.";
             _licenseCountdownTimer.Start();
         }
+        catch (Exception exception)
+        {
+            DenyWinPeRuntimeLicense(SupportErrorCodes.Format(SupportErrorCodes.WinPeRuntimeLicense, "Não foi possível verificar a licença: " + exception.Message));
+        }
         finally
         {
             IsLicenseChecking = false;

@@ -285,6 +285,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             else
             {
                 await _backupAutomationScheduler.RegisterAsync(viewModel.Plan, _lifetimeCts.Token);
+                viewModel.Plan.Enabled = true;
                 viewModel.Plan.State = BackupAutomationState.Active;
                 AutomationStatus = $"Agendamento “{viewModel.Name}” reativado.";
             }
