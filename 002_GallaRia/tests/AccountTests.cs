@@ -57,6 +57,23 @@ public sealed class AccountTests : IDisposable
     }
 
     [Fact]
+    public async Task PasswordRecoverySendsTheCodeThenTheNewPassword()
+    {
+        var sent = new List<string>();
+        using var client = new ApiClient(new HttpClient(new FakeHandler(request =>
+        {
+            sent.Add(request.RequestUri!.Segments[^1] + request.Content!.ReadAsStringAsync().Result);
+            return Json(HttpStatusCode.OK, "{\"message\":\"Código enviado.\"}");
+        })));
+
+        // The view shows Value.Message after each step.
+        Assert.Equal("Código enviado.", (await client.ForgotPasswordAsync("pessoa@example.com")).Value?.Message);
+        Assert.True((await client.ResetPasswordAsync("pessoa@example.com", "123456", "nova-senha")).IsSuccess);
+        Assert.Equal(["forgot_password.php{\"email\":\"pessoa@example.com\"}",
+            "reset_password.php{\"email\":\"pessoa@example.com\",\"code\":\"123456\",\"new_password\":\"nova-senha\"}"], sent);
+    }
+
+    [Fact]
     public void OnlyTheOwnerAccountKeepsALifetimeLicence()
     {
         var store = new AccountLocalStore(new AppPaths(_root));

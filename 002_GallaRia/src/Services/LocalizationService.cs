@@ -204,6 +204,7 @@ public static class LocalizationService
         ("Sim, cancelar", "Yes, cancel"), ("Entrar com outra conta", "Sign in with another account"),
         ("Criar conta", "Create account"), ("Entrar", "Sign in"), ("Senha", "Password"), ("Confirmar senha", "Confirm password"),
         ("Recuperar senha", "Recover password"), ("Esqueci minha senha", "Forgot my password"), ("Enviar código", "Send code"), ("Nova senha", "New password"), ("Editar perfil", "Edit profile"),
+        ("Redefinir senha", "Reset password"), ("Informe o e-mail da conta.", "Enter the account email."),
         ("Tempo de licença", "License time"), ("Licença expirada", "License expired"), ("Licença vitalícia", "Lifetime license"),
         ("Licença vitalícia do proprietário ativa.", "Owner lifetime license is active."),
         ("Mídia vitalícia autorizada", "Lifetime media authorized"),

@@ -363,6 +363,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         ShowLoginCommand = new RelayCommand(_ => ShowAuthenticationPanel(AuthenticationView.Login));
         ShowRegistrationCommand = new RelayCommand(_ => OpenCustomerRegistrationPage());
         ShowForgotPasswordCommand = new RelayCommand(_ => ShowAuthenticationPanel(AuthenticationView.ForgotPassword));
+        RequestRecoveryCodeCommand = new RelayCommand(_ => _ = RequestRecoveryCodeAsync());
+        ResetPasswordCommand = new RelayCommand(box => _ = ResetPasswordAsync(((System.Windows.Controls.PasswordBox)box!).Password));
         ShowManualLicenseCommand = new RelayCommand(_ => ShowAuthenticationPanel(AuthenticationView.ManualLicense));
         OpenRestoreAdvancedOptionsCommand = new RelayCommand(_ => IsRestoreAdvancedOptionsOpen = true);
         CloseRestoreAdvancedOptionsCommand = new RelayCommand(_ => IsRestoreAdvancedOptionsOpen = false);

@@ -212,6 +212,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     public RelayCommand ShowLoginCommand { get; }
     public RelayCommand ShowRegistrationCommand { get; }
     public RelayCommand ShowForgotPasswordCommand { get; }
+    public RelayCommand RequestRecoveryCodeCommand { get; }
+    public RelayCommand ResetPasswordCommand { get; }
     public RelayCommand ShowManualLicenseCommand { get; }
     public RelayCommand OpenRestoreAdvancedOptionsCommand { get; }
     public RelayCommand CloseRestoreAdvancedOptionsCommand { get; }

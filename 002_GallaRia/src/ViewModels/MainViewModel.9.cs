@@ -208,6 +208,33 @@ namespace GallaRia.ViewModels
             ShowAuthenticationView(view);
         }
 
+        private async Task RequestRecoveryCodeAsync()
+        {
+            if (string.IsNullOrWhiteSpace(RecoveryEmail))
+            {
+                AuthenticationMessage = "Informe o e-mail da conta.";
+                return;
+            }
+
+            var result = await _apiClient.ForgotPasswordAsync(RecoveryEmail, _lifetimeCts.Token);
+            IsRecoveryCodeSent = result.IsSuccess;
+            AuthenticationMessage = result.IsSuccess ? result.Value?.Message ?? string.Empty : result.ErrorMessage;
+        }
+
+        private async Task ResetPasswordAsync(string newPassword)
+        {
+            var result = await _apiClient.ResetPasswordAsync(RecoveryEmail, RecoveryCode, newPassword, _lifetimeCts.Token);
+            if (!result.IsSuccess)
+            {
+                AuthenticationMessage = result.ErrorMessage;
+                return;
+            }
+
+            IsRecoveryCodeSent = false;
+            ShowAuthenticationPanel(AuthenticationView.Login);
+            AuthenticationMessage = result.Value?.Message ?? string.Empty;
+        }
+
         private void ShowWelcomeTrialModal()
         {
             IsWelcomeTrialModalOpen = true;
