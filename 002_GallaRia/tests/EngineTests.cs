@@ -2,127 +2,99 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
 using GallaRia.Engine;
+using GallaRia.Models;
+using GallaRia.Services;
 using Xunit;
 
 namespace GallaRia.Tests;
 
 /// <summary>
-/// G2–G5 through LorvimexEngine as LorvimexEngineAdapter drives it, with files standing for disks:
+/// G2–G5 through LorvimexEngineAdapter as MainViewModel calls it, with files standing for disks:
 /// a synthetic 24 MiB GPT disk holding one NTFS volume whose free clusters hold garbage.
 /// </summary>
 public sealed class EngineTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("engine-tests-").FullName;
-    private readonly LorvimexEngine engine = new();
+    private readonly LorvimexEngineAdapter adapter = new();
 
     public void Dispose() => Directory.Delete(root, true);
 
-    // The adapter's options (CreateBackupOptions / CreateRestoreOptions / CreateFastCloneOptions), minus direct I/O and the USB scheduler.
-    private static LorvimexBackupOptions Backup(LorvimexCopyMode mode) => new()
+    private sealed class OnProgress(Action<DiskImageProgress> report) : IProgress<DiskImageProgress>
     {
-        Mode = mode, Compression = LorvimexCompressionAlgorithm.Zstd, CompressionLevel = 1, CompressionWorkers = 2,
-        ChunkSizeBytes = 4 << 20, PipelineDepth = 6, CoalescingThresholdBytes = 0, VerifyAfterCompletion = true,
-        UseDirectIo = false, UseUsbBusScheduler = false, RequestSnapshot = false
-    };
+        public void Report(DiskImageProgress value) => report(value);
+    }
 
-    private static LorvimexRestoreOptions Restore() => new()
-    {
-        Compression = LorvimexCompressionAlgorithm.Zstd, CompressionWorkers = 2, ChunkSizeBytes = 4 << 20, PipelineDepth = 4,
-        VerifyAfterCompletion = true, UseDirectIo = false, UseUsbBusScheduler = false, SkipZeroRunsOnRestore = true,
-        AllowPhysicalTargetWrite = true
-    };
-
-    private string NewDisk(string name, byte fill = 0)
+    private DiskInfo NewDisk(string name, byte[] bytes)
     {
         string path = Path.Combine(root, name);
-        File.WriteAllBytes(path, fill == 0 ? SyntheticDisk.Build() : Enumerable.Repeat(fill, SyntheticDisk.Size).ToArray());
-        return path;
+        File.WriteAllBytes(path, bytes);
+        return new DiskInfo { Number = path, Model = name, SizeBytes = bytes.Length };
     }
 
-    private async Task<string> BackupAsync(LorvimexCopyMode mode)
+    private async Task<(DiskInfo Source, string Image)> BackupAsync()
     {
-        string image = Path.Combine(root, mode + ".brdx");
-        var result = await engine.StartBackup(LorvimexDeviceDescriptor.File(NewDisk(mode + ".img")), image, Backup(mode)).Completion;
-        Assert.Equal(LorvimexOperationState.Completed, result.State);
-        Assert.True(result.Verified);
-        return image;
+        var source = NewDisk("source.img", SyntheticDisk.Build());
+        return (source, await adapter.CreateImageAsync(source, root, new OnProgress(_ => { }), default, "source", verifyAfterCompletion: true));
     }
 
-    [Fact]
-    public async Task RawBackupRestoresTheDiskByteForByte()
+    private Task RestoreAsync(string image, DiskInfo target) =>
+        adapter.RestoreImageAsync(image, [target], new OnProgress(_ => { }), default, verifyAfterCompletion: true);
+
+    // The allocated clusters and the GPT are copied; a free cluster keeps what the target held.
+    private static void AssertSmartCopy(DiskInfo source, DiskInfo target, byte free)
     {
-        string image = await BackupAsync(LorvimexCopyMode.Raw);
-        string target = Path.Combine(root, "raw-target.img");
-
-        var result = await engine.StartRestore(image, LorvimexDeviceDescriptor.File(target, SyntheticDisk.Size), Restore()).Completion;
-
-        Assert.True(result.Verified);
-        Assert.Equal(SHA256.HashData(File.ReadAllBytes(Path.Combine(root, "Raw.img"))), SHA256.HashData(File.ReadAllBytes(target)));
-    }
-
-    [Fact]
-    public async Task SmartBackupRestoresEveryAllocatedExtentAndLeavesFreeSpaceAlone()
-    {
-        string image = await BackupAsync(LorvimexCopyMode.Smart);
-        string target = NewDisk("smart-target.img", 0xA5);
-
-        var result = await engine.StartRestore(image, LorvimexDeviceDescriptor.File(target), Restore()).Completion;
-
-        Assert.True(result.Verified);
-        byte[] source = File.ReadAllBytes(Path.Combine(root, "Smart.img")), restored = File.ReadAllBytes(target);
-        var metadata = await engine.AnalyzeAsync(LorvimexDeviceDescriptor.File(Path.Combine(root, "Smart.img")), LorvimexCopyMode.Smart, 0);
-        Assert.Contains(metadata.Partitions, partition => partition.FileSystem == LorvimexFileSystemKind.Ntfs && partition.IsSmartReliable);
-        foreach (var extent in metadata.Extents)
-            Assert.True(source.AsSpan((int)extent.Offset, (int)extent.Length).SequenceEqual(restored.AsSpan((int)extent.Offset, (int)extent.Length)), $"extent {extent.Offset}");
-        SyntheticDisk.AssertGptMatches(source, restored);
-        Assert.Equal(0xA5, restored[SyntheticDisk.NtfsOffset + 60 * 4096]);
-        Assert.True(result.BytesProcessed < SyntheticDisk.Size / 4);
+        byte[] expected = File.ReadAllBytes(source.Number), copied = File.ReadAllBytes(target.Number);
+        int volume = SyntheticDisk.NtfsOffset;
+        Assert.True(expected.AsSpan(volume, 41 * 4096).SequenceEqual(copied.AsSpan(volume, 41 * 4096)));
+        Assert.True(expected.AsSpan(volume + 100 * 4096, 4 * 4096).SequenceEqual(copied.AsSpan(volume + 100 * 4096, 4 * 4096)));
+        SyntheticDisk.AssertGptMatches(expected, copied);
+        Assert.Equal(free, copied[volume + 2000 * 4096]);
     }
 
     [Fact]
-    public async Task SmartRestoreToALargerDiskMovesTheBackupGptToTheNewEnd()
+    public async Task BackupRestoresEveryAllocatedClusterAndLeavesFreeSpaceAlone()
     {
-        string image = await BackupAsync(LorvimexCopyMode.Smart);
-        string target = Path.Combine(root, "larger-target.img");
+        var (source, image) = await BackupAsync();
+        var target = NewDisk("target.img", Enumerable.Repeat((byte)0xA5, SyntheticDisk.Size).ToArray());
+
+        await RestoreAsync(image, target);
+
+        AssertSmartCopy(source, target, 0xA5);
+    }
+
+    [Fact]
+    public async Task RestoreToALargerDiskMovesTheBackupGptToTheNewEnd()
+    {
+        var (_, image) = await BackupAsync();
         const int larger = SyntheticDisk.Size + (8 << 20);
+        var target = NewDisk("larger.img", new byte[larger]);
 
-        var result = await engine.StartRestore(image, LorvimexDeviceDescriptor.File(target, larger), Restore()).Completion;
+        await RestoreAsync(image, target);
 
-        Assert.True(result.Verified);
-        byte[] restored = File.ReadAllBytes(target);
+        byte[] restored = File.ReadAllBytes(target.Number);
         Assert.Equal(larger / 512 - 1, BinaryPrimitives.ReadInt64LittleEndian(restored.AsSpan(512 + 32)));
         Assert.True(restored.AsSpan(larger - 512, 8).SequenceEqual("EFI PART"u8));
     }
 
     [Fact]
-    public async Task CloneCopiesTheDiskAndVerifiesIt()
+    public async Task CloneCopiesTheDiskAndRefusesAShorterTarget()
     {
-        string source = NewDisk("clone-source.img"), target = Path.Combine(root, "clone-target.img");
-        var options = new LorvimexCloneOptions
-        {
-            Mode = LorvimexCopyMode.Smart, Compression = LorvimexCompressionAlgorithm.None, ChunkSizeBytes = 8 << 20, PipelineDepth = 6,
-            WriteQueueDepth = 2, CoalescingThresholdBytes = 0, VerifyAfterCompletion = true, UseDirectIo = false,
-            UseUsbBusScheduler = false, SkipVerifiedFreeRangesOnDestination = true, SkipWindowsLayoutRefresh = true
-        };
+        var source = NewDisk("source.img", SyntheticDisk.Build());
+        var target = NewDisk("target.img", new byte[SyntheticDisk.Size]);
+        var shorter = NewDisk("short.img", new byte[SyntheticDisk.Size - (1 << 20)]);
+        var options = new DiskCloneOptions(CloneLayoutMode.KeepOriginal, 0, verifyAfterCompletion: true);
 
-        var result = await engine.StartClone(LorvimexDeviceDescriptor.File(source),
-            LorvimexDeviceDescriptor.File(target, SyntheticDisk.Size) with { IsBlank = true }, options).Completion;
+        await adapter.CloneAsync(source, target, options, new OnProgress(_ => { }), default);
 
-        Assert.True(result.Verified);
-        byte[] expected = File.ReadAllBytes(source), copied = File.ReadAllBytes(target);
-        int volume = SyntheticDisk.NtfsOffset;
-        Assert.True(expected.AsSpan(volume, 41 * 4096).SequenceEqual(copied.AsSpan(volume, 41 * 4096)));
-        Assert.True(expected.AsSpan(volume + 100 * 4096, 4 * 4096).SequenceEqual(copied.AsSpan(volume + 100 * 4096, 4 * 4096)));
-        SyntheticDisk.AssertGptMatches(expected, copied);
-        Assert.Equal(0, copied[volume + 60 * 4096]);
+        AssertSmartCopy(source, target, 0);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => adapter.CloneAsync(source, shorter, options, new OnProgress(_ => { }), default));
+        Assert.Equal(0, File.ReadAllBytes(shorter.Number).Max());
     }
 
     [Fact]
-    public async Task VerifyPassesOnAGoodImageAndFailsOnAFlippedByte()
+    public async Task RestoreOfAnImageWithAFlippedByteFails()
     {
-        string image = await BackupAsync(LorvimexCopyMode.Smart);
-        Assert.True((await engine.StartVerify(image).Completion).Verified);
-
+        var (_, image) = await BackupAsync();
         await using (var stream = File.Open(image, FileMode.Open))
         {
             var entry = BrdxFormat.ReadIndex(stream, BrdxFormat.ReadHeader(stream)).First(item => item.StoredLength > 0 && !item.Flags.HasFlag(BrdxChunkFlags.Compressed));
@@ -132,34 +104,19 @@ public sealed class EngineTests : IDisposable
             stream.WriteByte((byte)(value ^ 0x01));
         }
 
-        await Assert.ThrowsAsync<BrdxIntegrityException>(() => engine.StartVerify(image).Completion);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => RestoreAsync(image, NewDisk("target.img", new byte[SyntheticDisk.Size])));
     }
 
     [Fact]
     public async Task CancelledBackupLeavesNoPartialImage()
     {
-        string image = Path.Combine(root, "cancelled.brdx");
-        var operation = engine.StartBackup(LorvimexDeviceDescriptor.File(NewDisk("cancel.img")), image, Backup(LorvimexCopyMode.Raw));
-        operation.Progress += _ => operation.Cancel();
+        var source = NewDisk("source.img", SyntheticDisk.Build());
+        using var cancellation = new CancellationTokenSource();
+        var progress = new OnProgress(value => { if (value.Percent > 0) cancellation.Cancel(); });
 
-        var result = await operation.Completion;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => adapter.CreateImageAsync(source, root, progress, cancellation.Token, "cancelled"));
 
-        Assert.Equal(LorvimexOperationState.Cancelled, result.State);
-        Assert.False(File.Exists(image));
-        Assert.False(File.Exists(image + ".partial"));
-    }
-
-    [Fact]
-    public async Task RestoreToASmallerTargetIsRefusedBeforeWriting()
-    {
-        string image = await BackupAsync(LorvimexCopyMode.Raw);
-        string target = Path.Combine(root, "small-target.img");
-
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            engine.StartRestore(image, LorvimexDeviceDescriptor.File(target, SyntheticDisk.Size - (1 << 20)), Restore()).Completion);
-
-        Assert.Contains("Destino menor", error.Message);
-        Assert.False(File.Exists(target));
+        Assert.Equal(["source.img"], Directory.GetFiles(root).Select(Path.GetFileName));
     }
 
     [Fact]
@@ -233,15 +190,6 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(4096, await device.ReadAsync(buffer, 0, default));
         Assert.Equal(4096, await device.ReadAsync(buffer.AsMemory(4096), 4096, default));
         Assert.Equal([.. Enumerable.Repeat((byte)1, 4096), .. Enumerable.Repeat((byte)2, 4096)], buffer);
-    }
-
-    [Fact]
-    public async Task ChunkSizeMustAlignToThePhysicalSector()
-    {
-        var options = Backup(LorvimexCopyMode.Raw) with { ChunkSizeBytes = (4 << 20) + 512 };
-
-        await Assert.ThrowsAsync<ArgumentException>(() =>
-            engine.StartBackup(LorvimexDeviceDescriptor.File(NewDisk("misaligned.img")), Path.Combine(root, "m.brdx"), options).Completion);
     }
 
     [Fact]

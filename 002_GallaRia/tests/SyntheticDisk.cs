@@ -5,7 +5,8 @@ namespace GallaRia.Tests;
 
 /// <summary>
 /// A 24 MiB GPT disk: one basic-data partition at 1 MiB holding an NTFS volume (4 KiB clusters,
-/// MFT at cluster 4, $Bitmap at cluster 32). Clusters 0–40 and 100–103 are allocated; every
+/// MFT at cluster 4, $Bitmap at cluster 32), then an MSR partition in the last 2 MiB, so the adapter keeps
+/// the layout instead of compacting it (which needs Windows). Clusters 0–40 and 100–103 are allocated; every
 /// other byte outside the GPT structures is random, so free space never reads as zero.
 /// </summary>
 internal static class SyntheticDisk
@@ -15,6 +16,7 @@ internal static class SyntheticDisk
     private const int Sector = 512;
     private const int LastLba = Size / Sector - 1;
     private const int LastUsableLba = LastLba - 33;
+    private const int MsrLba = (Size - (2 << 20)) / Sector;
 
     public static byte[] Build()
     {
@@ -32,7 +34,11 @@ internal static class SyntheticDisk
         Guid.Parse("ebd0a0a2-b9e5-4433-87c0-68b6b72699c7").TryWriteBytes(entries);
         Guid.NewGuid().TryWriteBytes(entries.AsSpan(16));
         BinaryPrimitives.WriteInt64LittleEndian(entries.AsSpan(32), NtfsOffset / Sector);
-        BinaryPrimitives.WriteInt64LittleEndian(entries.AsSpan(40), LastUsableLba);
+        BinaryPrimitives.WriteInt64LittleEndian(entries.AsSpan(40), MsrLba - 1);
+        Guid.Parse("e3c9e316-0b5c-4db8-817d-f92df00215ae").TryWriteBytes(entries.AsSpan(128));
+        Guid.NewGuid().TryWriteBytes(entries.AsSpan(144));
+        BinaryPrimitives.WriteInt64LittleEndian(entries.AsSpan(160), MsrLba);
+        BinaryPrimitives.WriteInt64LittleEndian(entries.AsSpan(168), LastUsableLba);
         entries.CopyTo(disk, 2 * Sector);
         entries.CopyTo(disk, (LastLba - 32) * Sector);
         uint entriesCrc = Crc32(entries);
@@ -40,7 +46,7 @@ internal static class SyntheticDisk
         WriteHeader(disk.AsSpan(Sector, Sector), 1, LastLba, 2, diskGuid, entriesCrc);
         WriteHeader(disk.AsSpan(LastLba * Sector, Sector), LastLba, 1, LastLba - 32, diskGuid, entriesCrc);
 
-        long sectors = LastUsableLba + 1 - NtfsOffset / Sector;
+        long sectors = MsrLba - NtfsOffset / Sector;
         var boot = disk.AsSpan(NtfsOffset, Sector);
         "NTFS    "u8.CopyTo(boot[3..]);
         BinaryPrimitives.WriteUInt16LittleEndian(boot[11..], Sector);
