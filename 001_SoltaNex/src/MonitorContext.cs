@@ -82,6 +82,7 @@ internal sealed class MonitorContext : ApplicationContext
                 : item.Tone.Equals("warning", StringComparison.OrdinalIgnoreCase) ? ToolTipIcon.Warning : ToolTipIcon.Info;
             _notifyIcon.ShowBalloonTip(5000);
             _lastSeen = item.CreatedAtUtc;
+            break;
         }
         SaveLastSeen();
     }
