@@ -245,7 +245,7 @@ public sealed class CloneProgressRing : FrameworkElement
         }
 
         var center = new Point(ActualWidth / 2, ActualHeight / 2);
-        var radius = diameter / 2 - 38;
+        var radius = Math.Max(0, diameter / 2 - 38);
 
         var activeTrackPen = UseHudPalette
             ? hudTrackPen
