@@ -219,9 +219,10 @@ public sealed class EnergyFlowControl : FrameworkElement
         {
             context.BeginFigure(start, false, false);
             context.BezierTo(control1, control2, end, true, false);
-            geometry.Freeze();
-            return geometry;
         }
+
+        geometry.Freeze();
+        return geometry;
     }
 
     private void EnsureCurveCache(Point center, double radius, double wave)
@@ -245,7 +246,7 @@ public sealed class EnergyFlowControl : FrameworkElement
         {
             double normalized = index - (LineCountPerSide - 1) / 2.0;
             cachedLeftCurves[index] = BuildCurve(true, index, normalized, center, radius, wave);
-            cachedRightCurves[index] = BuildCurve(false, index, normalized, center, radius, -wave);
+            cachedRightCurves[index] = BuildCurve(false, index, normalized, center, radius, wave);
         }
     }
 
