@@ -317,7 +317,7 @@ public sealed class LorvimexBusScheduler
                 waiting.RemoveFirst();
                 var waiter = node.Value;
                 waiter.Node = null;
-                waiter.Registration.Dispose();
+                waiter.Registration.Unregister();
                 active++;
                 waiter.Source.TrySetResult(new LaneLease(this));
             }
