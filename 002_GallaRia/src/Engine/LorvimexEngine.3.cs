@@ -46,6 +46,11 @@ public sealed partial class LorvimexEngine
             }
 
             var backupStartLba = BinaryPrimitives.ReadInt64LittleEndian(chunk.Slice(i + 32, 8));
+            if (backupStartLba == 1)
+            {
+                backupStartLba = BinaryPrimitives.ReadInt64LittleEndian(chunk.Slice(i + 24, 8));
+            }
+
             if (backupStartLba <= 1)
             {
                 continue;
