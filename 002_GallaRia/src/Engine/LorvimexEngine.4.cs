@@ -58,12 +58,22 @@ public sealed partial class LorvimexEngine
                         }
 
                         var buffer = new AlignedMemoryOwner(length, Math.Max(4096, capture.source.PhysicalSectorSize));
-                        var (read, badSector) = await capture.engine.ReadWithRetryAsync(
-                            capture.operation,
-                            sourceDevice,
-                            buffer.Memory.Slice(0, length),
-                            offset,
-                            capture.options);
+                        int read;
+                        bool badSector;
+                        try
+                        {
+                            (read, badSector) = await capture.engine.ReadWithRetryAsync(
+                                capture.operation,
+                                sourceDevice,
+                                buffer.Memory.Slice(0, length),
+                                offset,
+                                capture.options);
+                        }
+                        catch
+                        {
+                            buffer.Release();
+                            throw;
+                        }
                         if (read != length)
                         {
                             buffer.Release();
@@ -76,9 +86,17 @@ public sealed partial class LorvimexEngine
                         {
                             Interlocked.Increment(ref capture.badChunks);
                         }
-                        await capture.readChannel.Writer.WriteAsync(
-                            new ReadChunk(sequence++, offset, length, buffer, badSector),
-                            capture.operation.Token);
+                        try
+                        {
+                            await capture.readChannel.Writer.WriteAsync(
+                                new ReadChunk(sequence++, offset, length, buffer, badSector),
+                                capture.operation.Token);
+                        }
+                        catch
+                        {
+                            buffer.Release();
+                            throw;
+                        }
                         capture.engine.ReportProgress(
                             capture.operation,
                             capture.source,
@@ -221,7 +239,16 @@ public sealed partial class LorvimexEngine
                 }
                 else if (chunk.Flags.HasFlag(BrdxChunkFlags.Compressed))
                 {
-                    int written = decompressor.Unwrap(chunk.Payload, buffer.GetSpan().Slice(0, chunk.OriginalLength));
+                    int written;
+                    try
+                    {
+                        written = decompressor.Unwrap(chunk.Payload, buffer.GetSpan().Slice(0, chunk.OriginalLength));
+                    }
+                    catch
+                    {
+                        buffer.Release();
+                        throw;
+                    }
                     if (written != chunk.OriginalLength)
                     {
                         buffer.Release();
@@ -237,15 +264,23 @@ public sealed partial class LorvimexEngine
                     buffer.Release();
                     throw new BrdxIntegrityException($"CRC32C do chunk {chunk.Sequence} não confere.");
                 }
-                await plainChannel.Writer.WriteAsync(
-                    new RestoredChunk(
-                        chunk.Sequence,
-                        chunk.Offset,
-                        chunk.OriginalLength,
-                        buffer,
-                        chunk.Flags.HasFlag(BrdxChunkFlags.BadSector),
-                        false),
-                    operation.Token);
+                try
+                {
+                    await plainChannel.Writer.WriteAsync(
+                        new RestoredChunk(
+                            chunk.Sequence,
+                            chunk.Offset,
+                            chunk.OriginalLength,
+                            buffer,
+                            chunk.Flags.HasFlag(BrdxChunkFlags.BadSector),
+                            false),
+                        operation.Token);
+                }
+                catch
+                {
+                    buffer.Release();
+                    throw;
+                }
             }
         }
     }
