@@ -105,9 +105,11 @@ public sealed partial class LorvimexEngine
         LorvimexOperation operation,
         Func<Task<LorvimexOperationResult>> execute)
     {
-        await operationSlots.WaitAsync(operation.Token);
+        var slotAcquired = false;
         try
         {
+            await operationSlots.WaitAsync(operation.Token);
+            slotAcquired = true;
             operation.MarkRunning();
             var result = await execute();
             operation.Finish(result);
@@ -143,7 +145,8 @@ public sealed partial class LorvimexEngine
         }
         finally
         {
-            operationSlots.Release();
+            if (slotAcquired)
+                operationSlots.Release();
         }
     }
 
