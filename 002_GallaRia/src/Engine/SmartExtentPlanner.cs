@@ -546,7 +546,8 @@ internal static class SmartExtentPlanner
         var blocksHigh = super.Length >= 340 ? BinaryPrimitives.ReadUInt32LittleEndian(super.AsSpan(336)) : 0;
         var blocks = (incompatible & 0x80) != 0 ? ((long)blocksHigh << 32) | blocksLow : blocksLow;
         var descriptorSize = (incompatible & 0x80) != 0 ? Math.Max(64, (int)BinaryPrimitives.ReadUInt16LittleEndian(super.AsSpan(254))) : 32;
-        var groupCount = (blocks + blocksPerGroup - 1) / blocksPerGroup;
+        var firstDataBlock = (long)BinaryPrimitives.ReadUInt32LittleEndian(super.AsSpan(20));
+        var groupCount = (blocks - firstDataBlock + blocksPerGroup - 1) / blocksPerGroup;
         if (blocks <= 0 || blocks > int.MaxValue || blocksPerGroup == 0 || groupCount > 1_000_000)
             throw new InvalidDataException("Geometria ext4 fora dos limites suportados.");
         var tableOffset = partition.Offset + (blockSize == 1024 ? 2048 : blockSize);
@@ -561,12 +562,12 @@ internal static class SmartExtentPlanner
                 bitmapBlock |= (long)BinaryPrimitives.ReadUInt32LittleEndian(descriptor[32..]) << 32;
             var bitmap = new byte[blockSize];
             await ReadExactlyAsync(device, bitmap, partition.Offset + bitmapBlock * blockSize, cancellationToken);
-            var groupBlocks = (int)Math.Min(blocksPerGroup, blocks - group * blocksPerGroup);
+            var groupBlocks = (int)Math.Min(blocksPerGroup, blocks - firstDataBlock - group * blocksPerGroup);
             for (var bit = 0; bit < groupBlocks; bit++)
-                map[checked((int)(group * blocksPerGroup + bit))] = (bitmap[bit >> 3] & (1 << (bit & 7))) != 0;
+                map[checked((int)(firstDataBlock + group * blocksPerGroup + bit))] = (bitmap[bit >> 3] & (1 << (bit & 7))) != 0;
         }
         partition.DataOffset = partition.Offset;
-        partition.MetadataLength = 0;
+        partition.MetadataLength = firstDataBlock * blockSize;
         return map;
     }
 
