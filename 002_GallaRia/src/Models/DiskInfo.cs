@@ -158,7 +158,7 @@ public sealed class DiskInfo
            || SmartTemperatureCelsius is > 0
            || SmartTemperatureMaxCelsius is > 0
            || SmartPowerOnHours is > 0
-           || SmartWearPercent is > 0 and <= 100
+           || SmartWearPercent is >= 0 and <= 100
            || SmartReadErrorsTotal > 0
            || SmartReadErrorsUncorrected > 0
            || SmartWriteErrorsTotal > 0
