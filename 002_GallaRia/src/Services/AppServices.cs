@@ -198,7 +198,14 @@ public sealed class AutomationNotificationEventStore
         var hasLock = false;
         try
         {
-            hasLock = Gate.WaitOne(TimeSpan.FromSeconds(3));
+            try
+            {
+                hasLock = Gate.WaitOne(TimeSpan.FromSeconds(3));
+            }
+            catch (AbandonedMutexException)
+            {
+                hasLock = true;
+            }
             if (!hasLock)
             {
                 return;
@@ -348,9 +355,13 @@ public static class AutomationNotificationService
         TimeSpan visibleFor,
         CancellationToken cancellationToken)
     {
+        var applicationIcon = LoadApplicationIcon();
+        using var ownedIcon = ReferenceEquals(applicationIcon, SystemIcons.Application)
+            ? null
+            : applicationIcon;
         using var notifyIcon = new NotifyIcon
         {
-            Icon = LoadApplicationIcon(),
+            Icon = applicationIcon,
             Text = "Lorvimex CloneMaster+",
             BalloonTipTitle = localizedTitle,
             BalloonTipText = localizedMessage,
