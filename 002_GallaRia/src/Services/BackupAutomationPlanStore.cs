@@ -29,7 +29,7 @@ public sealed class BackupAutomationPlanStore
         return LoadUnsafe();
     }
 
-    private IReadOnlyList<BackupAutomationPlan> LoadUnsafe()
+    private IReadOnlyList<BackupAutomationPlan> LoadUnsafe(bool tolerateErrors = true)
     {
         if (!File.Exists(_filePath))
             return Array.Empty<BackupAutomationPlan>();
@@ -50,7 +50,7 @@ public sealed class BackupAutomationPlanStore
         {
             return Array.Empty<BackupAutomationPlan>();
         }
-        catch (IOException)
+        catch (IOException) when (tolerateErrors)
         {
             return Array.Empty<BackupAutomationPlan>();
         }
@@ -59,7 +59,7 @@ public sealed class BackupAutomationPlanStore
     public void Save(BackupAutomationPlan plan)
     {
         using var _ = AcquireStoreLease();
-        var plans = LoadUnsafe().ToList();
+        var plans = LoadUnsafe(false).ToList();
 
         var index = plans.FindIndex(candidate => candidate.Id.Equals(plan.Id, StringComparison.OrdinalIgnoreCase));
         if (index >= 0)
@@ -73,7 +73,7 @@ public sealed class BackupAutomationPlanStore
     public void Delete(string id)
     {
         using var _ = AcquireStoreLease();
-        var plans = LoadUnsafe().Where(plan => !plan.Id.Equals(id, StringComparison.OrdinalIgnoreCase)).ToList();
+        var plans = LoadUnsafe(false).Where(plan => !plan.Id.Equals(id, StringComparison.OrdinalIgnoreCase)).ToList();
         SaveUnsafe(plans);
     }
 
