@@ -379,7 +379,8 @@ internal sealed class CompactNtfsCloneStager : IAsyncDisposable
             "  Size = [int64]$updated.Size\n" +
             "  Offset = [int64]$updated.Offset\n" +
             "} | ConvertTo-Json -Compress";
-        var output = await RunPowerShellAsync(script, cancellationToken);
+        var output = await RunPowerShellAsync(
+            script, cancellationToken, NtfsResizeTimeout);
         var updated = JsonSerializer.Deserialize<ResizedPartitionInfo>(output)
             ?? throw new InvalidOperationException(
                 "O Windows não confirmou a redução do NTFS temporário.");
@@ -590,6 +591,7 @@ internal sealed class CompactNtfsCloneStager : IAsyncDisposable
             "  throw 'A cópia temporária não montou como NTFS para verificação.'\n" +
             "}\n" +
             "$assignedDriveLetter = $false\n" +
+            "try {\n" +
             "if (-not $volume.DriveLetter) {\n" +
             "  $partition | Add-PartitionAccessPath -AssignDriveLetter -ErrorAction Stop\n" +
             $"  $partition = Get-Partition -DiskNumber $disk.Number -PartitionNumber {partitionNumber} -ErrorAction Stop\n" +
@@ -630,9 +632,11 @@ internal sealed class CompactNtfsCloneStager : IAsyncDisposable
             "if (($offlineScan -and $verifyExit -notin @(0, 1, 2)) -or (-not $offlineScan -and $verifyExit -ne 0)) {\n" +
             "  throw \"O NTFS temporário continuou inconsistente após o reparo (código $verifyExit): $($verifyOutput.Trim())\"\n" +
             "}\n" +
+            "} finally {\n" +
             "if ($assignedDriveLetter) {\n" +
               $"  $partition = Get-Partition -DiskNumber $disk.Number -PartitionNumber {partitionNumber} -ErrorAction Stop\n" +
             "  Remove-PartitionAccessPath -InputObject $partition -AccessPath ($drive + '\\') -ErrorAction SilentlyContinue\n" +
+            "}\n" +
             "}\n" +
             "[pscustomobject]@{\n" +
             "  InitialExitCode = $scanExit\n" +
