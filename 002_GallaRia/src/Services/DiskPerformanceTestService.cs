@@ -211,15 +211,30 @@ public static class DiskPerformanceTestService
             }
         }).ToArray();
 
-        while (Stopwatch.GetTimestamp() < deadline)
+        try
         {
-            cancellationToken.ThrowIfCancellationRequested();
-            var elapsed = watch.Elapsed;
-            var fraction = Math.Clamp(elapsed.TotalSeconds / duration.TotalSeconds, 0, 1);
-            var mbps = (Interlocked.Read(ref totalBytes) / 1024.0 / 1024.0) / Math.Max(0.001, elapsed.TotalSeconds);
-            progress?.Report(new DiskBenchmarkProgress(
-                globalStart + (int)Math.Round(globalSpan * fraction), stage, metric, mbps, (int)Math.Round(fraction * 100)));
-            await Task.Delay(250, cancellationToken).ConfigureAwait(false);
+            while (Stopwatch.GetTimestamp() < deadline)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                var elapsed = watch.Elapsed;
+                var fraction = Math.Clamp(elapsed.TotalSeconds / duration.TotalSeconds, 0, 1);
+                var mbps = (Interlocked.Read(ref totalBytes) / 1024.0 / 1024.0) / Math.Max(0.001, elapsed.TotalSeconds);
+                progress?.Report(new DiskBenchmarkProgress(
+                    globalStart + (int)Math.Round(globalSpan * fraction), stage, metric, mbps, (int)Math.Round(fraction * 100)));
+                await Task.Delay(250, cancellationToken).ConfigureAwait(false);
+            }
+        }
+        catch
+        {
+            try
+            {
+                await Task.WhenAll(tasks).ConfigureAwait(false);
+            }
+            catch
+            {
+            }
+
+            throw;
         }
         await Task.WhenAll(tasks).ConfigureAwait(false);
         var elapsedSeconds = Math.Max(0.001, watch.Elapsed.TotalSeconds);
