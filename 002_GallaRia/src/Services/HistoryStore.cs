@@ -41,7 +41,14 @@ public sealed class HistoryStore
     public IReadOnlyList<HistoryItem> Load()
     {
         using var lease = AcquireStoreLease();
-        return LoadUnsafe();
+        try
+        {
+            return LoadUnsafe();
+        }
+        catch (IOException)
+        {
+            return [];
+        }
     }
 
     private IReadOnlyList<HistoryItem> LoadUnsafe()
@@ -82,7 +89,7 @@ public sealed class HistoryStore
                 .OrderByDescending(item => item.CreatedAt)
                 .ToList();
         }
-        catch
+        catch (Exception ex) when (ex is not IOException)
         {
             return [];
         }
