@@ -478,9 +478,13 @@ public static class LocalizationService
     {
         public bool IsAttached { get; set; }
         public bool IsApplying { get; set; }
+        public string? Source { get; set; }
+        public string? Translated { get; set; }
+        public string? ShownToolTip { get; set; }
     }
 
     private static bool hooksRegistered;
+    private static bool englishUsed;
 
     public static void RegisterWpfHooks()
     {
@@ -568,11 +572,13 @@ public static class LocalizationService
         if (element is FrameworkElement { ToolTip: string } framework)
         {
             var current = framework.ToolTip as string ?? "";
-            if (framework.GetValue(OriginalToolTipProperty) is not string)
+            var toolTipState = GetState(framework);
+            if (framework.GetValue(OriginalToolTipProperty) is not string || current != toolTipState.ShownToolTip)
                 framework.SetValue(OriginalToolTipProperty, current);
             framework.SetCurrentValue(FrameworkElement.ToolTipProperty, IsEnglish
                 ? Translate(framework.GetValue(OriginalToolTipProperty) as string)
                 : framework.GetValue(OriginalToolTipProperty) as string);
+            toolTipState.ShownToolTip = framework.ToolTip as string;
         }
     }
 
@@ -583,7 +589,21 @@ public static class LocalizationService
         {
             state.IsAttached = true;
             var descriptor = DependencyPropertyDescriptor.FromProperty(property, target.GetType());
-            descriptor?.AddValueChanged(target, (_, _) => ApplyValue(target, getter, setter));
+            if (descriptor is not null)
+            {
+                EventHandler changed = (_, _) => ApplyValue(target, getter, setter);
+                descriptor.AddValueChanged(target, changed);
+                RoutedEventHandler? unloaded = null;
+                unloaded = (_, _) =>
+                {
+                    descriptor.RemoveValueChanged(target, changed);
+                    state.IsAttached = false;
+                    if (target is FrameworkElement element) element.Unloaded -= unloaded;
+                    else if (target is FrameworkContentElement contentElement) contentElement.Unloaded -= unloaded;
+                };
+                if (target is FrameworkElement frameworkElement) frameworkElement.Unloaded += unloaded;
+                else if (target is FrameworkContentElement frameworkContentElement) frameworkContentElement.Unloaded += unloaded;
+            }
         }
 
         ApplyValue(target, getter, setter);
@@ -599,7 +619,9 @@ public static class LocalizationService
 
         if (!IsEnglish)
         {
-            var restored = TranslateToPortuguese(value);
+            var restored = value == state.Translated && state.Source is not null
+                ? state.Source
+                : englishUsed ? TranslateToPortuguese(value) : value;
             if (restored != value)
             {
                 state.IsApplying = true;
@@ -612,6 +634,8 @@ public static class LocalizationService
         var translated = Translate(value);
         if (translated == value) return;
 
+        state.Source = value;
+        state.Translated = translated;
         state.IsApplying = true;
         setter(translated);
         state.IsApplying = false;
@@ -632,6 +656,7 @@ public static class LocalizationService
 
     private static void ApplyCulture()
     {
+        if (IsEnglish) englishUsed = true;
         var culture = CultureInfo.GetCultureInfo(currentLanguage);
         CultureInfo.DefaultThreadCurrentCulture = culture;
         CultureInfo.DefaultThreadCurrentUICulture = culture;
