@@ -855,6 +855,7 @@ public sealed class LorvimexEngineAdapter
                     desiredDiskUse,
                     cancellationToken);
             }
+            await staging.SetOfflineForCloneAsync(cancellationToken);
 
             await RunPreparedCloneAsync(staging.Descriptor, target,
                 CreateFastCloneOptions(source, target, targetDescriptor.Id, cloneOptions.VerifyAfterCompletion) with
@@ -1004,6 +1005,11 @@ public sealed class LorvimexEngineAdapter
         var imageLayoutEnd = TryReadImageLayoutEnd(imagePath);
         var imageFileLength = new FileInfo(imagePath).Length;
         var operations = new List<(DiskInfo Target, LorvimexOperation Operation)>();
+        foreach (var target in targets)
+        {
+            EnsureSafeRestoreTarget(target);
+            _ = ToDescriptor(target);
+        }
         foreach (var target in targets)
         {
             EnsureSafeRestoreTarget(target);
