@@ -160,17 +160,24 @@ public sealed class SpeechAnnouncementService : IDisposable
                     Thread.Sleep(request.DelayMilliseconds);
                 }
 
-                using var stream = request.DiskNumber is null
-                    ? OpenMessage(request.Language, request.MessageId)
-                    : ComposeDiskAnnouncement(request.Language, request.DiskNumber, request.MessageId);
-                if (stream is null)
+                try
                 {
-                    continue;
-                }
+                    using var stream = request.DiskNumber is null
+                        ? OpenMessage(request.Language, request.MessageId)
+                        : ComposeDiskAnnouncement(request.Language, request.DiskNumber, request.MessageId);
+                    if (stream is null)
+                    {
+                        continue;
+                    }
 
-                using var player = new SoundPlayer(stream);
-                player.Load();
-                player.PlaySync();
+                    using var player = new SoundPlayer(stream);
+                    player.Load();
+                    player.PlaySync();
+                }
+                catch (Exception ex)
+                {
+                    App.Log($"Falha ao reproduzir anúncio de voz: {ex.Message}");
+                }
             }
         }
         catch (Exception ex)
