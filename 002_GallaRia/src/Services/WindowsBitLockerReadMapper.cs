@@ -279,8 +279,8 @@ internal static class WindowsBitLockerReadMapper
         }
 
         var extentCount = BinaryPrimitives.ReadInt32LittleEndian(buffer);
-        var offset = IntPtr.Size == 8 ? 8 : 4;
-        var extentSize = IntPtr.Size == 8 ? 24 : 20;
+        var offset = 8;
+        var extentSize = 24;
         if (extentCount <= 0 || offset + checked(extentCount * extentSize) > bytesReturned)
         {
             throw new InvalidDataException("A lista de extents do volume " + devicePath + " é inválida.");
@@ -291,7 +291,7 @@ internal static class WindowsBitLockerReadMapper
         {
             var entryOffset = offset + (index * extentSize);
             var diskNumber = BinaryPrimitives.ReadInt32LittleEndian(buffer.AsSpan(entryOffset, 4));
-            var startOffset = entryOffset + (IntPtr.Size == 8 ? 8 : 4);
+            var startOffset = entryOffset + 8;
             var startingOffset = BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(startOffset, 8));
             var length = BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(startOffset + 8, 8));
             result.Add(new VolumeDiskExtent(diskNumber, startingOffset, length));
