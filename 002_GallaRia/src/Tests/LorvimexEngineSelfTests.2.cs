@@ -228,11 +228,12 @@ public static partial class LorvimexEngineSelfTests
             int frames = 0;
             int progress = 0;
             bool marshalledToUi = false;
+            int uiThreadId = Environment.CurrentManagedThreadId;
             using LorvimexOperation operation = new();
             operation.Progress += _ =>
             {
                 progress++;
-                if (Environment.CurrentManagedThreadId != Thread.CurrentThread.ManagedThreadId)
+                if (Environment.CurrentManagedThreadId == uiThreadId)
                 {
                     marshalledToUi = true;
                     return;
