@@ -214,12 +214,20 @@ public static partial class LorvimexEngineSelfTests
                 logicalLength,
                 backup.BytesProcessed,
                 cacheKey: "0123456789abcdef0123456789abcdef");
-            Assert(
-                !staging.IsCacheHit,
-                "primeira criação não pode ser classificada como cache hit");
-            cachePath = staging.Path;
-            await staging.SetOfflineForCloneAsync();
-            staging.MarkCacheReady();
+            try
+            {
+                Assert(
+                    !staging.IsCacheHit,
+                    "primeira criação não pode ser classificada como cache hit");
+                cachePath = staging.Path;
+                await staging.SetOfflineForCloneAsync();
+                staging.MarkCacheReady();
+            }
+            catch
+            {
+                await staging.DisposeAsync();
+                throw;
+            }
             // A desmontagem nativa do cache offline deve concluir rapidamente.
             var detachWatch = Stopwatch.StartNew();
             await staging.DisposeAsync();
