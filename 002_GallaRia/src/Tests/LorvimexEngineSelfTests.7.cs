@@ -198,7 +198,13 @@ public static partial class LorvimexEngineSelfTests
             throw new InvalidOperationException(
                 "UI de teste nunca concluiu; provável deadlock/hang");
         }
-        await completion.Task;
+        var (heartbeats, progressEvents, progressOnUiThread) = await completion.Task;
+        Assert(heartbeats > 0,
+            "dispatcher da UI não processou nenhum heartbeat durante o backup");
+        Assert(progressEvents > 0,
+            "backup em segundo plano não publicou progresso");
+        Assert(!progressOnUiThread,
+            "progresso do backup foi emitido na thread da UI");
     }
 
     private static LorvimexEngine NewEngine(string root)
