@@ -340,7 +340,7 @@ public static partial class OperationProcessSelfTests
         // DataTemplate after it, so the picker checks below don't see glyphs or labels from other
         // templates.
         var markerStart = xaml.IndexOf("<DataTemplate x:Key=\"DiskPickerItemTemplate\">", StringComparison.Ordinal);
-        var markerEnd = xaml.IndexOf("</DataTemplate>", markerStart, StringComparison.Ordinal);
+        var markerEnd = xaml.IndexOf("</DataTemplate>", Math.Max(markerStart, 0), StringComparison.Ordinal);
         // The slice on the next line needs both markers found and in order, and this message names
         // the template when they are not.
         Assert(markerStart >= 0 && markerEnd > markerStart, "template compartilhado de discos não foi encontrado");
@@ -431,18 +431,18 @@ public static partial class OperationProcessSelfTests
     {
         var xaml = File.ReadAllText(FindRepositoryFile("MainWindow.xaml"));
         var templateStart = xaml.IndexOf("<DataTemplate x:Key=\"HistoryItemTemplate\"", StringComparison.Ordinal);
-        var templateEnd = xaml.IndexOf("</DataTemplate>", templateStart, StringComparison.Ordinal);
+        var templateEnd = xaml.IndexOf("</DataTemplate>", Math.Max(templateStart, 0), StringComparison.Ordinal);
         Assert(templateStart >= 0 && templateEnd > templateStart, "template do histórico não foi encontrado");
         var template = xaml[templateStart..templateEnd];
         // Each style block runs from its x:Key up to the declaration of the style that follows it,
         // so these checks depend on that order in the file. advancedButtonStyle holds the text
         // from SoftButtonStyle up to AdvancedOptionsButtonStyle.
         var softButtonStart = xaml.IndexOf("<Style x:Key=\"SoftButtonStyle\"", StringComparison.Ordinal);
-        var softButtonEnd = xaml.IndexOf("<Style x:Key=\"AdvancedOptionsButtonStyle\"", softButtonStart, StringComparison.Ordinal);
+        var softButtonEnd = xaml.IndexOf("<Style x:Key=\"AdvancedOptionsButtonStyle\"", Math.Max(softButtonStart, 0), StringComparison.Ordinal);
         Assert(softButtonStart >= 0 && softButtonEnd > softButtonStart, "estilo dos botões suaves não foi encontrado");
         var advancedButtonStyle = xaml[softButtonStart..softButtonEnd];
         var menuButtonStart = xaml.IndexOf("<Style x:Key=\"MoreOptionsButtonStyle\"", StringComparison.Ordinal);
-        var menuButtonEnd = xaml.IndexOf("<Style x:Key=\"FieldStyle\"", menuButtonStart, StringComparison.Ordinal);
+        var menuButtonEnd = xaml.IndexOf("<Style x:Key=\"FieldStyle\"", Math.Max(menuButtonStart, 0), StringComparison.Ordinal);
         Assert(menuButtonStart >= 0 && menuButtonEnd > menuButtonStart, "estilo do menu de três pontos não foi encontrado");
         var menuButtonStyle = xaml[menuButtonStart..menuButtonEnd];
 
