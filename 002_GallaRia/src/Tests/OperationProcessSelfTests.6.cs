@@ -106,8 +106,8 @@ public static partial class OperationProcessSelfTests
         // Positions, not just presence, are compared here. The event search and the refresh search
         // both start at the method signature, so each finds its first occurrence after it.
         int openSmart = viewModel.IndexOf("private async Task OpenSmartToolAsync()", StringComparison.Ordinal);
-        int openWindow = viewModel.IndexOf("SmartToolRequested?.Invoke", openSmart, StringComparison.Ordinal);
-        int refresh = viewModel.IndexOf("await RefreshDisksAsync(", openSmart, StringComparison.Ordinal);
+        int openWindow = viewModel.IndexOf("SmartToolRequested?.Invoke", Math.Max(0, openSmart), StringComparison.Ordinal);
+        int refresh = viewModel.IndexOf("await RefreshDisksAsync(", Math.Max(0, openSmart), StringComparison.Ordinal);
         // Requires signature < event invocation < refresh call, plus a forceHardwareScan: true
         // anywhere after the refresh position. Example: signature at 1000, event at 1200 and
         // refresh at 1500 passes. Refresh found at 1100 fails, because the window would open after
