@@ -277,7 +277,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         try
         {
             var destination = Path.Combine(Path.GetDirectoryName(item.FullPath) ?? FilePickerCurrentDirectory, newName);
-            if (File.Exists(destination) || Directory.Exists(destination))
+            if (!string.Equals(destination, item.FullPath, StringComparison.OrdinalIgnoreCase) &&
+                (File.Exists(destination) || Directory.Exists(destination)))
             {
                 FilePickerStatus = "Já existe um item com esse nome.";
                 return;
