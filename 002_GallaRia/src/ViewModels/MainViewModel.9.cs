@@ -437,8 +437,8 @@ namespace GallaRia.ViewModels
             {
                 if (VerificationRefreshHelper.ShouldRefreshAccountAfterDispatch(_accountStore.LoadSession() != null, message.IsError, message.Result))
                 {
-                    _lifetimeCts.Token.ThrowIfCancellationRequested();
-                    _ = SynchronizeAccountSessionAfterNotificationAsync();
+                    if (!_lifetimeCts.IsCancellationRequested)
+                        _ = SynchronizeAccountSessionAfterNotificationAsync();
                 }
                 var existing = AppNotifications.FirstOrDefault(item => item.Key == message.Key);
                 if (existing is not null) AppNotifications.Remove(existing);
