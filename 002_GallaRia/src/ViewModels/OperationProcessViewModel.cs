@@ -378,7 +378,7 @@ public sealed class OperationProcessViewModel : INotifyPropertyChanged
 
     public void BeginVerifying()
     {
-        if (!IsVisible || IsTerminal)
+        if (!IsVisible || IsTerminal || State == CloneProcessState.Cancelling)
         {
             return;
         }
