@@ -23,7 +23,7 @@ internal sealed class WindowsPxeShareManager(string accountName = "LorvimexPxeRe
             + "$aces=Get-SmbShareAccess -Name " + Quote(name) + "; "
             + $"foreach($ace in $aces) {{ if($ace.AccessControlType -eq 'Allow' -and ($ace.AccountName -ne {Quote(user)} "
             + $"-or $ace.AccessRight -ne '{shareAccess}')) {{ Revoke-SmbShareAccess -Name {Quote(name)} "
-            + "-AccountName $ace.AccountName -Force }} }}; "
+            + "-AccountName $ace.AccountName -Force } }; "
             + $"Grant-SmbShareAccess -Name {Quote(name)} -AccountName {Quote(user)} -AccessRight {shareAccess} -Force | Out-Null";
         await RunPowerShellAsync(script, token);
     }
