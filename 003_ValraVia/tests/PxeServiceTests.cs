@@ -100,6 +100,15 @@ public sealed class PxeServiceTests : IDisposable
     }
 
     [Fact]
+    public void InformIsAnsweredWithAnAck()
+    {
+        var inform = IpxeRequest();
+        inform[242] = 8;
+        var reply = ProxyDhcpServer.BuildReply(inform, ProxyDhcpServer.ParseRequest(inform), IPAddress.Loopback, "boot.ipxe");
+        Assert.Equal(new byte[] { 53, 1, 5 }, reply[240..243]);
+    }
+
+    [Fact]
     public void RangeParsingAcceptsOneSatisfiableRangeOnly()
     {
         Assert.True(PxeBootHttpServer.TryParseRange("bytes=4-", 10, out var start, out var end) && (start, end) == (4, 9));

@@ -20,7 +20,8 @@ public sealed class ProxyDhcpServer : IAsyncDisposable
         _logger = logger;
         var address = IPAddress.Parse(options.ServerIpv4);
         _dhcp = Bind(address, 67);
-        _proxy = Bind(address, 4011);
+        try { _proxy = Bind(address, 4011); }
+        catch { _dhcp.Dispose(); throw; }
         _dhcp.EnableBroadcast = true;
         _proxy.EnableBroadcast = true;
     }
@@ -131,7 +132,7 @@ public sealed class ProxyDhcpServer : IAsyncDisposable
         boot.AsSpan(0, Math.Min(127, boot.Length)).CopyTo(reply.AsSpan(108));
         new byte[] { 99, 130, 83, 99 }.CopyTo(reply, 236);
         var options = new List<byte>();
-        AddOption(options, 53, [parsed.MessageType == 3 ? (byte)5 : (byte)2]);
+        AddOption(options, 53, [parsed.MessageType is 3 or 8 ? (byte)5 : (byte)2]);
         AddOption(options, 54, serverAddress.GetAddressBytes());
         if (fullDhcp)
         {
