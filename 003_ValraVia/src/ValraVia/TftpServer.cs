@@ -53,7 +53,7 @@ public sealed class TftpServer(PxeServiceOptions options, PxeClientRegistry clie
     {
         using var transfer = new UdpClient(AddressFamily.InterNetwork);
         transfer.Client.ReceiveTimeout = 2500;
-        var blockSize = Math.Clamp(request.BlockSize ?? 512, 512, 1432);
+        var blockSize = Math.Clamp(request.BlockSize ?? 512, 8, 1432);
         if (request.BlockSize is not null || request.TransferSizeRequested || request.WindowSize is not null)
         {
             var fields = new List<string>();
