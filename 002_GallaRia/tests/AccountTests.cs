@@ -5,7 +5,7 @@ using Xunit;
 
 namespace GallaRia.Tests;
 
-/// <summary>G15/G17: the account client over a fake HttpMessageHandler, the account store on a temporary AppPaths.</summary>
+/// <summary>The account client over a fake HttpMessageHandler, the account store on a temporary AppPaths.</summary>
 public sealed class AccountTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), $"gallaria-account-{Guid.NewGuid():N}");

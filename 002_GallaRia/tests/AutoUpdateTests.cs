@@ -6,7 +6,7 @@ using Xunit;
 
 namespace GallaRia.Tests;
 
-/// <summary>G17: the update check against a release manifest served on 127.0.0.1 (the manifest URL is a setting).</summary>
+/// <summary>The update check against a release manifest served on 127.0.0.1 (the manifest URL is a setting).</summary>
 public sealed class AutoUpdateTests
 {
     [Fact]

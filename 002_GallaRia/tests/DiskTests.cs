@@ -5,7 +5,7 @@ using Xunit;
 
 namespace GallaRia.Tests.Disks;
 
-/// <summary>Disk inventory, SMART (G9), benchmark (G10) and prepare disk (G11): the parsing and script building that run here.</summary>
+/// <summary>Disk inventory, SMART, benchmark and prepare disk: the parsing and script building that run here.</summary>
 public sealed class DiskTests
 {
     private const string DiskInterface = "#{53f56307-b6bf-11d0-94f2-00a0c91efb8b}";

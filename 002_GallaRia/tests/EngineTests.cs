@@ -9,7 +9,7 @@ using Xunit;
 namespace GallaRia.Tests;
 
 /// <summary>
-/// G2–G5 through LorvimexEngineAdapter as MainViewModel calls it, with files standing for disks:
+/// Backup, restore, clone and verify through LorvimexEngineAdapter as MainViewModel calls it, with files standing for disks:
 /// a synthetic 24 MiB GPT disk holding one NTFS volume whose free clusters hold garbage.
 /// </summary>
 public sealed class EngineTests : IDisposable

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace GallaRia.Tests.Jobs;
 
-/// <summary>G8: the automation runner as the service starts it (--run-due-automation-plans), over a test AppPaths root.</summary>
+/// <summary>The automation runner as the service starts it (--run-due-automation-plans), over a test AppPaths root.</summary>
 public sealed class JobsRunnerTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("jobs-runner-").FullName;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace GallaRia.Tests.Jobs;
 
-/// <summary>G4 multi-target restore, G6 file backup, the block repository and G8 automation, with files standing for disks.</summary>
+/// <summary>Multi-target restore, file backup, the block repository and automation, with files standing for disks.</summary>
 public sealed class JobsTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("jobs-tests-").FullName;

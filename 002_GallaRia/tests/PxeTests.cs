@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GallaRia.Tests.Pxe;
 
-/// <summary>G14: what GallaRia's PXE window hands to the GallaRiaPxe service (003) and reads back from it.</summary>
+/// <summary>What GallaRia's PXE window hands to the GallaRiaPxe service (003) and reads back from it.</summary>
 public sealed class PxeTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("pxe-tests-").FullName;

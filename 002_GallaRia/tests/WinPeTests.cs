@@ -4,7 +4,7 @@ using Xunit;
 
 namespace GallaRia.Tests.WinPe;
 
-/// <summary>G12: the WinPE media licence (manifest), the runtime's choice of manifest, the image journal and the generated media scripts.</summary>
+/// <summary>The WinPE media licence (manifest), the runtime's choice of manifest, the image journal and the generated media scripts.</summary>
 public sealed class WinPeTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("winpe-tests-").FullName;

@@ -28,10 +28,10 @@ public sealed class PxeServiceTests : IDisposable
 
     public void Dispose() => Directory.Delete(_temp, true);
 
-    [Fact] // V1
+    [Fact]
     public void SelfTestPasses() => ProtocolSelfTest.Run();
 
-    [Fact] // V2: Linux delivers no broadcast to a socket bound to 127.0.0.1, so the last step waits in vain here.
+    [Fact] // Linux delivers no broadcast to a socket bound to 127.0.0.1, so the last step waits in vain here.
     public async Task IntegrationSelfTestPassesUpToTheBroadcastDiscovery()
     {
         var run = ProtocolIntegrationSelfTest.RunAsync();
@@ -39,7 +39,7 @@ public sealed class PxeServiceTests : IDisposable
         else await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
     }
 
-    [Fact] // V3
+    [Fact]
     public async Task ServiceRunsFromItsConfigAndReportsInTheStatusFile()
     {
         Directory.CreateDirectory(PxeServiceOptions.DataDirectory);
@@ -74,7 +74,7 @@ public sealed class PxeServiceTests : IDisposable
         }
     }
 
-    [Fact] // V4
+    [Fact]
     public async Task CatalogRefreshSharesListedImagesAndRemovesEmptiedShares()
     {
         var images = Directory.CreateDirectory(Path.Combine(_temp, "images")).FullName;
