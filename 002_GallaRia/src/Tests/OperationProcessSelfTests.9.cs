@@ -682,7 +682,7 @@ public static partial class OperationProcessSelfTests
         Assert(copy is not null&&!copy.Contains("/XF",StringComparison.OrdinalIgnoreCase)&&!copy.Contains("smartctl",StringComparison.OrdinalIgnoreCase),
             "o WinPE deve receber a pasta inteira do programa, com o smartctl.exe");
         var inventory=File.ReadAllText(FindRepositoryFile(Path.Combine("Services","DiskInventoryService.cs")));
-        var refresh=File.ReadAllText(FindRepositoryFile(Path.Combine("ViewModels","MainViewModel.11.cs")));
+        var refresh=File.ReadAllText(FindRepositoryFile(Path.Combine("ViewModels","MainViewModel.CloneChecksAndDiskRefresh.cs")));
         Assert(inventory.Contains("Path.Combine(AppContext.BaseDirectory, \"smartctl.exe\")",StringComparison.Ordinal)
             &&refresh.Contains("_diskInventory.EnrichDisksAsync(disks, refreshToken)",StringComparison.Ordinal),
             "o smartctl é procurado ao lado do programa e a leitura SMART continua no WinPE");
