@@ -58,36 +58,26 @@ public sealed partial class LorvimexEngine
                         }
 
                         var buffer = new AlignedMemoryOwner(length, Math.Max(4096, capture.source.PhysicalSectorSize));
-                        int read;
-                        bool badSector;
                         try
                         {
-                            (read, badSector) = await capture.engine.ReadWithRetryAsync(
+                            var (read, badSector) = await capture.engine.ReadWithRetryAsync(
                                 capture.operation,
                                 sourceDevice,
                                 buffer.Memory.Slice(0, length),
                                 offset,
                                 capture.options);
-                        }
-                        catch
-                        {
-                            buffer.Release();
-                            throw;
-                        }
-                        if (read != length)
-                        {
-                            buffer.Release();
-                            throw new EndOfStreamException($"Leitura curta em {capture.source.DisplayName}: {read} de {length} bytes.");
-                        }
-                        hash.AppendData(buffer.GetSpan().Slice(0, length));
-                        Interlocked.Add(ref capture.bytesRead, (long)length);
-                        processed += length;
-                        if (badSector)
-                        {
-                            Interlocked.Increment(ref capture.badChunks);
-                        }
-                        try
-                        {
+                            if (read != length)
+                            {
+                                buffer.Release();
+                                throw new EndOfStreamException($"Leitura curta em {capture.source.DisplayName}: {read} de {length} bytes.");
+                            }
+                            hash.AppendData(buffer.GetSpan().Slice(0, length));
+                            Interlocked.Add(ref capture.bytesRead, (long)length);
+                            processed += length;
+                            if (badSector)
+                            {
+                                Interlocked.Increment(ref capture.badChunks);
+                            }
                             await capture.readChannel.Writer.WriteAsync(
                                 new ReadChunk(sequence++, offset, length, buffer, badSector),
                                 capture.operation.Token);
