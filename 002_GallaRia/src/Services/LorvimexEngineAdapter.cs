@@ -1012,7 +1012,6 @@ public sealed class LorvimexEngineAdapter
         }
         foreach (var target in targets)
         {
-            EnsureSafeRestoreTarget(target);
             var options = CreateRestoreOptions(target, concurrentTargetCount,
                 ToDescriptor(target).Id,
                 verifyAfterCompletion,
