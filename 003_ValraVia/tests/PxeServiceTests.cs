@@ -109,6 +109,17 @@ public sealed class PxeServiceTests : IDisposable
     }
 
     [Fact]
+    public void EmbeddedDhcpNeverLeasesOneAddressToTwoClients()
+    {
+        var leases = new Dictionary<uint, (string Mac, DateTime Until)>();
+        var first = ProxyDhcpServer.SelectLease("02:00:00:00:00:01", "10.0.0.1", "10.0.0.2", leases);
+        var second = ProxyDhcpServer.SelectLease("02:00:00:00:00:03", "10.0.0.1", "10.0.0.2", leases);
+        Assert.NotEqual(first, second);
+        Assert.Equal(first, ProxyDhcpServer.SelectLease("02:00:00:00:00:01", "10.0.0.1", "10.0.0.2", leases));
+        Assert.Throws<InvalidOperationException>(() => ProxyDhcpServer.SelectLease("02:00:00:00:00:02", "10.0.0.1", "10.0.0.2", leases));
+    }
+
+    [Fact]
     public void RangeParsingAcceptsOneSatisfiableRangeOnly()
     {
         Assert.True(PxeBootHttpServer.TryParseRange("bytes=4-", 10, out var start, out var end) && (start, end) == (4, 9));

@@ -12,6 +12,7 @@ public sealed class ProxyDhcpServer : IAsyncDisposable
     private readonly ILogger _logger;
     private readonly UdpClient _dhcp;
     private readonly UdpClient _proxy;
+    private readonly Dictionary<uint, (string Mac, DateTime Until)> _leases = new();
 
     public ProxyDhcpServer(PxeServiceOptions options, PxeClientRegistry clients, ILogger logger)
     {
@@ -26,9 +27,9 @@ public sealed class ProxyDhcpServer : IAsyncDisposable
         _proxy.EnableBroadcast = true;
     }
 
-    public Task RunAsync(CancellationToken cancellationToken) => Task.WhenAll(
+    public Task RunAsync(CancellationToken cancellationToken) => Task.WhenAny(
         ListenAsync(_dhcp, proxyPort: false, cancellationToken),
-        ListenAsync(_proxy, proxyPort: true, cancellationToken));
+        ListenAsync(_proxy, proxyPort: true, cancellationToken)).Unwrap();
 
     private async Task ListenAsync(UdpClient socket, bool proxyPort, CancellationToken cancellationToken)
     {
@@ -44,7 +45,7 @@ public sealed class ProxyDhcpServer : IAsyncDisposable
                 var serverAddress = IPAddress.Parse(_options.ServerIpv4);
                 var useEmbeddedDhcp = _options.EmbeddedDhcp && !proxyPort;
                 var lease = useEmbeddedDhcp
-                    ? SelectLease(request.MacAddress, _options.LeaseStart, _options.LeaseEnd)
+                    ? SelectLease(request.MacAddress, _options.LeaseStart, _options.LeaseEnd, _leases)
                     : null;
                 var bootFile = SelectBootFile(request, serverAddress, _options);
                 var proxyResponse = !_options.EmbeddedDhcp || proxyPort;
@@ -80,14 +81,25 @@ public sealed class ProxyDhcpServer : IAsyncDisposable
         _ => options.BiosBootFile
     };
 
-    internal static IPAddress SelectLease(string macAddress, string firstAddress, string lastAddress)
+    internal static IPAddress SelectLease(string macAddress, string firstAddress, string lastAddress, Dictionary<uint, (string Mac, DateTime Until)>? leases = null)
     {
         var first = ToUInt32(IPAddress.Parse(firstAddress));
         var last = ToUInt32(IPAddress.Parse(lastAddress));
         if (last < first) throw new InvalidOperationException("Faixa DHCP invertida.");
         var hash = 2166136261u;
         foreach (var b in Encoding.ASCII.GetBytes(macAddress)) hash = (hash ^ b) * 16777619u;
-        return FromUInt32(first + hash % (last - first + 1));
+        if (leases is null) return FromUInt32(first + hash % (last - first + 1));
+        uint? chosen = null;
+        for (var probe = 0u; probe <= last - first; probe++)
+        {
+            var candidate = first + (hash % (last - first + 1) + probe) % (last - first + 1);
+            var held = leases.GetValueOrDefault(candidate);
+            if (held.Mac is null || held.Mac == macAddress) { chosen = candidate; break; }
+            if (held.Until < DateTime.UtcNow) chosen ??= candidate;
+        }
+        if (chosen is null) throw new InvalidOperationException("Faixa DHCP esgotada.");
+        leases[chosen.Value] = (macAddress, DateTime.UtcNow.AddSeconds(3600));
+        return FromUInt32(chosen.Value);
     }
 
     internal static PxeDhcpRequest ParseRequest(byte[] packet)

@@ -125,7 +125,7 @@ public sealed class PxeWorker : BackgroundService
             await using var dhcp = new ProxyDhcpServer(options, _clients, _logger);
             await using var health = new PxeHealthServer(options, _clients, _logger);
             await using var bootHttp = new PxeBootHttpServer(options, _clients, _logger);
-            await Task.WhenAll(
+            await await Task.WhenAny(
                 tftp.RunAsync(stoppingToken),
                 dhcp.RunAsync(stoppingToken),
                 health.RunAsync(stoppingToken),
