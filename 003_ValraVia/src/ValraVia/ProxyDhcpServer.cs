@@ -88,11 +88,12 @@ public sealed class ProxyDhcpServer : IAsyncDisposable
         if (last < first) throw new InvalidOperationException("Faixa DHCP invertida.");
         var hash = 2166136261u;
         foreach (var b in Encoding.ASCII.GetBytes(macAddress)) hash = (hash ^ b) * 16777619u;
-        if (leases is null) return FromUInt32(first + hash % (last - first + 1));
+        var size = last - first + 1;
+        if (leases is null) return FromUInt32(first + hash % size);
         uint? chosen = null;
-        for (var probe = 0u; probe <= last - first; probe++)
+        for (var probe = 0u; probe < size; probe++)
         {
-            var candidate = first + (hash % (last - first + 1) + probe) % (last - first + 1);
+            var candidate = first + (hash % size + probe) % size;
             var held = leases.GetValueOrDefault(candidate);
             if (held.Mac is null || held.Mac == macAddress) { chosen = candidate; break; }
             if (held.Until < DateTime.UtcNow) chosen ??= candidate;
